@@ -1,0 +1,4 @@
+namespace RikujinPro.Rulesets;
+
+/// <summary>月将の境界。</summary>
+public enum YuejiangBoundary { Chuki, Setsu }

@@ -1,0 +1,6 @@
+namespace RikujinPro.Application.Operations;
+
+public interface ITextReportExporter
+{
+    TextReportExportResult Export(TextReportExportRequest request);
+}

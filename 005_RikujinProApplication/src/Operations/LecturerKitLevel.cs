@@ -1,0 +1,10 @@
+/*
+ * Lists the lecturer kit levels; Beginner is the default value.
+ */
+namespace RikujinPro.Application.Operations;
+
+public enum LecturerKitLevel
+{
+    Beginner,
+    Intermediate,
+}
