@@ -34,5 +34,5 @@ public sealed record RikujinAnalysis
     /// <summary>
     /// Age plus the 行年 and 後年 branches for the current year.
     /// </summary>
-    public required NenmeiInfo Nenmei { get; init; }
+    public required NenmeiInfo? Nenmei { get; init; }
 }

@@ -10,8 +10,6 @@
 using RikujinPro.Core.Domain;
 using RikujinPro.Rulesets;
 
-using FortuneKit.Application.Contract.Repositories;
-
 namespace RikujinPro.Core.Services;
 
 public sealed class RikujinChartCalculator : IRikujinChartCalculator {
@@ -166,10 +164,10 @@ public sealed class RikujinChartCalculator : IRikujinChartCalculator {
         BranchRelations.BranchAt(BranchRelations.Idx(tenBanValue) - offset);
 
     /// <summary>
-    /// This relies on Branch enum order: Mao through Saru count as day, and every other branch
+    /// This relies on Branch enum order: U through Saru count as day, and every other branch
     /// counts as night.
     /// </summary>
-    private static bool IsDayHour(Branch senJi) => senJi is >= Branch.Mao and <= Branch.Saru;
+    private static bool IsDayHour(Branch senJi) => senJi is >= Branch.U and <= Branch.Saru;
 
     /// <summary>
     /// This is true for enum values up to Tatsu plus I, which gives forward placement.

@@ -31,7 +31,7 @@ public sealed class RisshikiNarrator : IRisshikiNarrator {
             string.Join("、", chart.ShiKa.OrderBy(r => r.Index).Select(r => $"第{r.Index}課＝上{KanjiText.ToKanji(r.Upper)}/下{KanjiText.ToKanji(r.Lower)}")) +
             "の順に立てます。" + (chart.IsFubi ? "四課のうち相異なる支が3種類以下のため、不備（三課化）にあたります。" : string.Empty)));
 
-        // The hour-range wording depends only on DayNight, matching the Mao-to-Saru rule used by
+        // The hour-range wording depends only on DayNight, matching the U-to-Saru rule used by
         // the calculator.
         steps.Add(new RisshikiStep(n++, "貴人・十二天将の配布",
             $"占時が{(chart.DayNight == DayNight.Day ? "卯〜申（昼）" : "酉〜寅（夜）")}のため{DayNightLabel(chart.DayNight)}を用い、" +
