@@ -35,7 +35,7 @@ namespace RikujinPro.Text.Library
         /// accepts null arguments, so a null id gives the same not-found result rather than an
         /// exception.
         /// </summary>
-        public static PremiumReadingEntry Find(string somonId, string positionId)
+        public static PremiumReadingEntry? Find(string somonId, string positionId)
             => ByKey.GetValueOrDefault($"so-{somonId}-{positionId}");
 
         /// <summary>
