@@ -30,19 +30,35 @@ public enum Unit
 /// <summary>Raster format of <c>GenerateImages</c>.</summary>
 public enum ImageFormat
 {
+    /// <summary>JPEG.</summary>
     Jpeg,
+
+    /// <summary>PNG (lossless).</summary>
     Png,
+
+    /// <summary>WebP.</summary>
     Webp,
 }
 
 /// <summary>Encoder quality of <c>GenerateImages</c> (ignored for PNG).</summary>
 public enum ImageCompressionQuality
 {
+    /// <summary>Quality 100.</summary>
     Best,
+
+    /// <summary>Quality 90.</summary>
     VeryHigh,
+
+    /// <summary>Quality 80.</summary>
     High,
+
+    /// <summary>Quality 60.</summary>
     Medium,
+
+    /// <summary>Quality 40.</summary>
     Low,
+
+    /// <summary>Quality 20.</summary>
     VeryLow,
 }
 

@@ -37,7 +37,7 @@ public static class PdfReportComponents
         {
             // A translucent colour (#AARRGGBB) so the text under the watermark stays readable.
             page.Foreground().AlignCenter().AlignMiddle().Text(ctx.TrialWatermark)
-                .FontSize(54).Bold().FontColor("#38" + p.Enji.TrimStart('#'));
+                .FontSize(54).FontColor("#38" + p.Enji.TrimStart('#'));
         }
     }
 
