@@ -35,9 +35,9 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         if (!IsPremiumBuild)
         {
             return new LecturerKitPdfResult(
-                FilePath: string.Empty, FileBytes: 0, PageCount: 0, MaskedCount: 0,
-                Timestamp: DateTimeOffset.Now,
-                Summary: "講師キットPDFはプロプレミアム版限定の機能です。");
+                OutputPath: string.Empty, BytesWritten: 0, PageCount: 0, MaskedCellCount: 0,
+                CreatedAt: DateTimeOffset.Now,
+                Message: "講師キットPDFはプロプレミアム版限定の機能です。");
         }
 
         // Validation runs before any file-system call, so a blank or whitespace path throws
@@ -78,12 +78,12 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         var fileInfo = new FileInfo(path);
 
         return new LecturerKitPdfResult(
-            FilePath: path,
-            FileBytes: fileInfo.Length,
+            OutputPath: path,
+            BytesWritten: fileInfo.Length,
             PageCount: RikujinToolsPdfCommon.CountPages(path),
-            MaskedCount: masked,
-            Timestamp: DateTimeOffset.Now,
-            Summary: $"講師キット（{levelLabel}・穴埋め{masked}箇所・練習問題{request.Quiz.Count}問）を作成しました。");
+            MaskedCellCount: masked,
+            CreatedAt: DateTimeOffset.Now,
+            Message: $"講師キット（{levelLabel}・穴埋め{masked}箇所・練習問題{request.Quiz.Count}問）を作成しました。");
     }
 
     private static void AddCoverPage(IDocumentContainer container, PdfReportContext ctx,
@@ -247,7 +247,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                         var s = request.Steps[index];
                         var bg = index % 2 == 1 ? p.Washi : "#FFFFFF";
                         RikujinToolsPdfCommon.Cell(table, p, bg, s.No, 8.8f);
-                        RikujinToolsPdfCommon.Cell(table, p, bg, s.Title, 8.8f, bold: true, accent: p.Navy);
+                        RikujinToolsPdfCommon.Cell(table, p, bg, s.Title, 8.8f, bold: true, color: p.Navy);
                         // Results that were blanks on the worksheet are printed bold, so they
                         // stand out when the answers are checked.
                         RikujinToolsPdfCommon.Cell(table, p, bg, s.Result, 8.6f, bold: s.IsMasked);

@@ -92,7 +92,7 @@ public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
         // CharCount is the length of the raw DraftBody in UTF-16 code units, headings and
         // whitespace included, and it excludes the greeting, closing and disclaimer.
         return new MailReadingPdfResult(
-            Path: outputPath,
+            OutputPath: outputPath,
             BytesWritten: new FileInfo(outputPath).Length,
             PageCount: pages,
             CharCount: request.DraftBody.Length,

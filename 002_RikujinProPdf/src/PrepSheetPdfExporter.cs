@@ -62,7 +62,7 @@ public sealed class PrepSheetPdfExporter : IPrepSheetPdfExporter
         // further physical pages, so the count can exceed the number of appointments.
         var pages = RikujinToolsPdfCommon.CountPages(outputPath);
         return new PrepSheetPdfResult(
-            Path: outputPath,
+            OutputPath: outputPath,
             BytesWritten: new FileInfo(outputPath).Length,
             PageCount: pages,
             CreatedAt: DateTimeOffset.Now,

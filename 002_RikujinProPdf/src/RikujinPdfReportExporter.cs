@@ -7,7 +7,7 @@
  * descriptors, reorder and filter them through ApplyChapterLayout, then add an optional custom
  * message page and a closing page. The other editions use a fixed page order. Pages take table
  * rows from SummaryLines by Group, narrative sections from ReadingText by heading, and diagrams
- * from ChartSvgs by position: 0 board, 1 walkthrough, 2 score figure, 3 sanden flow.
+ * from ChartPanbanSvgs by position: 0 board, 1 walkthrough, 2 score figure, 3 sanden flow.
  */
 using FortuneKit.Application.Operations;
 using FortuneKit.Pdf;
@@ -74,7 +74,7 @@ public sealed class RikujinPdfReportExporter
     /// closing page prints.
     /// </summary>
     private static readonly PractitionerProfile FallbackProfile = new(
-        BrandName: "六壬神課プロ鑑定ソフト",
+        Brand: "六壬神課プロ鑑定ソフト",
         LogoText: "",
         LogoImagePath: "",
         BrandColor: "#8A2433",
@@ -104,7 +104,7 @@ public sealed class RikujinPdfReportExporter
     /// always the plain walkthrough.
     /// </summary>
     private static bool IsCompleteRequest(ReportExportRequest request) =>
-        request.Kind == ReportExportKind.Risshiki &&
+        request.Kind == ReportExportKind.RisshikiGuide &&
         request.SummaryLines is { Count: > 0 } lines &&
         lines.Any(l => l.Group == "完全鑑定書");
 
@@ -344,7 +344,7 @@ public sealed class RikujinPdfReportExporter
     private static (string Label, string Tag) LabelOf(ReportExportKind kind) => kind switch
     {
         ReportExportKind.FortuneOnly => ("要約鑑定書", "要約"),
-        ReportExportKind.Risshiki => ("立式解説鑑定書", "立式解説"),
+        ReportExportKind.RisshikiGuide => ("立式解説鑑定書", "立式解説"),
         ReportExportKind.Compatibility => ("相性鑑定書", GroupCompatFacts),
         _ => ("標準鑑定書", "標準")
     };
@@ -368,7 +368,7 @@ public sealed class RikujinPdfReportExporter
         {
             ReportExportKind.FortuneOnly => BuildSummary(request, ctx),
             // 立式解説鑑定書: 「完全鑑定書」の行があれば完全鑑定書、それ以外は立式解説
-            ReportExportKind.Risshiki =>
+            ReportExportKind.RisshikiGuide =>
                 IsCompleteRequest(request)
                     ? BuildComplete(request, ctx, layoutSettings)
                     : BuildRisshiki(request, ctx),
@@ -1154,13 +1154,13 @@ public sealed class RikujinPdfReportExporter
     }
 
     /// <summary>
-    /// Returns false with an empty string when ChartSvgs is null or empty, the index is past its
+    /// Returns false with an empty string when ChartPanbanSvgs is null or empty, the index is past its
     /// end, or the entry is blank. Positions are fixed by convention: 0 board, 1 walkthrough, 2
     /// score figure, 3 sanden flow.
     /// </summary>
     private static bool TryGetSvg(ReportExportRequest request, int index, out string svg)
     {
-        if (request.ChartSvgs is { Count: > 0 } svgs && index < svgs.Count && !string.IsNullOrWhiteSpace(svgs[index]))
+        if (request.ChartPanbanSvgs is { Count: > 0 } svgs && index < svgs.Count && !string.IsNullOrWhiteSpace(svgs[index]))
         {
             svg = svgs[index];
             return true;

@@ -17,7 +17,7 @@ public static class RikujinPremiumDesignThemes
     const bool IsPremiumBuild = true;
 
     /// <summary>六壬・九星解説PDF用。プレミアム限定配色の ID ならそれを返し、そうでなければ FortuneKit.Pdf の配色から解決する。</summary>
-    public static ReportDesignTheme Resolve(string id)
+    public static ReportDesignTheme Resolve(string? id)
     {
         // The first premium theme whose Id matches is returned. Because of OrdinalIgnoreCase,
         // "Shusa-Gold" also selects ShusaGold, and a null id matches neither theme.

@@ -141,7 +141,7 @@ namespace RikujinPro.Pdf
                             RikujinToolsPdfCommon.Cell(table, p, Diff(e.Kijin, baseline?.Kijin), e.Kijin, 8.2f);
                             RikujinToolsPdfCommon.Cell(table, p, Diff(e.Somon, baseline?.Somon), e.Somon, 8.2f);
                             RikujinToolsPdfCommon.Cell(table, p, Diff(e.Katai, baseline?.Katai), e.Katai, 8.2f, bold: true);
-                            RikujinToolsPdfCommon.Cell(table, p, Diff(e.Level, baseline?.Level), e.Level, 8.4f, bold: true, foreground: p.Enji);
+                            RikujinToolsPdfCommon.Cell(table, p, Diff(e.Level, baseline?.Level), e.Level, 8.4f, bold: true, color: p.Enji);
 
                             // This local function captures the current entry and the baseline. It
                             // returns pale yellow only for a non-baseline row whose value is not
@@ -168,7 +168,7 @@ namespace RikujinPro.Pdf
                         {
                             // The name cell is always white, and the three branch cells that
                             // follow are compared with the same rule as the first table.
-                            RikujinToolsPdfCommon.Cell(table, p, "#FFFFFF", e.Name, 8.2f, bold: true, foreground: p.Navy);
+                            RikujinToolsPdfCommon.Cell(table, p, "#FFFFFF", e.Name, 8.2f, bold: true, color: p.Navy);
                             RikujinToolsPdfCommon.Cell(table, p, Diff(e.Shoden, baseline?.Shoden), e.Shoden, 8f);
                             RikujinToolsPdfCommon.Cell(table, p, Diff(e.Chuden, baseline?.Chuden), e.Chuden, 8f);
                             RikujinToolsPdfCommon.Cell(table, p, Diff(e.Matsuden, baseline?.Matsuden), e.Matsuden, 8f);

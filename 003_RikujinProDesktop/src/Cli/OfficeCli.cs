@@ -242,11 +242,11 @@ internal static class OfficeCli
         try
         {
             // Accepts a null option; intermediate, chukyu or 中級 in any letter case give
-            // Intermediate, and everything else, including empty, gives Elementary.
+            // Intermediate, and everything else, including empty, gives Beginner.
             var levelText = (arg("--level") ?? "").Trim().ToLowerInvariant();
             var level = levelText is "intermediate" or "chukyu" or "中級"
                 ? LecturerKitLevel.Intermediate
-                : LecturerKitLevel.Elementary;
+                : LecturerKitLevel.Beginner;
             // With noonWhenMissing, a run with no date or time uses today at 12:00, so the moment
             // does not depend on the time of day the command runs.
             var date = ParseMoment(arg("--moment-date"), arg("--moment-time"), noonWhenMissing: true);
@@ -254,9 +254,9 @@ internal static class OfficeCli
             // One general-purpose reading with no customer serves as the teaching example; the
             // steps, quiz and FAQ below are all derived from this single document.
             var doc = provider.GetRequiredService<RikujinReadingComposer>().Compose(new RikujinReadingRequest(
-                Name: "講師キット教材",
+                DisplayName: "講師キット教材",
                 CustomerId: null,
-                Moment: date,
+                MomentJst: date,
                 Profile: profile,
                 SentekiId: "general"));
             var repo = provider.GetRequiredService<RikujinTextRepository>();
@@ -426,7 +426,7 @@ internal static class OfficeCli
                 // produced without customer data, and ambiguous records the several-match case.
                 if (matches.Count != 1)
                 {
-                    inputs.Add(PrepSheetContentBuilder.Build(a, null, null, Array.Empty<RikujinFollowUpEvent>(), null, null, ambiguous: matches.Count > 1));
+                    inputs.Add(PrepSheetContentBuilder.Build(a, null, null, Array.Empty<RikujinFollowUpEvent>(), null, null, isAmbiguousMatch: matches.Count > 1));
                     continue;
                 }
 
@@ -483,13 +483,13 @@ internal static class OfficeCli
         try
         {
             var date = ParseDate(arg("--date")) ?? DateOnly.FromDateTime(DateTime.Now);
-            // "2" or sanden gives Sanden, "3" or kijin gives Kijin, and anything else, including
-            // "1" or a missing option, gives Daily.
+            // "2" or sanden gives TodaySanden, "3" or kijin gives TodayKijin, and anything else,
+            // including "1" or a missing option, gives TodayKatai.
             var template = (arg("--template") ?? "1").Trim().ToLowerInvariant() switch
             {
-                "2" or "sanden" => SnsCardTemplateKind.Sanden,
-                "3" or "kijin" => SnsCardTemplateKind.Kijin,
-                _ => SnsCardTemplateKind.Daily
+                "2" or "sanden" => SnsCardTemplateKind.TodaySanden,
+                "3" or "kijin" => SnsCardTemplateKind.TodayKijin,
+                _ => SnsCardTemplateKind.TodayKatai
             };
             var sizeText = (arg("--size") ?? "square").Trim().ToLowerInvariant();
             // portrait, tate or 縦長 give Portrait; any other value gives Square.
@@ -505,7 +505,7 @@ internal static class OfficeCli
             };
             var profile = ResolveProfile(arg("--profile"));
             var content = provider.GetRequiredService<RikujinSnsContentBuilder>()
-                .Build(template, profile, date, week && template == SnsCardTemplateKind.Kijin);
+                .Build(template, profile, date, week && template == SnsCardTemplateKind.TodayKijin);
 
             var directory = Path.GetFullPath(outputDirectory);
             var exporter = provider.GetRequiredService<ISnsCardImageExporter>();
@@ -599,7 +599,7 @@ internal static class OfficeCli
             // rtf or word give RTF; anything else, including a missing option, gives plain text.
             var format = formatText is "rtf" or "word"
                 ? TextReportFormat.Rtf
-                : TextReportFormat.Text;
+                : TextReportFormat.Txt;
 
             var shell = provider.GetRequiredService<ShellViewModel>();
             // Must run before LastDocument is read, because RecomputeChart inside it produces the
@@ -810,10 +810,10 @@ internal static class OfficeCli
     }
 
     /// <summary>
-    /// Zhongqi gives 中気基準; any other boundary value gives the 節基準 label.
+    /// Chuki gives 中気基準; any other boundary value gives the 節基準 label.
     /// </summary>
     private static string BoundaryLabel(RikujinProfile p)
-        => p.Yuejiang != YuejiangBoundary.Zhongqi ? "節基準（月建と六合）" : "中気基準";
+        => p.Yuejiang != YuejiangBoundary.Chuki ? "節基準（月建と六合）" : "中気基準";
 
     /// <summary>
     /// Uses the invariant culture; a null or unparseable value gives null.

@@ -151,11 +151,11 @@ internal static class ProToolsCli
                 : arg("--name")!.Trim();
             var birthDate = ParseDate(arg("--birth-date")) ?? customer?.BirthDate;
             // A non-null --gender, even an empty one, replaces the customer's label. Only the
-            // exact labels 男 or 女 choose a gender; anything else becomes Unspecified.
+            // exact labels 男 or 女 choose a gender; anything else becomes Unknown.
             var genderText = arg("--gender") ?? customer?.GenderLabel;
             var gender = genderText == "男" ? FortuneKit.Domain.Gender.Male
                 : genderText == "女" ? FortuneKit.Domain.Gender.Female
-                : FortuneKit.Domain.Gender.Unspecified;
+                : FortuneKit.Domain.Gender.Unknown;
 
             var data = provider.GetRequiredService<RikujinProToolsBuilder>()
                 .BuildDiff(profile, name, from, to, purposeId, birthDate, gender);

@@ -362,36 +362,36 @@ internal static class VerificationCli
         var normalized = screen.Trim().ToLowerInvariant();
         if (normalized != "activation" && normalized != "manual-activation")
             shell.IsActivated = true;
-        // Names are trimmed and lower-cased before matching, so " Chart " selects Banmen. Any
-        // unrecognized name also falls back to Banmen.
+        // Names are trimmed and lower-cased before matching, so " Chart " selects Chart. Any
+        // unrecognized name also falls back to Chart.
         shell.SelectedScreen = normalized switch
         {
-            "diagnostics" or "first-run" or "firstrun" => AppScreen.Diagnostics,
-            "activation" or "manual-activation" => AppScreen.ManualActivation,
+            "diagnostics" or "first-run" or "firstrun" => AppScreen.FirstRun,
+            "activation" or "manual-activation" => AppScreen.Activation,
             "dashboard" => AppScreen.Dashboard,
             "customers" or "customer" => AppScreen.Customers,
             "intake" => AppScreen.Intake,
-            "banmen" or "chart" or "kashiki" => AppScreen.Banmen,
+            "banmen" or "chart" or "kashiki" => AppScreen.Chart,
             "details" => AppScreen.Details,
-            "cycles" or "fortune" => AppScreen.Cycles,
-            "comparison" or "ruleset-comparison" => AppScreen.RulesetComparison,
+            "cycles" or "fortune" => AppScreen.Fortune,
+            "comparison" or "ruleset-comparison" => AppScreen.Comparison,
             "compatibility" => AppScreen.Compatibility,
             "group" => AppScreen.Group,
-            "editor" or "reading-editor" => AppScreen.ReadingEditor,
-            "pdf" => AppScreen.PdfExport,
+            "editor" or "reading-editor" => AppScreen.Editor,
+            "pdf" => AppScreen.Pdf,
             "studio" or "report-studio" => AppScreen.ReportStudio,
-            "bunko" or "library" or "kaisetsu-bunko" => AppScreen.KaisetsuBunko,
+            "bunko" or "library" or "kaisetsu-bunko" => AppScreen.LibraryViewer,
             "cockpit" or "live" or "live-cockpit" => AppScreen.LiveCockpit,
             "mail-pack" or "mail-reading-pack" or "mail" => AppScreen.MailReadingPack,
             "presentation-mode" or "present" or "presentation" => AppScreen.PresentationMode,
             "practice" => AppScreen.Practice,
-            "takujitsu" or "risshiki" or "nav" => AppScreen.TakudakuTakujitsu,
+            "takujitsu" or "risshiki" or "nav" => AppScreen.Takujitsu,
             "tools" => AppScreen.Tools,
-            "ruleset" or "ruleset-settings" => AppScreen.RulesetSettings,
-            "master-data" or "glossary" or "master" => AppScreen.MasterData,
+            "ruleset" or "ruleset-settings" => AppScreen.RuleSetSettings,
+            "master-data" or "glossary" or "master" => AppScreen.Master,
             "settings" => AppScreen.Settings,
-            "assistant" or "chat" or "ai-assistant" or "ai" => AppScreen.RikujinAssistant,
-            _ => AppScreen.Banmen
+            "assistant" or "chat" or "ai-assistant" or "ai" => AppScreen.Ai,
+            _ => AppScreen.Chart
         };
     }
 

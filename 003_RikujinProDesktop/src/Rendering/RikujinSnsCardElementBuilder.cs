@@ -56,9 +56,9 @@ public static class RikujinSnsCardElementBuilder
         // the content falls through to the placeholder text instead of throwing.
         FrameworkElement card = template switch
         {
-            SnsCardTemplateKind.KataiFudaSticker when content.Katai is not null => BuildKatai(content.Katai, fg, muted, accent, contentWidth, height),
-            SnsCardTemplateKind.SandenSticker when content.Sanden is not null => BuildSanden(content.Sanden, fg, muted, accent, contentWidth, height),
-            SnsCardTemplateKind.KijinHyouMemo when content.Kijin is not null => BuildKijin(content.Kijin, fg, muted, accent, contentWidth, height),
+            SnsCardTemplateKind.TodayKatai when content.Katai is not null => BuildKatai(content.Katai, fg, muted, accent, contentWidth, height),
+            SnsCardTemplateKind.TodaySanden when content.Sanden is not null => BuildSanden(content.Sanden, fg, muted, accent, contentWidth, height),
+            SnsCardTemplateKind.TodayKijin when content.Kijin is not null => BuildKijin(content.Kijin, fg, muted, accent, contentWidth, height),
             _ => new TextBlock { Text = "素材の内容がありません。" },
         };
         // Fixing the width makes wrapping lines break at the content width, while the height stays
@@ -86,13 +86,13 @@ public static class RikujinSnsCardElementBuilder
 
     /// <summary>
     /// Returns the background, main text, secondary text and highlight brushes. Any theme other
-    /// than Dark or Brown gets the light default.
+    /// than Navy or Kinari gets the light default.
     /// </summary>
     private static (Brush Background, Brush Foreground, Brush Muted, Brush Accent) ThemeColors(SnsCardColorThemeKind theme)
         => theme switch
         {
-            SnsCardColorThemeKind.Dark => (Brush(31, 42, 48), Brushes.White, Brush(185, 196, 203), Brush(224, 184, 106)),
-            SnsCardColorThemeKind.Brown => (Brush(243, 235, 221), Brush(42, 32, 19), Brush(124, 115, 99), Brush(138, 36, 51)),
+            SnsCardColorThemeKind.Navy => (Brush(31, 42, 48), Brushes.White, Brush(185, 196, 203), Brush(224, 184, 106)),
+            SnsCardColorThemeKind.Kinari => (Brush(243, 235, 221), Brush(42, 32, 19), Brush(124, 115, 99), Brush(138, 36, 51)),
             _ => (Brushes.White, Brush(31, 36, 48), Brush(107, 114, 128), Brush(138, 36, 51)),
         };
 

@@ -34,7 +34,7 @@ public sealed class RikujinSnsCardImageExporter : ISnsCardImageExporter
 
         // A Kijin card counts as a weekly chart only when Week has entries. A null Kijin or Week
         // makes the ?. chain yield null, and null > 0 is false.
-        var isWeekChart = request.Template == SnsCardTemplateKind.KijinHyouMemo && request.Content.Kijin?.Week?.Count > 0;
+        var isWeekChart = request.Template == SnsCardTemplateKind.TodayKijin && request.Content.Kijin?.Week?.Count > 0;
         var fileName = SnsCardFileNaming.BuildFileName(request.Template, request.Date, request.Size, request.ColorTheme, isWeekChart);
         var path = Path.Combine(request.OutputDirectory, fileName);
 
@@ -51,11 +51,11 @@ public sealed class RikujinSnsCardImageExporter : ISnsCardImageExporter
     public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) => [Export(request)];
 
     /// <summary>
-    /// Only Square1080 is square; every other size value gets 1080×1920.
+    /// Only Square is square; every other size value gets 1080×1920.
     /// </summary>
     private static (int width, int height) SizeOf(SnsCardSizeKind size) => size switch
     {
-        SnsCardSizeKind.Square1080 => (1080, 1080),
+        SnsCardSizeKind.Square => (1080, 1080),
         _ => (1080, 1920),
     };
 

@@ -26,6 +26,9 @@ internal static class PurposeCatalog
         (Travel, "出行"),
     ];
 
+    /// <summary>既定の相談内容（一覧の先頭＝総合）。</summary>
+    public static (string Id, string Label) Default => All[0];
+
     /// <summary>相談内容の選択肢ラベル（画面の選択肢の並び）。</summary>
     public static IReadOnlyList<string> Labels { get; } = [.. All.Select(p => p.Label)];
 
@@ -67,14 +70,14 @@ internal static class RuleSetAxisLabels
     /// </summary>
     public static readonly ( string Label, YuejiangBoundary Value )[] Yuejiang =
     [
-        ("中気基準（標準・雨水/春分/穀雨…で切替）", YuejiangBoundary.中気),
-        ("節基準（古法・月建と六合の関係で切替）", YuejiangBoundary.節),
+        ("中気基準（標準・雨水/春分/穀雨…で切替）", YuejiangBoundary.Chuki),
+        ("節基準（古法・月建と六合の関係で切替）", YuejiangBoundary.Setsu),
     ];
 
     public static readonly ( string Label, KijinMethod Value )[] Kijin =
     [
-        ("旧法（甲戊庚牛羊。歌訣の素直な読み・標準）", KijinMethod.旧法),
-        ("新法（甲羊戊庚牛）", KijinMethod.新法),
+        ("旧法（甲戊庚牛羊。歌訣の素直な読み・標準）", KijinMethod.Kyuho),
+        ("新法（甲羊戊庚牛）", KijinMethod.Shinpo),
     ];
 
     /// <summary>
@@ -82,10 +85,10 @@ internal static class RuleSetAxisLabels
     /// </summary>
     public static readonly ( string Label, ShogaiMethod Value )[] Shogai =
     [
-        ("深浅法（標準・地盤を遡って剋の数を数える）", ShogaiMethod.深浅法),
-        ("孤虚法（候補と同じ向きの剋のみ経路上で数える）", ShogaiMethod.孤虚法),
-        ("『大六壬探源』式（剋の相手数で見る）", ShogaiMethod.探源式),
-        ("『大六壬占術』式（渉害数を数えず孟仲季で判定）", ShogaiMethod.占術式),
+        ("深浅法（標準・地盤を遡って剋の数を数える）", ShogaiMethod.Shinsen),
+        ("孤虚法（候補と同じ向きの剋のみ経路上で数える）", ShogaiMethod.Kojo),
+        ("『大六壬探源』式（剋の相手数で見る）", ShogaiMethod.Mokou),
+        ("『大六壬占術』式（渉害数を数えず孟仲季で判定）", ShogaiMethod.Kizai),
     ];
 
     /// <summary>並び値のラベル列。</summary>

@@ -3,7 +3,6 @@
  * compatibility targets.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using RikujinPro.Application.DTOs;
 
 namespace RikujinPro.Presentation.Models;
 

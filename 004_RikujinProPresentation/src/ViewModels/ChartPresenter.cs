@@ -68,7 +68,7 @@ namespace RikujinPro.Presentation.ViewModels
         /// <summary>
         /// Yields one row per Branch value, in the enum's declaration order, pairing each earth
         /// branch with the sky branch and general above it. Each row also flags whether either
-        /// branch is in the chart's KuBo set and whether the general is Tenshou.Gui.
+        /// branch is in the chart's KuBo set and whether the general is Tenshou.Kijin.
         /// </summary>
         private static IReadOnlyList<TenchibanRow> BuildTenchibanRows(RikujinChart chart, RikujinReadingDocument document)
         {
@@ -86,7 +86,7 @@ namespace RikujinPro.Presentation.ViewModels
                 return new TenchibanRow(
                     earth, ChartLabels.ToKanji(earth), kuBoSet.Contains(earth),
                     sky, ChartLabels.ToKanji(sky), kuBoSet.Contains(sky),
-                    u, ChartLabels.ToKanji(u), u == Tenshou.Gui, names ?? []);
+                    u, ChartLabels.ToKanji(u), u == Tenshou.Kijin, names ?? []);
             }).ToList();
         }
     }

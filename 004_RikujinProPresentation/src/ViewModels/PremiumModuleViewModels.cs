@@ -1,6 +1,5 @@
 using RikujinPro.Application.Operations;
 using RikujinPro.Application.Readings;
-using RikujinPro.Application.Scripts;
 using FortuneKit.Licensing;
 using FortuneKit.Presentation.ViewModels;
 

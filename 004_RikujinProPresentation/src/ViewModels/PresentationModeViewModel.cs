@@ -10,7 +10,6 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RikujinPro.Application.Readings;
-using RikujinPro.Presentation.Documents;
 using RikujinPro.Presentation.Navigation;
 
 namespace RikujinPro.Presentation.ViewModels;

@@ -5,8 +5,6 @@
  * come only from the Chapters table, and the budget table supplies both the allotments and the
  * list of course lengths that can be chosen.
  */
-using RikujinPro.Presentation.Documents;
-
 namespace RikujinPro.Presentation.ViewModels;
 
 /// <summary>講釈モード：章立ての台本を組む純ロジック。</summary>
@@ -51,7 +49,7 @@ public static class PresentationScriptBuilder
     {
         // 本文を見出しごとの段落リストに分け、見出しで章へ振り分ける
         var sections = CockpitReadingText.Split(readingText)
-            .Where(s => !string.IsNullOrWhiteSpace(s.body))
+            .Where(s => !string.IsNullOrWhiteSpace(s.Body))
             .ToList();
 
         // 未知のコースは 60 分の配分を使う
@@ -64,8 +62,8 @@ public static class PresentationScriptBuilder
         foreach (var (kind, title, keywords) in Chapters)
         {
             var sectionModels = sections
-                .Where(s => keywords.Any(k => s.title.Contains(k, StringComparison.Ordinal)))
-                .Select(s => new ScriptSection(s.title, s.body, FirstSentence(s.body)))
+                .Where(s => keywords.Any(k => s.Heading.Contains(k, StringComparison.Ordinal)))
+                .Select(s => new ScriptSection(s.Heading, s.Body, FirstSentence(s.Body)))
                 .ToList();
 
             // A kind missing from the chosen budget would get 0 minutes through GetValueOrDefault.

@@ -19,6 +19,7 @@ using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Operations;
 using FortuneKit.Application.Practice;
+using FortuneKit.Application.Startup;
 using FortuneKit.Domain;
 using FortuneKit.Presentation;
 using FortuneKit.Presentation.Services;
@@ -43,15 +44,15 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public const int TrialCustomerLimit = 5;
 
     /// <summary>
-    /// Fallback practitioner branding handed to the base class through `DefaultProfile`; order and
-    /// serial numbers start blank.
+    /// Fallback practitioner branding handed to the base class through `DefaultProfile`; logo text
+    /// and logo image start blank.
     /// </summary>
     private static readonly PractitionerProfile DefaultBranding = new(
-        ProductName: "六壬神課プロ鑑定",
-        OrderNumber: "",
-        SerialNumber: "",
-        ThemeColor: "#1F2A30",
-        SearchKeyword: "壬",
+        Brand: "六壬神課プロ鑑定",
+        LogoText: "",
+        LogoImagePath: "",
+        BrandColor: "#1F2A30",
+        StampText: "壬",
         Disclaimer: "本鑑定は伝統技法に基づく参考情報であり、医療・法律・投資等の専門判断の代替ではありません。");
 
     /// <summary>
@@ -101,6 +102,115 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// ID that is not one of the two presets. It lasts only for the session.
     /// </summary>
     private RikujinProfile _userProfile;
+
+    /// <summary>
+    /// Takes the services App.ConfigureServices registers (the base's own go to the base) and
+    /// builds the child screens, which are not registered. Order matters: the user profile and
+    /// the child view models exist before the first chart is composed, because selecting the first
+    /// school in `ApplyTrialRestrictions` recomputes the chart and refreshes the library, cockpit
+    /// and comparison views; the menu exists before `ApplyTrialRestrictions` copies it. The start
+    /// screen is opened last, by the base.
+    /// </summary>
+    public ShellViewModel(
+        RikujinReadingComposer readingComposer,
+        RikujinCompleteReportBuilder completeReportBuilder,
+        IRikujinCompatibilityComposer compatibilityComposer,
+        ExportPdfReportUseCase exportPdf,
+        IReadingReportPreviewer previewer,
+        DeleteCustomerUseCase deleteCustomer,
+        IConfirmationDialog confirmationDialog,
+        PolishReadingTextUseCase polishText,
+        InitializeCustomerStoreUseCase initializeCustomerStore,
+        SearchCustomersUseCase searchCustomers,
+        CreateCustomerUseCase createCustomer,
+        CreateReadingSessionUseCase createReadingSession,
+        ListReadingSessionsUseCase listReadingSessions,
+        InitializePracticeStoreUseCase initializePractice,
+        CreateAppointmentUseCase createAppointment,
+        ListAppointmentsUseCase listAppointments,
+        GetRevenueSummaryUseCase getRevenue,
+        GetMonthlyRevenueUseCase getMonthlyRevenue,
+        RikujinPremiumOfficeServices office,
+        ICockpitNoteStore cockpitNoteStore,
+        RikujinCockpitSnapshotBuilder cockpitSnapshotBuilder,
+        IPractitionerProfileStore profileStore,
+        IReportLayoutStore reportLayoutStore,
+        RunFirstDiagnosticsUseCase runFirstDiagnostics,
+        GetLicenseStatusUseCase getLicenseStatus,
+        ActivateLicenseUseCase activateLicense,
+        GetStartupRouteUseCase getStartupRoute,
+        AskAiAssistantUseCase askAiAssistant,
+        IAppStateStore appState,
+        ISaveLocationPicker saveLocationPicker,
+        CreateBackupUseCase createBackup,
+        RestoreBackupUseCase restoreBackup)
+        : base(runFirstDiagnostics, getLicenseStatus, activateLicense, getStartupRoute, askAiAssistant,
+            profileStore, appState, saveLocationPicker, createBackup, restoreBackup)
+    {
+        _readingComposer = readingComposer;
+        _completeReportBuilder = completeReportBuilder;
+        _compatibilityComposer = compatibilityComposer;
+        _exportPdf = exportPdf;
+        _previewer = previewer;
+        _deleteCustomer = deleteCustomer;
+        _confirmationDialog = confirmationDialog;
+        _polishText = polishText;
+        _initializeCustomerStore = initializeCustomerStore;
+        _searchCustomers = searchCustomers;
+        _createCustomer = createCustomer;
+        _createReadingSession = createReadingSession;
+        _listReadingSessions = listReadingSessions;
+        _initializePractice = initializePractice;
+        _createAppointment = createAppointment;
+        _listAppointments = listAppointments;
+        _getRevenue = getRevenue;
+        _getMonthlyRevenue = getMonthlyRevenue;
+        _office = office;
+        // The standard profile stands in until SaveUserRuleSet builds the user-defined one.
+        _userProfile = RikujinProfilePresets.Standard;
+
+        LiveCockpit = new LiveCockpitViewModel(cockpitNoteStore, cockpitSnapshotBuilder, confirmationDialog);
+        LibraryViewer = new LibraryViewerViewModel();
+        MailReadingPack = new MailReadingPackViewModel(id => ComposeNarrativeFor(id) ?? "", office.MailTemplates, office.MailPdf, profileStore);
+        PresentationMode = new PresentationModeViewModel();
+        PresentationMode.BackRequested += NavigateToLiveCockpit;
+        ReportStudio = new ReportStudioViewModel(reportLayoutStore);
+
+        // The full menu; screens this edition may not open (AppScreenPolicy) are left out.
+        EditionNavItems = new[]
+        {
+            new NavItem(AppScreen.Dashboard, "ダッシュボード"),
+            new NavItem(AppScreen.Customers, "顧客管理"),
+            new NavItem(AppScreen.Intake, "鑑定実行"),
+            new NavItem(AppScreen.Chart, "課式盤"),
+            new NavItem(AppScreen.Details, "詳細"),
+            new NavItem(AppScreen.Fortune, "運勢"),
+            new NavItem(AppScreen.Comparison, "流派比較"),
+            new NavItem(AppScreen.Compatibility, "相性鑑定"),
+            new NavItem(AppScreen.Group, "グループ相性"),
+            new NavItem(AppScreen.Editor, "鑑定文"),
+            new NavItem(AppScreen.Pdf, "PDF鑑定書"),
+            new NavItem(AppScreen.ReportStudio, "鑑定書スタジオ"),
+            new NavItem(AppScreen.LibraryViewer, "解説文庫"),
+            new NavItem(AppScreen.LiveCockpit, "ライブ鑑定"),
+            new NavItem(AppScreen.MailReadingPack, "メール鑑定パック"),
+            new NavItem(AppScreen.PresentationMode, "プレゼンモード"),
+            new NavItem(AppScreen.Practice, "実務"),
+            new NavItem(AppScreen.Takujitsu, "立式ナビ"),
+            new NavItem(AppScreen.Tools, "実務ツール"),
+            new NavItem(AppScreen.RuleSetSettings, "流派設定"),
+            new NavItem(AppScreen.Master, "用語辞典"),
+            new NavItem(AppScreen.Ai, "AIアシスタント"),
+            new NavItem(AppScreen.Settings, "設定"),
+        }.Where(n => AppScreenPolicy.IsAllowed(n.Screen)).ToList();
+
+        // Fills the menu and the school list and selects the first school, which builds the
+        // master rows and composes the first chart.
+        ApplyTrialRestrictions();
+        LoadCustomers();
+        LoadPractice();
+        InitializeShell();
+    }
 
     /// <summary>
     /// Chooses one of four names from edition kind and trial state. The window title and sidebar
@@ -315,20 +425,20 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     public IReadOnlyList<string> UserYuejiangOptions { get; } = new[]
     {
-        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Yuejiang, YuejiangBoundary.Zhongqi),
-        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Yuejiang, YuejiangBoundary.JieqiSheling),
+        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Yuejiang, YuejiangBoundary.Chuki),
+        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Yuejiang, YuejiangBoundary.Setsu),
     };
 
     public IReadOnlyList<string> UserKijinOptions { get; } = new[]
     {
-        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Kijin, KijinMethod.KyudoShoki),
-        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Kijin, KijinMethod.XindoRiShegn),
+        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Kijin, KijinMethod.Kyuho),
+        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Kijin, KijinMethod.Shinpo),
     };
 
     public IReadOnlyList<string> UserShogaiOptions { get; } = new[]
     {
-        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Shogai, ShogaiMethod.ShohenhoKansho),
-        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Shogai, ShogaiMethod.RokuchushinHokan),
+        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Shogai, ShogaiMethod.Shinsen),
+        RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Shogai, ShogaiMethod.Kojo),
     };
 
     /// <summary>
@@ -1064,10 +1174,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 // Each column shows month general, noble and method/lesson type, so differences
                 // between schools line up row by row.
                 RuleSetComparisonRows.Add(new Models.RuleSetComparisonRow(
-                    RuleSetName: profile.DisplayName,
-                    Succession: $"月将 {doc.Overview.GetsushoName}（{doc.Overview.GetsushoBranchKanji}）",
-                    Kijin: $"貴人 {doc.Overview.KijinBranchKanji}（{doc.Overview.DayNightLabel}）",
-                    Somon: $"{doc.Overview.SomonMethodName}-課体{doc.Overview.Katai.Name}",
+                    DisplayName: profile.DisplayName,
+                    GetsushoSummary: $"月将 {doc.Overview.GetsushoName}（{doc.Overview.GetsushoBranchKanji}）",
+                    KijinSummary: $"貴人 {doc.Overview.KijinBranchKanji}（{doc.Overview.DayNightLabel}）",
+                    SomonKataiSummary: $"{doc.Overview.SomonMethodName}-課体{doc.Overview.Katai.Name}",
                     DifferenceMemo: DiffMemo(profile)));
             }
             catch
@@ -1088,15 +1198,15 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             return "標準条件（中気基準-旧法貴人-深浅法渉害）";
         }
         var parts = new List<string>();
-        if (p.Yuejiang != YuejiangBoundary.Zhongqi)
+        if (p.Yuejiang != YuejiangBoundary.Chuki)
         {
             parts.Add(RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Yuejiang, p.Yuejiang));
         }
-        if (p.Kijin != KijinMethod.KyudoShoki)
+        if (p.Kijin != KijinMethod.Kyuho)
         {
             parts.Add(RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Kijin, p.Kijin));
         }
-        if (p.Shogai != ShogaiMethod.ShohenhoKansho)
+        if (p.Shogai != ShogaiMethod.Shinsen)
         {
             parts.Add(RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Shogai, p.Shogai));
         }
@@ -1597,7 +1707,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private static ReportExportKind MapPreviewKind(string? kind)
         => (kind ?? "").ToLowerInvariant() switch
         {
-            "summary" => ReportExportKind.Summary,
+            "summary" => ReportExportKind.FortuneOnly,
             "compatibility" => ReportExportKind.Compatibility,
             "risshiki" or "立式解説" => ReportExportKind.RisshikiGuide,
             "premium" or "complete" or "full" or "完全" => ReportExportKind.RisshikiGuide,
@@ -1623,11 +1733,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var overview = doc.Overview;
         var lines = new List<ReadingLineDto>
         {
-            new(SectionName: "課式概要", Label: "四柱", Value: $"{overview.YearPillarKanji}年-{overview.MonthPillarKanji}月-{overview.DayPillarKanji}日-{overview.HourPillarKanji}時", Detail: ""),
-            new(SectionName: "課式概要", Label: "月将-占時", Value: $"{overview.GetsushoName}（{overview.GetsushoBranchKanji}）-{overview.SenJiKanji}", Detail: ""),
-            new(SectionName: "課式概要", Label: "貴人", Value: $"{overview.KijinBranchKanji}（{overview.DayNightLabel}-{overview.JunpuGyakuFuLabel}）", Detail: ""),
-            new(SectionName: "課式概要", Label: "宗門-課体", Value: $"{overview.SomonMethodName}-{overview.Katai.Name}", Detail: overview.SomonReason),
-            new(SectionName: "課式概要", Label: "旬空", Value: string.Join("-", overview.KuBoKanji), Detail: ""),
+            new(Group: "課式概要", Label: "四柱", Value: $"{overview.YearPillarKanji}年-{overview.MonthPillarKanji}月-{overview.DayPillarKanji}日-{overview.HourPillarKanji}時", Note: ""),
+            new(Group: "課式概要", Label: "月将-占時", Value: $"{overview.GetsushoName}（{overview.GetsushoBranchKanji}）-{overview.SenJiKanji}", Note: ""),
+            new(Group: "課式概要", Label: "貴人", Value: $"{overview.KijinBranchKanji}（{overview.DayNightLabel}-{overview.JunpuGyakuFuLabel}）", Note: ""),
+            new(Group: "課式概要", Label: "宗門-課体", Value: $"{overview.SomonMethodName}-{overview.Katai.Name}", Note: overview.SomonReason),
+            new(Group: "課式概要", Label: "旬空", Value: string.Join("-", overview.KuBoKanji), Note: ""),
         };
         foreach (var shika in doc.Shika)
         {
@@ -1665,9 +1775,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var lines = new List<ReadingLineDto>();
         foreach (var step in doc.RisshikiNav.Steps.OrderBy(s => s.Order))
         {
-            lines.Add(new("立式ナビ", step.Title, "", step.Detail));
+            lines.Add(new("立式ナビ", step.Title, step.Detail, ""));
         }
-        lines.Add(new("立式ナビ", "読み解きの要点", "", doc.RisshikiNav.PositionGuideText));
+        lines.Add(new("立式ナビ", "読み方の指針", doc.RisshikiNav.PositionGuideText, ""));
         return lines;
     }
 
@@ -1949,7 +2059,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private string? _newAppointmentFee;
 
     [ObservableProperty]
-    private string? _newAppointmentTheme;
+    private string? _newAppointmentTheme = PurposeCatalog.Labels[0];
 
     [ObservableProperty]
     private string? _revenueSummaryText;
@@ -2208,7 +2318,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 narrative,
                 BuildSummaryLinesForExport(_lastDocument),
                 downloadDir,
-                isRtf ? TextReportFormat.Rtf : TextReportFormat.Text,
+                isRtf ? TextReportFormat.Rtf : TextReportFormat.Txt,
                 CurrentProfile()));
             // Shows the path only when the exporter returned one, so failure messages are not
             // followed by a blank line.
@@ -2335,7 +2445,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // planner reports skipped names separately.
             var selection = RikujinPro.Application.Operations.PremiumBatchPlanner.SelectTargets(
                 System.Linq.Enumerable.Select(allCustomers, c => (c.CustomerId, c.DisplayName, c.BirthDate, c.Gender)),
-                selectedIds: null);
+                selectedCustomerIds: null);
             // The batch covers the 30 days before this moment, with the same `now` used for both
             // window ends.
             var now = System.DateTime.Now;

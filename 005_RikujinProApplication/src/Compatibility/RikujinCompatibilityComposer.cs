@@ -22,23 +22,23 @@ public sealed class RikujinCompatibilityComposer : IRikujinCompatibilityComposer
     /// <summary>年命地支のうち、相互に六合の関係になる対（双方向）。</summary>
     private static readonly HashSet<(Branch A, Branch B)> LiuHePairs = new()
     {
-        (Branch.Zi, Branch.Chou), (Branch.Chou, Branch.Zi),
-        (Branch.Yin, Branch.Hai), (Branch.Hai, Branch.Yin),
-        (Branch.Mao, Branch.Xu), (Branch.Xu, Branch.Mao),
-        (Branch.Chen, Branch.You), (Branch.You, Branch.Chen),
-        (Branch.Si, Branch.Shen), (Branch.Shen, Branch.Si),
-        (Branch.Wu, Branch.Wei), (Branch.Wei, Branch.Wu),
+        (Branch.Ne, Branch.Ushi), (Branch.Ushi, Branch.Ne),
+        (Branch.Tora, Branch.I), (Branch.I, Branch.Tora),
+        (Branch.U, Branch.Inu), (Branch.Inu, Branch.U),
+        (Branch.Tatsu, Branch.Tori), (Branch.Tori, Branch.Tatsu),
+        (Branch.Mi, Branch.Saru), (Branch.Saru, Branch.Mi),
+        (Branch.Uma, Branch.Hitsuji), (Branch.Hitsuji, Branch.Uma),
     };
 
     /// <summary>年命地支のうち、相互に対冲の関係になる対（双方向）。</summary>
     private static readonly HashSet<(Branch A, Branch B)> ChongPairs = new()
     {
-        (Branch.Zi, Branch.Wu), (Branch.Wu, Branch.Zi),
-        (Branch.Chou, Branch.Wei), (Branch.Wei, Branch.Chou),
-        (Branch.Yin, Branch.Shen), (Branch.Shen, Branch.Yin),
-        (Branch.Mao, Branch.You), (Branch.You, Branch.Mao),
-        (Branch.Chen, Branch.Xu), (Branch.Xu, Branch.Chen),
-        (Branch.Si, Branch.Hai), (Branch.Hai, Branch.Si),
+        (Branch.Ne, Branch.Uma), (Branch.Uma, Branch.Ne),
+        (Branch.Ushi, Branch.Hitsuji), (Branch.Hitsuji, Branch.Ushi),
+        (Branch.Tora, Branch.Saru), (Branch.Saru, Branch.Tora),
+        (Branch.U, Branch.Tori), (Branch.Tori, Branch.U),
+        (Branch.Tatsu, Branch.Inu), (Branch.Inu, Branch.Tatsu),
+        (Branch.Mi, Branch.I), (Branch.I, Branch.Mi),
     };
 
     private readonly IRikujinChartCalculator _chartCalculator;
@@ -65,7 +65,7 @@ public sealed class RikujinCompatibilityComposer : IRikujinCompatibilityComposer
     public RikujinCompatibilityDocument Compose(RikujinCompatibilityRequest request)
     {
         // 対象を特定しない全般占を採用する（年命・飛伏以外は生年月日を渡さなくてよい）
-        var sharedChart = _chartCalculator.Calculate(request.MomentJst, request.Profile, interested: null);
+        var sharedChart = _chartCalculator.Calculate(request.MomentJst, request.Profile, senJiOverride: null);
 
         // Both calls share sharedChart and the profile, so the two analyses differ only in birth
         // date and IsMaleForCore.
@@ -79,8 +79,8 @@ public sealed class RikujinCompatibilityComposer : IRikujinCompatibilityComposer
         var nenmeiB = analysisB.Nenmei
             ?? throw new InvalidOperationException("RikujinAnalyzer.Analyze は生年月日指定時に Nenmei を返す契約だが null が返された（対象者B）。");
 
-        // Every pair is stored in both orders, so swapping A and B gives the same flag: A as Zi
-        // with B as Chou is harmony either way round. The two sets share no pair, so at most one
+        // Every pair is stored in both orders, so swapping A and B gives the same flag: A as Ne
+        // with B as Ushi is harmony either way round. The two sets share no pair, so at most one
         // flag is true. Two equal branches match neither set, since no table holds a pair of a
         // branch with itself.
         var isLiuHe = LiuHePairs.Contains((nenmeiA.NenmeiBranch, nenmeiB.NenmeiBranch));

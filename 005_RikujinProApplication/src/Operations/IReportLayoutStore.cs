@@ -5,6 +5,6 @@ namespace RikujinPro.Application.Operations;
 
 public interface IReportLayoutStore
 {
-    ReportLayoutSettings Load();
+    ReportLayoutSettings? Load();
     void Save(ReportLayoutSettings settings);
 }

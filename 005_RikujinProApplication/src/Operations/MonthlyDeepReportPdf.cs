@@ -27,7 +27,7 @@ public sealed record MonthlyDeepMonth(
     string FocusLead,
     string FocusConclusion,
     string ShinsatsuLine,
-    string NenmeiLine);
+    string? NenmeiLine);
 
 /// <summary>
 /// Profile, IsTrial and DesignThemeId are optional trailing parameters; if omitted they arrive as

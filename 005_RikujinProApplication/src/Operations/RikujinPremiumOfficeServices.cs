@@ -105,9 +105,9 @@ public sealed class RikujinPremiumBatchRunner
                         case PremiumBatchKind.Monthly:
                         {
                             var months = monthlyBuilder.Build(profile, year, t.DisplayName, "general", t.BirthDate, t.Gender);
-                            // Only the ChuuKi boundary picks the first label; every other value
+                            // Only the Chuki boundary picks the first label; every other value
                             // gets the second.
-                            var basis = profile.Yuejiang == YuejiangBoundary.ChuuKi ? "中気基準" : "節基準（月建と六合）";
+                            var basis = profile.Yuejiang == YuejiangBoundary.Chuki ? "中気基準" : "節基準（月建と六合）";
                             var r = monthly.Export(new MonthlyDeepReportPdfRequest(
                                 t.DisplayName, year, profile.DisplayName, basis, "総合", months,
                                 folder, practitioner, false, designThemeId));

@@ -74,10 +74,10 @@ public sealed class RikujinProToolsBuilder
         // The chart is taken at 12:00, but terms and switches are matched by calendar date, so an
         // event at 23:00 still shows on that day's row.
         var noon = date.AddHours(12);
-        var chart = _chartCalculator.Calculate(noon, profile, Branch.Wu);
+        var chart = _chartCalculator.Calculate(noon, profile, Branch.Uma);
         // The two charts differ only in the branch argument, and the second one supplies nothing
         // but its KijinBranch column.
-        var chartTianHou = _chartCalculator.Calculate(noon, profile, Branch.Zi);
+        var chartTianHou = _chartCalculator.Calculate(noon, profile, Branch.Ne);
 
         var terms2 = new List<string>();
         // Term onsets are listed before switch notes, and all are joined with an ideographic space
@@ -133,11 +133,11 @@ public sealed class RikujinProToolsBuilder
         var from = new DateTime(year, 1, 1);
         var to = from.AddYears(1);
 
-        // The displayed switches follow the profile's boundary, while the Zhongqi and Jieqi lists
+        // The displayed switches follow the profile's boundary, while the Chuki and Setsu lists
         // are always computed for the comparison table.
         var switchesDisplay = FindGetsushoSwitches(from, to, profile.Yuejiang);
-        var switchesZhongqi = FindGetsushoSwitches(from, to, YuejiangBoundary.Zhongqi);
-        var switchesJieqi = FindGetsushoSwitches(from, to, YuejiangBoundary.Jieqi);
+        var switchesZhongqi = FindGetsushoSwitches(from, to, YuejiangBoundary.Chuki);
+        var switchesJieqi = FindGetsushoSwitches(from, to, YuejiangBoundary.Setsu);
 
         var compare = new List<RikujinGetsushoCompareRow>();
         // Takes the union of destination branches under both rules, without duplicates, in 子-first
@@ -160,14 +160,14 @@ public sealed class RikujinProToolsBuilder
         for (var i = 0; i < 10; i++)
         {
             var moment = from.AddDays(i).AddHours(12);
-            var chart = _chartCalculator.Calculate(moment, profile, Branch.Wu);
-            var chartTianHou = _chartCalculator.Calculate(moment, profile, Branch.Zi);
+            var chart = _chartCalculator.Calculate(moment, profile, Branch.Uma);
+            var chartTianHou = _chartCalculator.Calculate(moment, profile, Branch.Ne);
             var dayStem = chart.Pillars.Day.Stem;
             kijinByXun.Add((dayStem, new RikujinKijinRef(dayStem.ToKanji(), chart.KijinBranch.ToKanji(), chartTianHou.KijinBranch.ToKanji())));
         }
 
-        // Any boundary other than Zhongqi gets the second label.
-        var techoDisplayName = profile.Yuejiang == YuejiangBoundary.Zhongqi ? "中気基準" : "節基準（月建と六合）";
+        // Any boundary other than Chuki gets the second label.
+        var techoDisplayName = profile.Yuejiang == YuejiangBoundary.Chuki ? "中気基準" : "節基準（月建と六合）";
 
         var months = new List<RikujinTechoMonth>();
         for (var month = 1; month <= 12; month++)
@@ -202,7 +202,7 @@ public sealed class RikujinProToolsBuilder
         for (var date = first; date < end; date = date.AddDays(1))
         {
             var moment = date.AddHours(12);
-            var chart = _chartCalculator.Calculate(moment, profile, Branch.Wu);
+            var chart = _chartCalculator.Calculate(moment, profile, Branch.Uma);
             // Integer division groups sexagenary indices in tens. For example, index 23 gives 2,
             // and the segment is named from index 20.
             var dayXun = chart.Pillars.Day.SexagenaryIndex() / 10;
@@ -237,7 +237,7 @@ public sealed class RikujinProToolsBuilder
     /// <summary>過去の時点と現在の時点の課式を比較し、切り替わった箇所の読みを添える。</summary>
     public RikujinDiffData BuildDiff(
         RikujinProfile profile, string displayName, DateTime pastMoment, DateTime nowMoment,
-        string sentekiId = "general", DateOnly? birthDate = null, Gender gender = Gender.Unspecified)
+        string sentekiId = "general", DateOnly? birthDate = null, Gender gender = Gender.Unknown)
     {
         // Both documents use the same profile, id, birth date and gender, so only the moment
         // differs between them.

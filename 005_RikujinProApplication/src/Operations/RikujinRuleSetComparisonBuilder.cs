@@ -41,9 +41,9 @@ public sealed class RikujinRuleSetComparisonBuilder
             standard,
             RikujinProfilePresets.Setsu,
             Variant("JP_STANDARD_SHINPO", "標準＋貴人新法", standard with { Kijin = KijinMethod.Shinpo }),
-            Variant("JP_STANDARD_KOJO", "標準＋渉害法：孤虚法", standard with { Shogai = ShogaiMethod.Kohkyo }),
-            Variant("JP_STANDARD_MOKOU", "標準＋渉害法：『大六壬探源』式", standard with { Shogai = ShogaiMethod.Tangen }),
-            Variant("JP_STANDARD_KIZAI", "標準＋渉害法：『大六壬占術』式", standard with { Shogai = ShogaiMethod.Senjutsu }),
+            Variant("JP_STANDARD_KOJO", "標準＋渉害法：孤虚法", standard with { Shogai = ShogaiMethod.Kojo }),
+            Variant("JP_STANDARD_MOKOU", "標準＋渉害法：『大六壬探源』式", standard with { Shogai = ShogaiMethod.Mokou }),
+            Variant("JP_STANDARD_KIZAI", "標準＋渉害法：『大六壬占術』式", standard with { Shogai = ShogaiMethod.Kizai }),
         };
         // A user profile is only ever appended last, so it is compared against the standard like
         // any variant and never becomes the baseline.
@@ -60,17 +60,17 @@ public sealed class RikujinRuleSetComparisonBuilder
         => baseProfile with { Id = id, DisplayName = name };
 
     /// <summary>
-    /// Any Yuejiang other than ChugiStandard prints as 節基準, and any Kijin other than Kyuho prints
+    /// Any Yuejiang other than Chuki prints as 節基準, and any Kijin other than Kyuho prints
     /// as 新法. Any Shogai without its own arm falls through to the 大六壬占術 label.
     /// </summary>
     public static string AxesLabel(RikujinProfile p)
-        => $"月将：{(p.Yuejiang == YuejiangBoundary.ChugiStandard ? "中気基準" : "節基準")}／" +
+        => $"月将：{(p.Yuejiang == YuejiangBoundary.Chuki ? "中気基準" : "節基準")}／" +
            $"貴人：{(p.Kijin == KijinMethod.Kyuho ? "旧法" : "新法")}／" +
            $"渉害：{p.Shogai switch
            {
-               ShogaiMethod.Hontensen => "深浅法",
-               ShogaiMethod.Kohkyo => "孤虚法",
-               ShogaiMethod.Tangen => "『大六壬探源』式",
+               ShogaiMethod.Shinsen => "深浅法",
+               ShogaiMethod.Kojo => "孤虚法",
+               ShogaiMethod.Mokou => "『大六壬探源』式",
                _ => "『大六壬占術』式",
            }}";
 
@@ -105,13 +105,13 @@ public sealed class RikujinRuleSetComparisonBuilder
                     ? "標準と同一結果"
                     : string.Join("・", changed) + "が標準と異なります";
 
-            // f's positions follow FieldNames, and IsStandard is true only for the first row.
+            // f's positions follow FieldNames, and IsBaseline is true only for the first row.
             entries.Add(new RuleSetComparisonPdfEntry(
                 p.DisplayName,
                 AxesLabel(p),
                 f[0], f[1], f[2], f[3], f[4], f[5], f[6], f[7],
                 diff,
-                IsStandard: i == 0));
+                IsBaseline: i == 0));
         }
 
         return entries;

@@ -45,9 +45,9 @@ public sealed class RikujinSnsContentBuilder
     /// </summary>
     private RikujinReadingDocument Noon(RikujinProfile profile, DateOnly date)
         => _composer.Compose(new RikujinReadingRequest(
-            Subject: "SNS素材",
+            DisplayName: "SNS素材",
             CustomerId: null,
-            Moment: date.ToDateTime(new TimeOnly(12, 0)),
+            MomentJst: date.ToDateTime(new TimeOnly(12, 0)),
             Profile: profile));
 
     public SnsKataiCard BuildKatai(RikujinProfile profile, DateOnly date)
@@ -89,8 +89,8 @@ public sealed class RikujinSnsContentBuilder
                 .Select(i => ToDay(_tools.BuildDay(profile, date.AddDays(i))))
                 .ToList()
             : new List<SnsKijinDay>();
-        // Every method other than KijinMethod.Old gets the second label.
-        var method = profile.Kijin == KijinMethod.Old ? "貴人は旧法（甲戊庚牛羊）" : "貴人は新法（甲羊戊庚牛）";
+        // Every method other than KijinMethod.Kyuho gets the second label.
+        var method = profile.Kijin == KijinMethod.Kyuho ? "貴人は旧法（甲戊庚牛羊）" : "貴人は新法（甲羊戊庚牛）";
         return new SnsKijinCard(
             today,
             days,

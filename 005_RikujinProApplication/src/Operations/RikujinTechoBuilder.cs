@@ -1,6 +1,4 @@
 using FortuneKit.Application.Operations;
-using RikujinPro.Core.Knowledge;
-using RikujinPro.Core.Profile;
 using RikujinPro.Core.Services;
 using RikujinPro.Text;
 

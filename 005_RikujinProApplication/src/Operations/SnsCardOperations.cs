@@ -9,7 +9,7 @@ namespace RikujinPro.Application.Operations;
 
 public sealed record SnsKijinDay(DateOnly Date, string Weekday, string DayPillar, string GetsushoLine, string DayKijin, string NightKijin, string Note);
 public sealed record SnsKijinCard(SnsKijinDay Today, IReadOnlyList<SnsKijinDay> Week, string RuleNote);
-public sealed record SnsCardContent(SnsKataiCard Katai, SnsSandenCard Sanden, SnsKijinCard Kijin);
+public sealed record SnsCardContent(SnsKataiCard? Katai, SnsSandenCard? Sanden, SnsKijinCard? Kijin);
 
 public sealed record SnsCardExportRequest(
     SnsCardTemplateKind Template,

@@ -5,10 +5,12 @@
  * TextReportSections.RelevantSummaryGroups; and an empty message slot for the practitioner. The
  * shared headings and group list in TextReportSections keep the two formats in step.
  * TextReportExportResult describes a written file by its path, size, time and message.
+ * TextReportExporter writes the built text to a .txt or .rtf file and returns that result.
  */
 using System.Globalization;
 using System.Text;
 using FortuneKit.Application.Operations;
+using FortuneKit.Pdf;
 
 namespace RikujinPro.Application.Operations;
 
@@ -234,5 +236,31 @@ public static class RtfReportBuilder
             }
         }
         return sb.ToString();
+    }
+}
+
+/// <summary>鑑定書をテキスト（.txt）またはリッチテキスト（.rtf）のファイルへ書き出す。</summary>
+public sealed class TextReportExporter : ITextReportExporter
+{
+    public TextReportExportResult Export(TextReportExportRequest request)
+    {
+        // One clock reading serves the header's creation time and the file name.
+        var now = DateTime.Now;
+        var isRtf = request.Format == TextReportFormat.Rtf;
+        var content = isRtf ? RtfReportBuilder.Build(request, now) : PlainTextReportBuilder.Build(request, now);
+
+        Directory.CreateDirectory(request.OutputDirectory);
+        var fileName = PdfReportComponents.MakeSafeFileName(
+            $"{request.CustomerName}_{request.Theme}_{now:yyyyMMdd_HHmmss}{(isRtf ? ".rtf" : ".txt")}");
+        var path = Path.Combine(request.OutputDirectory, fileName);
+        // The RTF text is pure ASCII (every other character is escaped), so it is written without a
+        // byte order mark, which RTF readers would not expect; the .txt gets UTF-8 with a BOM.
+        File.WriteAllText(path, content, isRtf ? new UTF8Encoding(false) : new UTF8Encoding(true));
+
+        return new TextReportExportResult(
+            path,
+            new FileInfo(path).Length,
+            DateTimeOffset.Now,
+            isRtf ? "鑑定書をRTFファイルに書き出しました。" : "鑑定書をテキストファイルに書き出しました。");
     }
 }

@@ -78,11 +78,11 @@ internal static class RikujinTextKeys
     /// </summary>
     public static string ToTextLabel(this Rokushin rokushin) => rokushin switch
     {
-        Rokushin.Siblings => "兄弟",
-        Rokushin.Parents => "父母",
-        Rokushin.Children => "子孫",
-        Rokushin.Wealth => "妻財",
-        Rokushin.Authority => "官鬼",
+        Rokushin.Kyodai => "兄弟",
+        Rokushin.Fubo => "父母",
+        Rokushin.Shison => "子孫",
+        Rokushin.Saizai => "妻財",
+        Rokushin.Kanki => "官鬼",
         _ => throw new ArgumentOutOfRangeException(nameof(rokushin)),
     };
 
@@ -92,41 +92,41 @@ internal static class RikujinTextKeys
     /// </summary>
     public static string ToMethodName(this Somon somon) => somon switch
     {
-        Somon.TokkokuHou => "賊剋法",
-        Somon.HiyouHou => "比用法",
-        Somon.ShougaiHou => "渉害法",
-        Somon.YougokuHou => "遥剋法",
-        Somon.BouseiHou => "昴星法",
-        Somon.BetsusekiHou => "別責法",
-        Somon.HasenHou => "八専法",
-        Somon.FukugiHou => "伏吟法",
-        Somon.HengiHou => "返吟法",
+        Somon.Zokkoku => "賊剋法",
+        Somon.Hiyo => "比用法",
+        Somon.Shogai => "渉害法",
+        Somon.Yokoku => "遥剋法",
+        Somon.Bosei => "昴星法",
+        Somon.Besseki => "別責法",
+        Somon.Hassen => "八専法",
+        Somon.Fukugin => "伏吟法",
+        Somon.Hengin => "返吟法",
         _ => throw new ArgumentOutOfRangeException(nameof(somon)),
     };
 
     /// <summary>
-    /// Returns the term without the trailing 法, for example "賊剋" for TokkokuHou.
+    /// Returns the term without the trailing 法, for example "賊剋" for Zokkoku.
     /// </summary>
     public static string ToGlossaryTerm(this Somon somon) => somon switch
     {
-        Somon.TokkokuHou => "賊剋",
-        Somon.HiyouHou => "比用",
-        Somon.ShougaiHou => "渉害",
-        Somon.YougokuHou => "遥剋",
-        Somon.BouseiHou => "昴星",
-        Somon.BetsusekiHou => "別責",
-        Somon.HasenHou => "八専",
-        Somon.FukugiHou => "伏吟",
-        Somon.HengiHou => "返吟",
+        Somon.Zokkoku => "賊剋",
+        Somon.Hiyo => "比用",
+        Somon.Shogai => "渉害",
+        Somon.Yokoku => "遥剋",
+        Somon.Bosei => "昴星",
+        Somon.Besseki => "別責",
+        Somon.Hassen => "八専",
+        Somon.Fukugin => "伏吟",
+        Somon.Hengin => "返吟",
         _ => throw new ArgumentOutOfRangeException(nameof(somon)),
     };
 
     /// <summary>天干の漢字名（翻訳対象ではない陰陽五行の原語）。</summary>
     public static string ToKanji(this Stem stem) => stem switch
     {
-        Stem.Kou => "甲", Stem.Otsu => "乙", Stem.Hei => "丙", Stem.Tei => "丁",
-        Stem.Bo => "戊", Stem.Ki => "己", Stem.Kou2 => "庚", Stem.Shin => "辛",
-        Stem.Jin => "壬", Stem.Ki2 => "癸",
+        Stem.Kinoe => "甲", Stem.Kinoto => "乙", Stem.Hinoe => "丙", Stem.Hinoto => "丁",
+        Stem.Tsuchinoe => "戊", Stem.Tsuchinoto => "己", Stem.Kanoe => "庚", Stem.Kanoto => "辛",
+        Stem.Mizunoe => "壬", Stem.Mizunoto => "癸",
         _ => throw new ArgumentOutOfRangeException(nameof(stem)),
     };
 
@@ -140,7 +140,7 @@ internal static class RikujinTextKeys
     };
 
     /// <summary>
-    /// Stem text comes first, then branch text, so Stem.Kou with Branch.Ne gives "甲子"; an unlisted
+    /// Stem text comes first, then branch text, so Stem.Kinoe with Branch.Ne gives "甲子"; an unlisted
     /// stem or branch throws.
     /// </summary>
     public static string ToKanji(this GanZhi ganZhi) => ganZhi.Stem.ToKanji() + ganZhi.Branch.ToKanji();
@@ -150,19 +150,19 @@ internal static class RikujinTextKeys
     /// </summary>
     public static string ToKanjiName(this Getsusho getsusho) => getsusho switch
     {
-        Getsusho.Toumei => "登明", Getsusho.Kaiki => "河魁", Getsusho.Juukai => "従魁",
-        Getsusho.Densou => "伝送", Getsusho.Shoukichi => "小吉", Getsusho.Shoukou => "勝光",
-        Getsusho.Taiitsu => "太乙", Getsusho.Tenkazan => "天罡", Getsusho.Taishou => "太衝",
-        Getsusho.Kousou => "功曹", Getsusho.Daikichi => "大吉", Getsusho.Jingo => "神后",
+        Getsusho.Tomei => "登明", Getsusho.Kakai => "河魁", Getsusho.Jukai => "従魁",
+        Getsusho.Denso => "伝送", Getsusho.Shokichi => "小吉", Getsusho.Shoko => "勝光",
+        Getsusho.Taiotsu => "太乙", Getsusho.Tenko => "天罡", Getsusho.Taisho => "太衝",
+        Getsusho.Koso => "功曹", Getsusho.Daikichi => "大吉", Getsusho.Jingo => "神后",
         _ => throw new ArgumentOutOfRangeException(nameof(getsusho)),
     };
 
     /// <summary>克の種類の表示。Core の <see cref="KokuKind"/> を変更せず UI 層で訳す。</summary>
     public static string ToLabel(this KokuKind koku) => koku switch
     {
-        KokuKind.なし => "-",
-        KokuKind.上剋下 => "上剋下（上神が下神を剋す）",
-        KokuKind.下剋上 => "下剋上（下神が上神を剋す＝賊）",
+        KokuKind.None => "-",
+        KokuKind.UpperKillsLower => "上剋下（上神が下神を剋す）",
+        KokuKind.LowerKillsUpper => "下剋上（下神が上神を剋す＝賊）",
         _ => throw new ArgumentOutOfRangeException(nameof(koku)),
     };
 

@@ -32,9 +32,9 @@ public static class RikujinDeepReadingSelector
     /// </summary>
     public static string? TenshouKey(Tenshou tenshou) => tenshou switch
     {
-        Tenshou.Kijin => "kijin", Tenshou.Tousha => "tousha", Tenshou.Suzaku => "suzaku", Tenshou.Rikugou => "rikugou",
-        Tenshou.Kouchin => "kouchin", Tenshou.Seiryuu => "seiryuu", Tenshou.Tenku => "tenku", Tenshou.Byakko => "byakko",
-        Tenshou.Taijou => "taijou", Tenshou.Genbu => "genbu", Tenshou.Taiin => "taiin", Tenshou.Tenkou => "tenkou",
+        Tenshou.Kijin => "kijin", Tenshou.Tenja => "tousha", Tenshou.Sujaku => "suzaku", Tenshou.Rikugo => "rikugou",
+        Tenshou.Kochin => "kouchin", Tenshou.Seiryu => "seiryuu", Tenshou.Tenku => "tenku", Tenshou.Byakko => "byakko",
+        Tenshou.Taijo => "taijou", Tenshou.Genbu => "genbu", Tenshou.Taion => "taiin", Tenshou.Tengo => "tenkou",
         _ => null,
     };
 
@@ -203,7 +203,7 @@ public static class RikujinDeepReadingSelector
         string sentekiId,
         bool allSenteki = false,
         NenmeiInfo? nenmei = null,
-        Gender gender = Gender.Unspecified)
+        Gender gender = Gender.Unknown)
     {
         var groups = new List<RikujinDeepReadingGroup>();
 
@@ -325,7 +325,7 @@ public static class RikujinDeepReadingSelector
     public static IReadOnlyList<Branch> YojinBranches(RikujinChart chart, string sentekiId, Gender gender)
     {
         // For "marriage" with gender Female the dens with Kanki are chosen, and for any other
-        // gender (including Unspecified) those with Saizai; "travel" takes Order 2 and every
+        // gender (including Unknown) those with Saizai; "travel" takes Order 2 and every
         // unlisted id takes Order 1. If no den matches, the list is empty and no yojin passage can
         // follow.
         var den = sentekiId switch

@@ -20,7 +20,7 @@ public sealed record RikujinDenRow
     /// <summary>六親関係。</summary>
     public required string RokushinLabel { get; init; }
 
-    public required string TonkanKanji { get; init; }
+    public required string? TonkanKanji { get; init; }
     public required bool IsKuBo { get; init; }
 
     public required string BranchReadingText { get; init; }

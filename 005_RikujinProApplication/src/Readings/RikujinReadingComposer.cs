@@ -80,18 +80,18 @@ public sealed class RikujinReadingComposer
             Shinsatsu = BuildShinsatsuSection(chart),
             Nenmei = BuildNenmeiSection(analysis, request.Gender),
             AiSummary = BuildAiSummary(chart, analysis),
-        };
-        // プレミアムの深掘り鑑定文は PremiumReadingLibrary.Enabled が真の時だけ選択する。
-        // 偽の時は常に空となる。
-        document.PremiumDeepReadings = PremiumReadingLibrary.Enabled
+            // プレミアムの深掘り鑑定文は PremiumReadingLibrary.Enabled が真の時だけ選択する。
+            // 偽の時は常に空となる。
+            PremiumDeepReadings = PremiumReadingLibrary.Enabled
             ? RikujinDeepReadingSelector.Build(
                 chart,
                 overview.Katai.Id,
                 request.SentekiId,
-                isFubi: false,
+                allSenteki: false,
                 analysis.Nenmei,
                 request.Gender)
-            : Array.Empty<RikujinDeepReadingGroup>();
+            : Array.Empty<RikujinDeepReadingGroup>(),
+        };
         return document;
     }
 
@@ -253,7 +253,7 @@ public sealed class RikujinReadingComposer
     /// </summary>
     private double SentekiScore(string sentekiId, RikujinChart chart, Gender gender) => sentekiId switch
     {
-        "wealth" => RokushinPresenceScore(chart, Rokushin.妻財),
+        "wealth" => RokushinPresenceScore(chart, Rokushin.Saizai),
         "illness" => IllnessScore(chart),
         "lost" => LostScore(chart),
         "waiting" => WaitingScore(chart),
@@ -269,14 +269,14 @@ public sealed class RikujinReadingComposer
         // Each 官鬼 row subtracts its weight; 白虎 raises the penalty to 1.5 and KuBo cuts the weight
         // to 40%. Example: one 官鬼 at order 1 under 白虎, not KuBo, gives -1.5 × 1.2 = -1.8, level 凶;
         // the same row on KuBo gives -0.72, level 平.
-        var guiKi = chart.SanDen.Where(r => r.Rokushin == Rokushin.官鬼).ToList();
+        var guiKi = chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki).ToList();
         if (guiKi.Count == 0)
         {
             return 2; // 官鬼が三伝に無い＝病みの根が薄い
         }
         return guiKi.Sum(r =>
         {
-            var tenshouPenalty = r.Tenshou == Tenshou.白虎 ? 1.5 : 1.0;
+            var tenshouPenalty = r.Tenshou == Tenshou.Byakko ? 1.5 : 1.0;
             var positionWeight = PositionWeight(r.Order) * (r.IsKuBo ? 0.4 : 1.0);
             return -tenshouPenalty * positionWeight;
         });
@@ -287,8 +287,8 @@ public sealed class RikujinReadingComposer
     {
         // Starts from the 妻財 presence score and takes a flat 1.0 off once if any SanDen row
         // carries 玄武, however many rows do.
-        var score = RokushinPresenceScore(chart, Rokushin.妻財);
-        if (chart.SanDen.Any(r => r.Tenshou == Tenshou.玄武))
+        var score = RokushinPresenceScore(chart, Rokushin.Saizai);
+        if (chart.SanDen.Any(r => r.Tenshou == Tenshou.Genbu))
         {
             score -= 1.0; // 見つかりにくい暗示
         }
@@ -317,13 +317,13 @@ public sealed class RikujinReadingComposer
     {
         // Any gender other than 女 uses 妻財. The 六合 bonus is added only once even when 六合 appears in
         // both SanDen and ShiKa.
-        var yoshin = gender == Gender.女 ? Rokushin.官鬼 : Rokushin.妻財;
+        var yoshin = gender == Gender.Female ? Rokushin.Kanki : Rokushin.Saizai;
         var score = RokushinPresenceScore(chart, yoshin);
-        if (chart.SanDen.Any(r => r.Tenshou == Tenshou.六合) || chart.ShiKa.Any(r => r.Tenshou == Tenshou.六合))
+        if (chart.SanDen.Any(r => r.Tenshou == Tenshou.Rikugo) || chart.ShiKa.Any(r => r.Tenshou == Tenshou.Rikugo))
         {
             score += 1.0; // 六合は和合の暗示として加点
         }
-        if (chart.Somon is Somon.昴星 or Somon.帰魄)
+        if (chart.Somon is Somon.Bosei or Somon.Hengin)
         {
             score -= 1.0; // 帰魄・昴星は破局寄り
         }
@@ -337,7 +337,7 @@ public sealed class RikujinReadingComposer
         // Only the middle and final rows (Order 2 and 3) add Tenshou points here. Example: ekiba
         // with both rows marked 吉 gives 4, level 大吉; with 帰魄 it drops to 2, level 吉.
         score += chart.SanDen.Where(r => r.Order is 2 or 3).Sum(r => TenshouPoint(r.Tenshou));
-        if (chart.Somon == Somon.帰魄)
+        if (chart.Somon == Somon.Hengin)
         {
             score -= 2; // 帰魄(戻る)
         }
@@ -350,10 +350,11 @@ public sealed class RikujinReadingComposer
         // Example: Tenshou points 1, 0 and -1 sum to 0; 元首 takes 1.0 and one KuBo row takes 0.5,
         // giving -1.5, level 凶.
         var score = chart.SanDen.Sum(r => TenshouPoint(r.Tenshou));
-        score += chart.Somon switch
+        // 元首/重審 are katai of the 賊剋 somon, so they are told apart by the katai id.
+        score += (chart.Somon, chart.Katai.Value) switch
         {
-            Somon.元首 or Somon.賊害 or Somon.昴星 => -1.0, // 主導・障害寄り
-            Somon.重審 or Somon.帰魄 => -0.5,                 // 判断の先送り・戻り
+            (_, "genshu") or (Somon.Shogai, _) or (Somon.Bosei, _) => -1.0, // 主導・障害寄り
+            (_, "juushin") or (Somon.Hengin, _) => -0.5,                 // 判断の先送り・戻り
             _ => 0,
         };
         score -= chart.SanDen.Count(r => r.IsKuBo) * 0.5; // 旬空は力が及びにくいので控えめに減点
@@ -419,15 +420,15 @@ public sealed class RikujinReadingComposer
     /// </summary>
     private string BuildSentekiLead(string sentekiId, RikujinChart chart, Gender gender) => sentekiId switch
     {
-        "wealth" => DescribeRokushinRows(chart, Rokushin.妻財, "求財の用神である妻財"),
+        "wealth" => DescribeRokushinRows(chart, Rokushin.Saizai, "求財の用神である妻財"),
         "illness" => BuildIllnessLead(chart),
-        "lost" => DescribeRokushinRows(chart, Rokushin.妻財, "失物の用神である妻財")
-                                  + (chart.SanDen.Any(r => r.Tenshou == Tenshou.玄武) ? "三伝に玄武が乗る支があり、隠れて見つかりにくい暗示があります。" : string.Empty),
+        "lost" => DescribeRokushinRows(chart, Rokushin.Saizai, "失物の用神である妻財")
+                                  + (chart.SanDen.Any(r => r.Tenshou == Tenshou.Genbu) ? "三伝に玄武が乗る支があり、隠れて見つかりにくい暗示があります。" : string.Empty),
         "waiting" => BuildWaitingLead(chart),
         "marriage" => DescribeRokushinRows(
             chart,
-            gender == Gender.女 ? Rokushin.官鬼 : Rokushin.妻財,
-            gender == Gender.女 ? "婚姻の用神である官鬼（夫の位置）" : "婚姻の用神である妻財（妻の位置）"),
+            gender == Gender.Female ? Rokushin.Kanki : Rokushin.Saizai,
+            gender == Gender.Female ? "婚姻の用神である官鬼（夫の位置）" : "婚姻の用神である妻財（妻の位置）"),
         "travel" => HasShinsatsu(chart, "ekiba")
             ? "三伝まわりに駅馬が見られ、動きが生じやすい巡りです。" : "駅馬は見当たらず、動きよりも現状維持が読み取りやすい巡りです。",
         _ => $"課式全体は{RikujinTextKeys.ToMethodName(chart.Somon)}により三伝が導かれ、課体は{RationaleLabels.ResolveKatai(chart.Katai.Value, _text).Name}です。",
@@ -449,7 +450,7 @@ public sealed class RikujinReadingComposer
     {
         // Uses the same 官鬼 filter as IllnessScore, so the lead and the score agree on whether 官鬼
         // is present.
-        var guiKi = chart.SanDen.Where(r => r.Rokushin == Rokushin.官鬼).ToList();
+        var guiKi = chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki).ToList();
         if (guiKi.Count == 0)
         {
             return "疾病の用神である官鬼は三伝に現れていません。病症の根が薄いことを示します。";
@@ -492,7 +493,7 @@ public sealed class RikujinReadingComposer
             NenmeiBranchKanji = RikujinTextKeys.ToKanji(nenmei.NenmeiBranch),
             KounenBranchKanji = RikujinTextKeys.ToKanji(nenmei.KounenBranch),
             Age = nenmei.Age,
-            DirectionLabel = gender == Gender.女 ? "女命（1歳申から逆行）" : "男命（1歳寅から順行）",
+            DirectionLabel = gender == Gender.Female ? "女命（1歳申から逆行）" : "男命（1歳寅から順行）",
         };
     }
 

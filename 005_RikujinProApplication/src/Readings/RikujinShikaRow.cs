@@ -18,8 +18,8 @@ public sealed record RikujinShikaRow
     public required string UpperKanji { get; init; }
     public required string LowerKanji { get; init; }
     public required string TenshouName { get; init; }
-    public required string TonkanUpperKanji { get; init; }
-    public required string TonkanLowerKanji { get; init; }
+    public required string? TonkanUpperKanji { get; init; }
+    public required string? TonkanLowerKanji { get; init; }
     public required string KokuLabel { get; init; }
 
     /// <summary><see cref="UpperKanji"/> が空亡かどうか。</summary>
