@@ -266,7 +266,7 @@ public partial class App : System.Windows.Application
         var shell = _serviceProvider.GetRequiredService<ShellViewModel>();
         // ShellViewModel is a singleton, so the screen chosen here is applied to the same instance
         // that any later resolution, such as a MainWindow dependency, receives.
-        if (openScreen is not null) RikujinPro.Desktop.Cli.VerificationCli.ApplyScreen(shell, openScreen);
+        if (openScreen is not null) RikujinPro.Desktop.Cli.VerificationCli.ApplyScreen(shell, openScreen, activate: false);
 
         var window = _serviceProvider.GetRequiredService<MainWindow>();
         window.Show();

@@ -4,9 +4,8 @@
  * SelectedScreen. The container builds it with the shell as DataContext. A one-second timer ticks
  * the live cockpit's and the presentation mode's session clocks while the window is open, and the
  * window makes this PC's activation request code (as --license-request does) for the activation
- * screen.
- * SelectTab and RenderToPng serve the --render-ui mode, which draws a screen to a PNG without
- * showing the window.
+ * screen. SelectTab and RenderToPng serve the --render-ui mode, which draws a screen to a PNG
+ * without showing the window.
  */
 using System.Windows;
 using System.Windows.Controls;

@@ -81,7 +81,7 @@ public sealed class DesktopTests : IDisposable
         LicenseCli.GenerateBatch(privatePath, 3, tsv, "RKJ");
 
         var lines = File.ReadAllLines(tsv);
-        Assert.Equal(new[] { "serial\tlicense_key", "RKJ-00001", "RKJ-00002", "RKJ-00003" }, lines.Select(l => l.Split('\t')[0]));
+        Assert.Equal(new[] { "serial", "RKJ-00001", "RKJ-00002", "RKJ-00003" }, lines.Select(l => l.Split('\t')[0]));
         Assert.True(ManagerFor(publicPem, () => "OTHER-PC|someone").Activate(lines[3].Split('\t')[1]).IsActivated);
     }
 
@@ -117,6 +117,19 @@ public sealed class DesktopTests : IDisposable
         Assert.True(provider.GetRequiredService<ShellViewModel>().IsTrial);
         Assert.False(provider.GetRequiredService<GetLicenseStatusUseCase>().Execute().IsActivated);
         Assert.False(File.Exists(Path.Combine(_root, "license.token")));
+    }
+
+    [Fact]
+    public void Open_screen_in_the_window_leaves_the_licence_in_force()
+    {
+        using var provider = TestServices.Build(_root);
+        var shell = provider.GetRequiredService<ShellViewModel>();
+
+        // App's --open-screen path; --render-ui keeps its forced activation.
+        VerificationCli.ApplyScreen(shell, "dashboard", activate: false);
+
+        Assert.False(shell.IsActivated);
+        Assert.True(shell.IsTrial);
     }
 
     // ---- checks ----
@@ -242,13 +255,13 @@ public sealed class DesktopTests : IDisposable
     [Theory]
     [InlineData("--export-diff-pdf", "--name", "山田 太郎")]
     [InlineData("--export-family-pdf")]
-    public void Export_is_refused_without_its_required_input(string flag, params string[] options)
+    public async Task Export_is_refused_without_its_required_input(string flag, params string[] options)
     {
         using var provider = TestServices.Build(_root);
         // One dated customer: a family needs two.
-        provider.GetRequiredService<InitializeCustomerStoreUseCase>().ExecuteAsync().GetAwaiter().GetResult();
-        provider.GetRequiredService<CreateCustomerUseCase>().ExecuteAsync(new CreateCustomerRequest(
-            "山田 太郎", "やまだ たろう", new DateOnly(1985, 6, 15), null, Gender.Male, "", "")).GetAwaiter().GetResult();
+        await provider.GetRequiredService<InitializeCustomerStoreUseCase>().ExecuteAsync();
+        await provider.GetRequiredService<CreateCustomerUseCase>().ExecuteAsync(new CreateCustomerRequest(
+            "山田 太郎", "やまだ たろう", new DateOnly(1985, 6, 15), null, Gender.Male, "", ""));
 
         Assert.False(RunExport(flag, provider, Out, Args(options)));
         Assert.False(Directory.Exists(Out) && Directory.EnumerateFiles(Out, "*", SearchOption.AllDirectories).Any());

@@ -47,9 +47,6 @@ public sealed class PdfTests : IDisposable
 
     private PractitionerProfile Practitioner => Get<IPractitionerProfileStore>().Load();
 
-    private RikujinReadingDocument Compose(string name, DateOnly? birth = null) =>
-        Get<RikujinReadingComposer>().Compose(new RikujinReadingRequest(name, null, Moment, Standard, "general", null, birth, Gender.Female));
-
     /// <summary>
     /// Checks the file is in <paramref name="folder"/> with <paramref name="pages"/> pages (when
     /// known) and gives its text with all white space taken out (line breaks and the stand-in's

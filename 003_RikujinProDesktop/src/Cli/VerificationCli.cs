@@ -356,11 +356,13 @@ internal static class VerificationCli
     /// <summary>
     /// Every screen except the two activation aliases forces IsActivated to true first. Those two
     /// leave activation as it was, so the activation screen can be captured in its current state.
+    /// With activate false (the window's --open-screen) activation is never touched, so the
+    /// licence check stays in force in the running program.
     /// </summary>
-    public static void ApplyScreen(ShellViewModel shell, string screen)
+    public static void ApplyScreen(ShellViewModel shell, string screen, bool activate = true)
     {
         var normalized = screen.Trim().ToLowerInvariant();
-        if (normalized != "activation" && normalized != "manual-activation")
+        if (activate && normalized != "activation" && normalized != "manual-activation")
             shell.IsActivated = true;
         // Names are trimmed and lower-cased before matching, so " Chart " selects Chart. Any
         // unrecognized name also falls back to Chart.
