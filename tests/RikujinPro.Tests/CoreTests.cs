@@ -72,8 +72,7 @@ public sealed class CoreTests
     }
 
     [Theory]
-    // At 09-01 the latest 中気 (処暑) and the latest 節 (立秋, 申 → 六合 巳) agree on 太乙.
-    [InlineData("2026-09-01 02:12", false, Getsusho.Taiotsu, Branch.Mi)]
+    // At 09-01 the latest 節 (立秋, 申 → 六合 巳) gives 太乙, as the latest 中気 (処暑) does in StandardChart.
     [InlineData("2026-09-01 02:12", true, Getsusho.Taiotsu, Branch.Mi)]
     // Between 立秋 (08-07) and 処暑 (08-23): 中気 still 大暑 → 勝光 午, 節 立秋 → 太乙 巳.
     [InlineData("2026-08-15 02:12", false, Getsusho.Shoko, Branch.Uma)]

@@ -145,6 +145,8 @@ public sealed class DesktopTests : IDisposable
         var result = ReadJson(json);
         var golden = result.GetProperty("GoldenCases").EnumerateArray().ToList();
         Assert.Equal(4, golden.Count);
+        // G1 is the reference chart of CoreTests.
+        Assert.Equal("重審課（賊剋法）", golden[0].GetProperty("Katai").GetString());
         Assert.All(golden, g =>
         {
             Assert.True(g.GetProperty("NarrativeNonEmpty").GetBoolean());
@@ -213,27 +215,29 @@ public sealed class DesktopTests : IDisposable
 
         var result = ReadJson(Path.Combine(Out, $"sample-{kind}-pdf-result.json"));
         Assert.Equal(kind, result.GetProperty("Kind").GetString());
-        AssertPdfs(Directory.GetFiles(Out, "*.pdf"));
+        Assert.Contains("サンプル太郎", ReadOutputs(Directory.GetFiles(Out, "*.pdf")));
     }
 
     // ---- report exports ----
 
     [Theory]
-    [InlineData("--export-calendar-pdf", "calendar-pdf-result.json", "*.pdf", "--year", "2026", "--month", "9")]
-    [InlineData("--export-takujitsu-pdf", "takujitsu-pdf-result.json", "*.pdf", "--from", "2026-09-01", "--days", "7", "--purpose", "求財", "--name", "山田 太郎")]
-    [InlineData("--export-techo-pdf", "techo-pdf-result.json", "*.pdf", "--year", "2026", "--name", "山田 太郎")]
-    [InlineData("--export-diff-pdf", "diff-pdf-result.json", "*.pdf", "--from", "2026-03-01", "--moment-date", "2026-09-01", "--name", "山田 太郎", "--birth-date", "1985-06-15", "--gender", "男")]
-    [InlineData("--export-ruleset-pdf", "ruleset-comparison-pdf-result.json", "*.pdf", "--moment-date", "2026-09-01", "--moment-time", "10:00", "--name", "山田 太郎")]
-    [InlineData("--export-family-pdf", "family-matrix-pdf-result.json", "*.pdf", "--moment-date", "2026-09-01", "--family-count", "3")]
-    [InlineData("--export-mail-draft", "mail-draft-result.json", "*.pdf", "--name", "山田 太郎", "--birth-date", "1985/06/15", "--moment-date", "2026-09-01", "--theme", "wealth", "--chars", "800")]
-    [InlineData("--export-lecturer-kit", "lecturer-kit-pdf-result.json", "*.pdf", "--level", "intermediate", "--moment-date", "2026-09-01")]
-    [InlineData("--export-followup", "followup-pdf-result.json", "*.pdf", "--date", "2026-09-01", "--months", "3")]
-    [InlineData("--export-prepsheet", "prepsheet-result.json", "*.pdf", "--date", "2026-09-01")]
-    [InlineData("--export-monthly-pdf", "monthly-deep-pdf-result.json", "*.pdf", "--year", "2026", "--name", "山田 太郎", "--birth-date", "1985-06-15", "--gender", "男")]
-    [InlineData("--export-text", "text-export-result.json", "*.rtf", "--format", "rtf", "--name", "山田 太郎", "--moment-date", "2026-09-01")]
-    [InlineData("--export-ics", "ics-export-result.json", "*.ics", "--from", "2026-09-01", "--days", "30")]
-    [InlineData("--export-batch", "batch-summary.json", "*.pdf", "--year", "2026", "--from", "2026-03-01")]
-    public void Export_writes_its_file_and_result_over_the_stores(string flag, string resultJson, string output, params string[] options)
+    // Each output holds what its options or the stores gave: the month, the name, the level, the
+    // third stored customer (山田 一郎), the booking; the RTF escapes 山田 as \u23665?\u30000?.
+    [InlineData("--export-calendar-pdf", "calendar-pdf-result.json", "*.pdf", "2026年9月", "--year", "2026", "--month", "9")]
+    [InlineData("--export-takujitsu-pdf", "takujitsu-pdf-result.json", "*.pdf", "山田 太郎", "--from", "2026-09-01", "--days", "7", "--purpose", "求財", "--name", "山田 太郎")]
+    [InlineData("--export-techo-pdf", "techo-pdf-result.json", "*.pdf", "山田 太郎", "--year", "2026", "--name", "山田 太郎")]
+    [InlineData("--export-diff-pdf", "diff-pdf-result.json", "*.pdf", "山田 太郎", "--from", "2026-03-01", "--moment-date", "2026-09-01", "--name", "山田 太郎", "--birth-date", "1985-06-15", "--gender", "男")]
+    [InlineData("--export-ruleset-pdf", "ruleset-comparison-pdf-result.json", "*.pdf", "山田 太郎", "--moment-date", "2026-09-01", "--moment-time", "10:00", "--name", "山田 太郎")]
+    [InlineData("--export-family-pdf", "family-matrix-pdf-result.json", "*.pdf", "山田 一郎", "--moment-date", "2026-09-01", "--family-count", "3")]
+    [InlineData("--export-mail-draft", "mail-draft-result.json", "*.pdf", "山田 太郎", "--name", "山田 太郎", "--birth-date", "1985/06/15", "--moment-date", "2026-09-01", "--theme", "wealth", "--chars", "800")]
+    [InlineData("--export-lecturer-kit", "lecturer-kit-pdf-result.json", "*.pdf", "中級", "--level", "intermediate", "--moment-date", "2026-09-01")]
+    [InlineData("--export-followup", "followup-pdf-result.json", "*.pdf", "山田 一郎", "--date", "2026-09-01", "--months", "3")]
+    [InlineData("--export-prepsheet", "prepsheet-result.json", "*.pdf", "山田 太郎", "--date", "2026-09-01")]
+    [InlineData("--export-monthly-pdf", "monthly-deep-pdf-result.json", "*.pdf", "山田 太郎", "--year", "2026", "--name", "山田 太郎", "--birth-date", "1985-06-15", "--gender", "男")]
+    [InlineData("--export-text", "text-export-result.json", "*.rtf", @"\u23665?\u30000?", "--format", "rtf", "--name", "山田 太郎", "--moment-date", "2026-09-01")]
+    [InlineData("--export-ics", "ics-export-result.json", "*.ics", "SUMMARY:山田 太郎 求財", "--from", "2026-09-01", "--days", "30")]
+    [InlineData("--export-batch", "batch-summary.json", "*.pdf", "山田 一郎", "--year", "2026", "--from", "2026-03-01")]
+    public void Export_writes_its_file_and_result_over_the_stores(string flag, string resultJson, string output, string expected, params string[] options)
     {
         using var provider = TestServices.Build(_root);
         SeedStores(provider);
@@ -241,9 +245,7 @@ public sealed class DesktopTests : IDisposable
         Assert.True(RunExport(flag, provider, Out, Args(options)));
 
         Assert.True(File.Exists(Path.Combine(Out, resultJson)));
-        var files = Directory.GetFiles(Out, output, SearchOption.AllDirectories);
-        Assert.NotEmpty(files);
-        if (output == "*.pdf") AssertPdfs(files);
+        Assert.Contains(Squeeze(expected), ReadOutputs(Directory.GetFiles(Out, output, SearchOption.AllDirectories)));
         if (flag == "--export-batch")
         {
             var summary = ReadJson(Path.Combine(Out, resultJson));
@@ -303,18 +305,22 @@ public sealed class DesktopTests : IDisposable
         }
         provider.GetRequiredService<InitializePracticeStoreUseCase>().ExecuteAsync().GetAwaiter().GetResult();
         provider.GetRequiredService<CreateAppointmentUseCase>().ExecuteAsync(new CreateAppointmentRequest(
-            "山田 太郎", new DateTimeOffset(2026, 9, 1, 14, 0, 0, TimeSpan.FromHours(9)), 8000, "求財", "予約", "")).GetAwaiter().GetResult();
+            "山田 太郎", new DateTimeOffset(new DateTime(2026, 9, 1, 14, 0, 0, DateTimeKind.Local)), 8000, "求財", "予約", "")).GetAwaiter().GetResult();
     }
 
-    private static void AssertPdfs(IReadOnlyCollection<string> paths)
+    /// <summary>The text of the written files (PDFs read back), white space taken out; none written fails.</summary>
+    private static string ReadOutputs(IReadOnlyCollection<string> paths)
     {
         Assert.NotEmpty(paths);
-        foreach (var path in paths)
+        return Squeeze(string.Concat(paths.Select(path =>
         {
+            if (!path.EndsWith(".pdf")) return File.ReadAllText(path);
             using var pdf = PdfDocument.Open(path);
-            Assert.True(pdf.NumberOfPages > 0, path);
-        }
+            return string.Concat(pdf.GetPages().Select(p => p.Text));
+        })));
     }
+
+    private static string Squeeze(string text) => System.Text.RegularExpressions.Regex.Replace(text, @"\s+", "");
 
     private static int FreeLoopbackPort()
     {
@@ -328,7 +334,8 @@ public sealed class DesktopTests : IDisposable
     /// <summary>Waits, at most <paramref name="limit"/>, until the server's /health answers 200.</summary>
     private static async Task WaitForHealth(int port, TimeSpan limit)
     {
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        // No proxy: a CI machine's HTTP_PROXY must not carry a loopback request.
+        using var http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(2) };
         var until = DateTime.UtcNow + limit;
         while (true)
         {

@@ -115,7 +115,9 @@ public sealed class PdfTests : IDisposable
         var techo = Get<RikujinProToolsBuilder>().BuildTecho(Standard, 2026);
         Has(texts["techo"], Name + "　様", "六壬　年間手帳", Practitioner.Brand, "2026年の月将切替（12回）",
             "中気基準と節基準のズレ", "12月", techo.ActiveSwitches[0].TermName, "巻末メモ");
-        Has(texts["diff"], Name + " 様", "リピーター差分レポート", "切替わりの読み");
+        var diff = Get<RikujinProToolsBuilder>().BuildDiff(Standard, Name, new DateTime(2026, 3, 1, 12, 0, 0), Moment, "general", target.BirthDate, target.Gender);
+        Has(texts["diff"], Name + " 様", "リピーター差分レポート", $"課体　{diff.PastKatai} → {diff.NowKatai}", "切替わった項目",
+            diff.Changes[0].Label, diff.Changes[0].Now, "切替わりの読み", diff.Readings[0].Title);
         var months = Get<RikujinMonthlyDeepBuilder>().Build(Standard, 2026, Name, "general", target.BirthDate, target.Gender);
         Has(texts["monthly"], Name + "　様", "月筮深掘りレポート", "12か月の一覧", "12月の月筮",
             "三伝の時系列（発端→経過→結末）", "占的別の吉凶段階", months[0].KataiName, months[11].FocusLevel);

@@ -230,7 +230,7 @@ public sealed class PresentationTests
 
         var booked = Assert.Single(shell.Appointments);
         Assert.Equal(("予約 花子", "総合"), (booked.CustomerName, booked.Theme));
-        Assert.Contains("通算 1 件 / 8,000 円", shell.RevenueSummaryText);
+        Assert.Contains($"通算 1 件 / {8000:N0} 円", shell.RevenueSummaryText);
 
         shell.IcsFromDateText = DateTime.Today.ToString("yyyy/MM/dd");
         shell.IcsDaysText = "30";
@@ -383,6 +383,7 @@ public sealed class PresentationTests
         var path = shell.PdfStatusMessage!.Split('\n')[^1];
         Assert.Equal(Path.Combine(env.Root, "picked"), Path.GetDirectoryName(path));
         using var pdf = PdfDocument.Open(path);
+        Assert.Equal(shell.PreviewPages.Count, pdf.NumberOfPages);
         var text = string.Concat(pdf.GetPages().Select(p => p.Text)).Replace(" ", "");
         var nav = shell.Presenter!.Document.RisshikiNav;
         var first = nav.Steps.OrderBy(s => s.Order).First();

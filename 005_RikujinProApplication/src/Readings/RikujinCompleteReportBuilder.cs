@@ -241,7 +241,7 @@ public sealed class RikujinCompleteReportBuilder
         // complete readings.
         if (PremiumReadingLibrary.Enabled)
         {
-            // The deep reading always covers every senteki and takes 年命 from doc.Analysis, not
+            // The deep reading always uses the premium tier and takes 年命 from doc.Analysis, not
             // doc.Nenmei. The V2 guides follow it, so both land between the 年命 section and the
             // closing 総合所見.
             RikujinDeepReadingSelector.AppendTo(sb, RikujinDeepReadingSelector.Build(
