@@ -152,29 +152,16 @@ public static class GenerateExtensions
     {
         using var pdf = new MemoryStream();
         document.Write(pdf);
-        var format = settings.ImageFormat switch
-        {
-            ImageFormat.Jpeg => SKEncodedImageFormat.Jpeg,
-            ImageFormat.Webp => SKEncodedImageFormat.Webp,
-            _ => SKEncodedImageFormat.Png,
-        };
-        var quality = settings.ImageCompressionQuality switch
-        {
-            ImageCompressionQuality.Best => 100,
-            ImageCompressionQuality.VeryHigh => 90,
-            ImageCompressionQuality.High => 80,
-            ImageCompressionQuality.Medium => 60,
-            ImageCompressionQuality.Low => 40,
-            _ => 20,
-        };
         var images = new List<byte[]>();
         // PDFtoImage marks its API as platform-specific; the platforms it ships PDFium for cover
         // this program's.
 #pragma warning disable CA1416
+        // ImageFormat and ImageCompressionQuality each have one member: every page is PNG, at
+        // High (80), a quality the lossless PNG encoder ignores.
         foreach (var bitmap in Conversion.ToImages(pdf.ToArray(), options: new RenderOptions(Dpi: settings.RasterDpi)))
         {
             using (bitmap)
-            using (var data = bitmap.Encode(format, quality))
+            using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 80))
                 images.Add(data.ToArray());
         }
 #pragma warning restore CA1416

@@ -152,8 +152,8 @@ public sealed class RowDescriptor
         return slot;
     }
 
-    /// <summary>An item sharing the width left by the constant items, by weight.</summary>
-    public IContainer RelativeItem(float size = 1) => Add(size, false);
+    /// <summary>An item sharing the width left by the constant items equally with the other relative items.</summary>
+    public IContainer RelativeItem() => Add(1, false);
 
     /// <summary>An item of fixed width.</summary>
     public IContainer ConstantItem(float size) => Add(size, true);

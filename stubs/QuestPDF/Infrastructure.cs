@@ -27,39 +27,18 @@ public enum Unit
     Point,
 }
 
-/// <summary>Raster format of <c>GenerateImages</c>.</summary>
+/// <summary>Raster format of <c>GenerateImages</c>. Only PNG is used.</summary>
 public enum ImageFormat
 {
-    /// <summary>JPEG.</summary>
-    Jpeg,
-
     /// <summary>PNG (lossless).</summary>
     Png,
-
-    /// <summary>WebP.</summary>
-    Webp,
 }
 
-/// <summary>Encoder quality of <c>GenerateImages</c> (ignored for PNG).</summary>
+/// <summary>Encoder quality of <c>GenerateImages</c> (ignored for PNG). Only High is used.</summary>
 public enum ImageCompressionQuality
 {
-    /// <summary>Quality 100.</summary>
-    Best,
-
-    /// <summary>Quality 90.</summary>
-    VeryHigh,
-
     /// <summary>Quality 80.</summary>
     High,
-
-    /// <summary>Quality 60.</summary>
-    Medium,
-
-    /// <summary>Quality 40.</summary>
-    Low,
-
-    /// <summary>Quality 20.</summary>
-    VeryLow,
 }
 
 /// <summary>Settings for rendering the pages to images.</summary>

@@ -328,7 +328,7 @@ public sealed class ApplicationTests : IDisposable
         var snapshot = Get<RikujinCockpitSnapshotBuilder>().Build(Compose(Moment), Standard);
         var upcoming = new[] { "2026-12-01", "2026-09-23", "2026-10-05", "2026-11-22" }
             .Select(d => new RikujinFollowUpEvent("c1", "山田", DateOnly.Parse(d), "月将切替", "t", "d")).ToList();
-        var session = new ReadingSessionDto("s1", "c1", "JP_STANDARD_CHUKI", "恋愛", new DateTimeOffset(new DateTime(2026, 8, 1, 12, 0, 0, DateTimeKind.Local)));
+        var session = new ReadingSessionDto("JP_STANDARD_CHUKI", "恋愛", new DateTimeOffset(new DateTime(2026, 8, 1, 12, 0, 0, DateTimeKind.Local)));
         var note = new CockpitNoteEntry(at, "仕事", 60, "  " + new string('あ', 230) + "  ");
 
         var input = PrepSheetContentBuilder.Build(appointment,

@@ -238,7 +238,7 @@ public sealed class PdfTests : IDisposable
         var switches = Get<RikujinProToolsBuilder>().FindGetsushoSwitches(
             target.AddDays(1).ToDateTime(TimeOnly.MinValue), target.AddMonths(3).AddDays(1).ToDateTime(TimeOnly.MinValue), Standard.Yuejiang);
         var events = RikujinFollowUpDetector.Detect("c1", Name, birth, target, 3, switches);
-        var session = new ReadingSessionDto("s1", "c1", Standard.Id, "恋愛運", new DateTimeOffset(2026, 6, 1, 10, 0, 0, TimeSpan.Zero));
+        var session = new ReadingSessionDto(Standard.Id, "恋愛運", new DateTimeOffset(2026, 6, 1, 10, 0, 0, TimeSpan.Zero));
         var inputs = new[]
         {
             PrepSheetContentBuilder.Build(appointment, new PrepSheetContentBuilder.CustomerLookup("c1", Name, birth, Gender.Female), snap, events, session, null),

@@ -8,9 +8,8 @@ namespace RikujinPro.Core.Services;
 
 using RikujinPro.Core.Domain;
 
-/// <summary>One row of the getsusho table: the 中気 that starts it, the general and its branch.</summary>
+/// <summary>One row of the getsusho table: the general and its branch.</summary>
 internal sealed record GetsushoRow(
-    string StartTermName,
     Getsusho Getsusho,
     Branch Branch);
 
@@ -53,7 +52,7 @@ internal sealed class GetsushoTable
                 throw new FormatException($"Unknown getsusho: '{f[1].Trim()}'");
             }
 
-            var row = new GetsushoRow(term, getsusho, KanjiText.ParseBranch(f[2].Trim()));
+            var row = new GetsushoRow(getsusho, KanjiText.ParseBranch(f[2].Trim()));
             _byStartTerm[term] = row;
             _byBranch[row.Branch] = row;
         }

@@ -97,7 +97,7 @@ public sealed class LlamaServerHost : IDisposable
     /// システムプロンプトと利用者のメッセージを送り、AIの返答本文を返す。
     /// 接続・応答の失敗は例外（HttpRequestException、OperationCanceledException、JSON の例外）になる。
     /// </summary>
-    public async Task<string> CompleteChatAsync(string systemPrompt, string userMessage, CancellationToken cancellationToken = default)
+    public async Task<string> CompleteChatAsync(string systemPrompt, string userMessage)
     {
         var messages = new List<object>();
         if (!string.IsNullOrWhiteSpace(systemPrompt))
@@ -106,8 +106,7 @@ public sealed class LlamaServerHost : IDisposable
         }
         messages.Add(new { role = "user", content = userMessage });
 
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeout.CancelAfter(CompletionTimeout);
+        using var timeout = new CancellationTokenSource(CompletionTimeout);
         using var response = await _http.PostAsJsonAsync(
             "v1/chat/completions",
             new { messages, stream = false, temperature = 0.3 },

@@ -27,16 +27,16 @@ public sealed class LlamaServerTextPolisher : ILocalTextPolisher
     }
 
     /// <inheritdoc />
-    public async Task<PolishReadingTextResult> PolishAsync(string text, CancellationToken cancellationToken = default)
+    public async Task<PolishReadingTextResult> PolishAsync(string text)
     {
         // IsAvailable may wait for a freshly started server, so it runs off the caller's thread.
-        if (!await Task.Run(_host.IsAvailable, cancellationToken).ConfigureAwait(false))
+        if (!await Task.Run(_host.IsAvailable).ConfigureAwait(false))
         {
-            return await _fallback.PolishAsync(text, cancellationToken).ConfigureAwait(false);
+            return await _fallback.PolishAsync(text).ConfigureAwait(false);
         }
         try
         {
-            var polished = (await _host.CompleteChatAsync(_instruction, text, cancellationToken).ConfigureAwait(false)).Trim();
+            var polished = (await _host.CompleteChatAsync(_instruction, text).ConfigureAwait(false)).Trim();
             if (polished.Length > 0)
             {
                 return new PolishReadingTextResult(polished, AiModeLine);
@@ -47,7 +47,7 @@ public sealed class LlamaServerTextPolisher : ILocalTextPolisher
         {
             // Falls through to the offline finishing below.
         }
-        var offline = await _fallback.PolishAsync(text, cancellationToken).ConfigureAwait(false);
+        var offline = await _fallback.PolishAsync(text).ConfigureAwait(false);
         return offline with { Mode = FailedModeLine };
     }
 }

@@ -21,16 +21,16 @@ public sealed class LocalAiChatService : ILocalAiChat
     }
 
     /// <inheritdoc />
-    public async Task<string> AskAsync(string systemPrompt, string question, CancellationToken cancellationToken = default)
+    public async Task<string> AskAsync(string systemPrompt, string question)
     {
         // IsAvailable may wait for a freshly started server, so it runs off the caller's thread.
-        if (!await Task.Run(_host.IsAvailable, cancellationToken).ConfigureAwait(false))
+        if (!await Task.Run(_host.IsAvailable).ConfigureAwait(false))
         {
             return _unavailableReply;
         }
         try
         {
-            var answer = (await _host.CompleteChatAsync(systemPrompt, question, cancellationToken).ConfigureAwait(false)).Trim();
+            var answer = (await _host.CompleteChatAsync(systemPrompt, question).ConfigureAwait(false)).Trim();
             return answer.Length == 0 ? _unavailableReply : answer;
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException

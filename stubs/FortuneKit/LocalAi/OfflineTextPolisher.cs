@@ -20,7 +20,7 @@ public sealed class OfflineTextPolisher : ILocalTextPolisher
     public OfflineTextPolisher(string disclaimer) => _disclaimer = disclaimer;
 
     /// <inheritdoc />
-    public Task<PolishReadingTextResult> PolishAsync(string text, CancellationToken cancellationToken = default)
+    public Task<PolishReadingTextResult> PolishAsync(string text)
         => Task.FromResult(new PolishReadingTextResult(Polish(text), ModeLine));
 
     private string Polish(string text)

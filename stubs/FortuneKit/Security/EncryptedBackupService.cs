@@ -40,14 +40,14 @@ public sealed class EncryptedBackupService : IApplicationBackupService
     }
 
     /// <inheritdoc />
-    public async Task<string> CreateBackupAsync(string destinationFolder, CancellationToken cancellationToken = default)
+    public async Task<string> CreateBackupAsync(string destinationFolder)
     {
         if (!File.Exists(_databasePath))
         {
             throw new FileNotFoundException("バックアップするデータがまだありません。", _databasePath);
         }
 
-        var plain = await Task.Run(CopyDatabaseToBytes, cancellationToken).ConfigureAwait(false);
+        var plain = await Task.Run(CopyDatabaseToBytes).ConfigureAwait(false);
         var magic = Encoding.UTF8.GetBytes(_format.Magic);
         var salt = RandomNumberGenerator.GetBytes(SaltSize);
         var nonce = RandomNumberGenerator.GetBytes(NonceSize);
@@ -64,19 +64,19 @@ public sealed class EncryptedBackupService : IApplicationBackupService
         var path = Path.Combine(Path.GetFullPath(destinationFolder), fileName);
         await using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write))
         {
-            await stream.WriteAsync(magic, cancellationToken).ConfigureAwait(false);
-            await stream.WriteAsync(salt, cancellationToken).ConfigureAwait(false);
-            await stream.WriteAsync(nonce, cancellationToken).ConfigureAwait(false);
-            await stream.WriteAsync(tag, cancellationToken).ConfigureAwait(false);
-            await stream.WriteAsync(cipher, cancellationToken).ConfigureAwait(false);
+            await stream.WriteAsync(magic).ConfigureAwait(false);
+            await stream.WriteAsync(salt).ConfigureAwait(false);
+            await stream.WriteAsync(nonce).ConfigureAwait(false);
+            await stream.WriteAsync(tag).ConfigureAwait(false);
+            await stream.WriteAsync(cipher).ConfigureAwait(false);
         }
         return path;
     }
 
     /// <inheritdoc />
-    public async Task RestoreBackupAsync(string backupFilePath, CancellationToken cancellationToken = default)
+    public async Task RestoreBackupAsync(string backupFilePath)
     {
-        var data = await File.ReadAllBytesAsync(backupFilePath, cancellationToken).ConfigureAwait(false);
+        var data = await File.ReadAllBytesAsync(backupFilePath).ConfigureAwait(false);
         var magic = Encoding.UTF8.GetBytes(_format.Magic);
         var headerSize = magic.Length + SaltSize + NonceSize + TagSize;
         if (data.Length < headerSize || !data.AsSpan(0, magic.Length).SequenceEqual(magic))
@@ -99,7 +99,7 @@ public sealed class EncryptedBackupService : IApplicationBackupService
             throw new InvalidDataException("バックアップファイルが壊れているか、別の鍵で暗号化されています。", ex);
         }
 
-        await Task.Run(() => CopyBytesToDatabase(plain), cancellationToken).ConfigureAwait(false);
+        await Task.Run(() => CopyBytesToDatabase(plain)).ConfigureAwait(false);
     }
 
     private byte[] DeriveKey(ReadOnlySpan<byte> salt) =>

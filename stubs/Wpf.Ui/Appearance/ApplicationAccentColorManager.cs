@@ -17,8 +17,7 @@ public static class ApplicationAccentColorManager
     /// </summary>
     /// <param name="systemAccent">アクセントカラー。</param>
     /// <param name="applicationTheme">配色テーマ。</param>
-    /// <param name="systemGlassColor">システムのガラス色を使うか（この代替では使わない）。</param>
-    public static void Apply(Color systemAccent, ApplicationTheme applicationTheme = ApplicationTheme.Light, bool systemGlassColor = false)
+    public static void Apply(Color systemAccent, ApplicationTheme applicationTheme = ApplicationTheme.Light)
     {
         var resources = System.Windows.Application.Current?.Resources;
         if (resources is null) return;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the maker's kit (stubs/FortuneKit): the records of the customer ledger — a list
- * row, a search query, a new customer, the stored customer, a new reading session and a stored
- * reading session. A birth date of default(DateOnly) means "unknown" and is stored as NULL.
+ * row, a search query, a new customer, the ID of a stored customer, a new reading session and a
+ * stored reading session. A birth date of default(DateOnly) means "unknown" and is stored as NULL.
  */
 using FortuneKit.Domain;
 
@@ -51,24 +51,7 @@ public sealed record CreateCustomerRequest(
 
 /// <summary>登録済みの顧客。</summary>
 /// <param name="CustomerId">顧客 ID。</param>
-/// <param name="DisplayName">氏名。</param>
-/// <param name="Kana">ふりがな。</param>
-/// <param name="BirthDate">生年月日（不明なら default）。</param>
-/// <param name="BirthTime">出生時刻（不明なら null）。</param>
-/// <param name="Gender">性別。</param>
-/// <param name="Contact">連絡先。</param>
-/// <param name="Memo">メモ。</param>
-/// <param name="UpdatedAt">最終更新日時。</param>
-public sealed record CustomerDetailDto(
-    string CustomerId,
-    string DisplayName,
-    string Kana,
-    DateOnly BirthDate,
-    TimeOnly? BirthTime,
-    Gender Gender,
-    string Contact,
-    string Memo,
-    DateTimeOffset UpdatedAt);
+public sealed record CustomerDetailDto(string CustomerId);
 
 /// <summary>鑑定履歴の登録内容。</summary>
 /// <param name="CustomerId">顧客 ID。</param>
@@ -90,14 +73,10 @@ public sealed record CreateReadingSessionRequest(
     string Memo);
 
 /// <summary>鑑定履歴の一件。</summary>
-/// <param name="SessionId">履歴 ID。</param>
-/// <param name="CustomerId">顧客 ID。</param>
 /// <param name="RuleSetId">流派（ルールセット）ID。</param>
 /// <param name="Theme">相談テーマ。</param>
 /// <param name="CreatedAt">鑑定日時。</param>
 public sealed record ReadingSessionDto(
-    string SessionId,
-    string CustomerId,
     string RuleSetId,
     string Theme,
     DateTimeOffset CreatedAt);

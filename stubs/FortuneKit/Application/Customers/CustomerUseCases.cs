@@ -11,54 +11,49 @@ namespace FortuneKit.Application.Customers;
 public sealed class InitializeCustomerStoreUseCase(ICustomerRepository repository)
 {
     /// <summary>テーブルがなければ作る。</summary>
-    public async Task ExecuteAsync(CancellationToken cancellationToken = default) =>
-        await repository.InitializeAsync(cancellationToken).ConfigureAwait(false);
+    public async Task ExecuteAsync() =>
+        await repository.InitializeAsync().ConfigureAwait(false);
 }
 
 /// <summary>顧客を氏名・ふりがなで検索する。</summary>
 public sealed class SearchCustomersUseCase(ICustomerRepository repository)
 {
     /// <summary>条件に合う顧客を更新の新しい順に返す。</summary>
-    public async Task<IReadOnlyList<CustomerListItemDto>> ExecuteAsync(CustomerSearchQuery query, CancellationToken cancellationToken = default) =>
-        await repository.SearchAsync(query, cancellationToken).ConfigureAwait(false);
+    public async Task<IReadOnlyList<CustomerListItemDto>> ExecuteAsync(CustomerSearchQuery query) =>
+        await repository.SearchAsync(query).ConfigureAwait(false);
 }
 
 /// <summary>顧客を登録する。</summary>
 public sealed class CreateCustomerUseCase(ICustomerRepository repository)
 {
-    /// <summary>顧客を登録し、採番した ID を含む登録内容を返す。</summary>
-    public async Task<CustomerDetailDto> ExecuteAsync(CreateCustomerRequest request, CancellationToken cancellationToken = default) =>
-        await repository.CreateAsync(request, cancellationToken).ConfigureAwait(false);
+    /// <summary>顧客を登録し、採番した ID を返す。</summary>
+    public async Task<CustomerDetailDto> ExecuteAsync(CreateCustomerRequest request) =>
+        await repository.CreateAsync(request).ConfigureAwait(false);
 }
 
-/// <summary>顧客情報を更新する。</summary>
-public sealed class UpdateCustomerUseCase(ICustomerRepository repository)
-{
-    /// <summary>顧客情報を書き換え、更新後の内容を返す。</summary>
-    public async Task<CustomerDetailDto> ExecuteAsync(string customerId, CreateCustomerRequest request, CancellationToken cancellationToken = default) =>
-        await repository.UpdateAsync(customerId, request, cancellationToken).ConfigureAwait(false);
-}
+/// <summary>顧客情報の更新（App が登録する。呼び出す画面はまだ無い）。</summary>
+public sealed class UpdateCustomerUseCase;
 
 /// <summary>顧客を削除する（その顧客の鑑定履歴も削除される）。</summary>
 public sealed class DeleteCustomerUseCase(ICustomerRepository repository)
 {
     /// <summary>顧客と鑑定履歴を削除する。</summary>
-    public async Task ExecuteAsync(string customerId, CancellationToken cancellationToken = default) =>
-        await repository.DeleteAsync(customerId, cancellationToken).ConfigureAwait(false);
+    public async Task ExecuteAsync(string customerId) =>
+        await repository.DeleteAsync(customerId).ConfigureAwait(false);
 }
 
 /// <summary>鑑定履歴を記録する。</summary>
 public sealed class CreateReadingSessionUseCase(ICustomerRepository repository)
 {
     /// <summary>鑑定履歴を一件記録し、その内容を返す。</summary>
-    public async Task<ReadingSessionDto> ExecuteAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken = default) =>
-        await repository.CreateReadingSessionAsync(request, cancellationToken).ConfigureAwait(false);
+    public async Task<ReadingSessionDto> ExecuteAsync(CreateReadingSessionRequest request) =>
+        await repository.CreateReadingSessionAsync(request).ConfigureAwait(false);
 }
 
 /// <summary>顧客の鑑定履歴を読む。</summary>
 public sealed class ListReadingSessionsUseCase(ICustomerRepository repository)
 {
     /// <summary>顧客の鑑定履歴を新しい順に最大 limit 件返す。</summary>
-    public async Task<IReadOnlyList<ReadingSessionDto>> ExecuteAsync(string customerId, int limit, CancellationToken cancellationToken = default) =>
-        await repository.ListReadingSessionsAsync(customerId, limit, cancellationToken).ConfigureAwait(false);
+    public async Task<IReadOnlyList<ReadingSessionDto>> ExecuteAsync(string customerId, int limit) =>
+        await repository.ListReadingSessionsAsync(customerId, limit).ConfigureAwait(false);
 }

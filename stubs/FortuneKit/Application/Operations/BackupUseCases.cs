@@ -10,27 +10,25 @@ public interface IApplicationBackupService
 {
     /// <summary>データベースをバックアップファイル1つに書き出し、そのパスを返す。</summary>
     /// <param name="destinationFolder">書き出し先フォルダ（なければ作る）。</param>
-    /// <param name="cancellationToken">取り消し。</param>
-    Task<string> CreateBackupAsync(string destinationFolder, CancellationToken cancellationToken = default);
+    Task<string> CreateBackupAsync(string destinationFolder);
 
     /// <summary>バックアップファイルからデータベースを復元する（今のデータは置き換わる）。</summary>
     /// <param name="backupFilePath">バックアップファイルのパス。</param>
-    /// <param name="cancellationToken">取り消し。</param>
-    Task RestoreBackupAsync(string backupFilePath, CancellationToken cancellationToken = default);
+    Task RestoreBackupAsync(string backupFilePath);
 }
 
 /// <summary>バックアップを作るユースケース。</summary>
 public sealed class CreateBackupUseCase(IApplicationBackupService backupService)
 {
     /// <summary>フォルダへバックアップファイルを書き出し、そのパスを返す。</summary>
-    public async Task<string> ExecuteAsync(string destinationFolder, CancellationToken cancellationToken = default) =>
-        await backupService.CreateBackupAsync(destinationFolder, cancellationToken).ConfigureAwait(false);
+    public async Task<string> ExecuteAsync(string destinationFolder) =>
+        await backupService.CreateBackupAsync(destinationFolder).ConfigureAwait(false);
 }
 
 /// <summary>バックアップから復元するユースケース。</summary>
 public sealed class RestoreBackupUseCase(IApplicationBackupService backupService)
 {
     /// <summary>バックアップファイルからデータベースを復元する。</summary>
-    public async Task ExecuteAsync(string backupFilePath, CancellationToken cancellationToken = default) =>
-        await backupService.RestoreBackupAsync(backupFilePath, cancellationToken).ConfigureAwait(false);
+    public async Task ExecuteAsync(string backupFilePath) =>
+        await backupService.RestoreBackupAsync(backupFilePath).ConfigureAwait(false);
 }

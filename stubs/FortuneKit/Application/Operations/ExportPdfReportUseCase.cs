@@ -13,6 +13,6 @@ public sealed class ExportPdfReportUseCase
     public ExportPdfReportUseCase(IReadingReportExporter exporter) => _exporter = exporter;
 
     /// <summary>依頼内容の鑑定書を書き出し、その結果を返す。</summary>
-    public Task<ReportExportResultDto> ExecuteAsync(ReportExportRequest request, CancellationToken cancellationToken = default) =>
-        _exporter.ExportAsync(request, cancellationToken);
+    public Task<ReportExportResultDto> ExecuteAsync(ReportExportRequest request) =>
+        _exporter.ExportAsync(request);
 }

@@ -15,14 +15,14 @@ public sealed record PolishReadingTextResult(string Text, string Mode);
 public interface ILocalTextPolisher
 {
     /// <summary>鑑定文を整える。失敗時も例外にせず、実行した方法を Mode で返す。</summary>
-    Task<PolishReadingTextResult> PolishAsync(string text, CancellationToken cancellationToken = default);
+    Task<PolishReadingTextResult> PolishAsync(string text);
 }
 
 /// <summary>アプリ内AIアシスタントとの対話。</summary>
 public interface ILocalAiChat
 {
     /// <summary>システムプロンプトの下で質問に答える。</summary>
-    Task<string> AskAsync(string systemPrompt, string question, CancellationToken cancellationToken = default);
+    Task<string> AskAsync(string systemPrompt, string question);
 }
 
 /// <summary>鑑定文の自動仕上げ。</summary>

@@ -17,25 +17,22 @@ namespace FortuneKit.Data.Customers;
 public interface ICustomerRepository
 {
     /// <summary>テーブルがなければ作る。</summary>
-    Task InitializeAsync(CancellationToken cancellationToken = default);
+    Task InitializeAsync();
 
     /// <summary>氏名またはふりがなで検索する（空文字なら全件）。</summary>
-    Task<IReadOnlyList<CustomerListItemDto>> SearchAsync(CustomerSearchQuery query, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<CustomerListItemDto>> SearchAsync(CustomerSearchQuery query);
 
     /// <summary>顧客を登録する。</summary>
-    Task<CustomerDetailDto> CreateAsync(CreateCustomerRequest request, CancellationToken cancellationToken = default);
-
-    /// <summary>顧客情報を書き換える。</summary>
-    Task<CustomerDetailDto> UpdateAsync(string customerId, CreateCustomerRequest request, CancellationToken cancellationToken = default);
+    Task<CustomerDetailDto> CreateAsync(CreateCustomerRequest request);
 
     /// <summary>顧客を削除する（鑑定履歴も削除される）。</summary>
-    Task DeleteAsync(string customerId, CancellationToken cancellationToken = default);
+    Task DeleteAsync(string customerId);
 
     /// <summary>鑑定履歴を一件記録する。</summary>
-    Task<ReadingSessionDto> CreateReadingSessionAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken = default);
+    Task<ReadingSessionDto> CreateReadingSessionAsync(CreateReadingSessionRequest request);
 
     /// <summary>顧客の鑑定履歴を新しい順に返す。</summary>
-    Task<IReadOnlyList<ReadingSessionDto>> ListReadingSessionsAsync(string customerId, int limit, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ReadingSessionDto>> ListReadingSessionsAsync(string customerId, int limit);
 }
 
 /// <summary>SQLite に保存する顧客台帳。</summary>
@@ -50,9 +47,9 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
     public SqliteCustomerRepository(ISqliteConnectionFactory connections) => _connections = connections;
 
     /// <inheritdoc />
-    public async Task InitializeAsync(CancellationToken cancellationToken = default)
+    public async Task InitializeAsync()
     {
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             CREATE TABLE IF NOT EXISTS customers (
@@ -82,13 +79,13 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
             CREATE INDEX IF NOT EXISTS ix_reading_sessions_customer
                 ON reading_sessions(customer_id, created_at);
             """;
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<CustomerListItemDto>> SearchAsync(CustomerSearchQuery query, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<CustomerListItemDto>> SearchAsync(CustomerSearchQuery query)
     {
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT c.customer_id, c.display_name, c.kana, c.birth_date, c.birth_time, c.gender,
@@ -110,8 +107,8 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
         command.Parameters.AddWithValue("$offset", Math.Max(query.Offset, 0));
 
         var items = new List<CustomerListItemDto>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+        while (await reader.ReadAsync().ConfigureAwait(false))
         {
             items.Add(new CustomerListItemDto(
                 reader.GetString(0),
@@ -127,11 +124,11 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
     }
 
     /// <inheritdoc />
-    public async Task<CustomerDetailDto> CreateAsync(CreateCustomerRequest request, CancellationToken cancellationToken = default)
+    public async Task<CustomerDetailDto> CreateAsync(CreateCustomerRequest request)
     {
         var customerId = Guid.NewGuid().ToString("N");
         var now = DateTimeOffset.UtcNow;
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             INSERT INTO customers (customer_id, display_name, kana, birth_date, birth_time, gender, contact, memo, created_at, updated_at)
@@ -139,47 +136,26 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
             """;
         command.Parameters.AddWithValue("$id", customerId);
         AddCustomerValues(command, request, now);
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-        return ToDetail(customerId, request, now);
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        return new CustomerDetailDto(customerId);
     }
 
     /// <inheritdoc />
-    public async Task<CustomerDetailDto> UpdateAsync(string customerId, CreateCustomerRequest request, CancellationToken cancellationToken = default)
+    public async Task DeleteAsync(string customerId)
     {
-        var now = DateTimeOffset.UtcNow;
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = """
-            UPDATE customers
-               SET display_name = $name, kana = $kana, birth_date = $birthDate, birth_time = $birthTime,
-                   gender = $gender, contact = $contact, memo = $memo, updated_at = $now
-             WHERE customer_id = $id;
-            """;
-        command.Parameters.AddWithValue("$id", customerId);
-        AddCustomerValues(command, request, now);
-        if (await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) == 0)
-        {
-            throw new KeyNotFoundException($"顧客（ID: {customerId}）が見つかりません。");
-        }
-        return ToDetail(customerId, request, now);
-    }
-
-    /// <inheritdoc />
-    public async Task DeleteAsync(string customerId, CancellationToken cancellationToken = default)
-    {
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = "DELETE FROM customers WHERE customer_id = $id;";
         command.Parameters.AddWithValue("$id", customerId);
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
 
     /// <inheritdoc />
-    public async Task<ReadingSessionDto> CreateReadingSessionAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken = default)
+    public async Task<ReadingSessionDto> CreateReadingSessionAsync(CreateReadingSessionRequest request)
     {
         var sessionId = Guid.NewGuid().ToString("N");
         var now = DateTimeOffset.UtcNow;
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             INSERT INTO reading_sessions (session_id, customer_id, rule_set_id, theme, question, chart_summary, reading_text, polished_text, memo, created_at)
@@ -195,17 +171,17 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
         command.Parameters.AddWithValue("$polishedText", request.PolishedText ?? "");
         command.Parameters.AddWithValue("$memo", request.Memo ?? "");
         command.Parameters.AddWithValue("$now", FormatTimestamp(now));
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-        return new ReadingSessionDto(sessionId, request.CustomerId, request.RuleSetId ?? "", request.Theme ?? "", now);
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        return new ReadingSessionDto(request.RuleSetId ?? "", request.Theme ?? "", now);
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<ReadingSessionDto>> ListReadingSessionsAsync(string customerId, int limit, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<ReadingSessionDto>> ListReadingSessionsAsync(string customerId, int limit)
     {
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
-            SELECT session_id, customer_id, rule_set_id, theme, created_at
+            SELECT rule_set_id, theme, created_at
               FROM reading_sessions
              WHERE customer_id = $customerId
              ORDER BY created_at DESC, rowid DESC
@@ -215,20 +191,18 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
         command.Parameters.AddWithValue("$limit", Math.Max(limit, 0));
 
         var sessions = new List<ReadingSessionDto>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+        while (await reader.ReadAsync().ConfigureAwait(false))
         {
             sessions.Add(new ReadingSessionDto(
                 reader.GetString(0),
                 reader.GetString(1),
-                reader.GetString(2),
-                reader.GetString(3),
-                ParseTimestamp(reader.GetString(4))));
+                ParseTimestamp(reader.GetString(2))));
         }
         return sessions;
     }
 
-    /// <summary>Binds the customer columns shared by insert and update.</summary>
+    /// <summary>Binds the customer columns of the insert.</summary>
     private static void AddCustomerValues(SqliteCommand command, CreateCustomerRequest request, DateTimeOffset now)
     {
         command.Parameters.AddWithValue("$name", request.DisplayName ?? "");
@@ -242,10 +216,6 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
         command.Parameters.AddWithValue("$memo", request.Memo ?? "");
         command.Parameters.AddWithValue("$now", FormatTimestamp(now));
     }
-
-    private static CustomerDetailDto ToDetail(string customerId, CreateCustomerRequest request, DateTimeOffset now) =>
-        new(customerId, request.DisplayName ?? "", request.Kana ?? "", request.BirthDate, request.BirthTime,
-            request.Gender, request.Contact ?? "", request.Memo ?? "", now);
 
     /// <summary>Escapes LIKE wildcards so the search text matches literally.</summary>
     private static string EscapeLike(string text) =>

@@ -15,19 +15,19 @@ namespace FortuneKit.Data.Practice;
 public interface IPracticeRepository
 {
     /// <summary>テーブルがなければ作る。</summary>
-    Task InitializeAsync(CancellationToken cancellationToken = default);
+    Task InitializeAsync();
 
     /// <summary>予約を登録する。</summary>
-    Task<AppointmentDto> CreateAppointmentAsync(CreateAppointmentRequest request, CancellationToken cancellationToken = default);
+    Task<AppointmentDto> CreateAppointmentAsync(CreateAppointmentRequest request);
 
     /// <summary>予約日時の新しい順に最大 limit 件返す。</summary>
-    Task<IReadOnlyList<AppointmentDto>> ListAppointmentsAsync(int limit, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<AppointmentDto>> ListAppointmentsAsync(int limit);
 
     /// <summary>now の月・通算の件数と売上、now 以降の予約件数を返す。</summary>
-    Task<RevenueSummaryDto> GetRevenueSummaryAsync(DateTimeOffset now, CancellationToken cancellationToken = default);
+    Task<RevenueSummaryDto> GetRevenueSummaryAsync(DateTimeOffset now);
 
     /// <summary>now の月までの months か月分の売上を古い月から順に返す。</summary>
-    Task<IReadOnlyList<MonthlyRevenueDto>> GetMonthlyRevenueAsync(DateTimeOffset now, int months, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<MonthlyRevenueDto>> GetMonthlyRevenueAsync(DateTimeOffset now, int months);
 }
 
 /// <summary>SQLite に保存する予約台帳。</summary>
@@ -39,9 +39,9 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
     public SqlitePracticeRepository(ISqliteConnectionFactory connections) => _connections = connections;
 
     /// <inheritdoc />
-    public async Task InitializeAsync(CancellationToken cancellationToken = default)
+    public async Task InitializeAsync()
     {
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             CREATE TABLE IF NOT EXISTS appointments (
@@ -57,11 +57,11 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
             );
             CREATE INDEX IF NOT EXISTS ix_appointments_scheduled ON appointments(scheduled_utc);
             """;
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
 
     /// <inheritdoc />
-    public async Task<AppointmentDto> CreateAppointmentAsync(CreateAppointmentRequest request, CancellationToken cancellationToken = default)
+    public async Task<AppointmentDto> CreateAppointmentAsync(CreateAppointmentRequest request)
     {
         var appointment = new AppointmentDto(
             Guid.NewGuid().ToString("N"),
@@ -71,7 +71,7 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
             request.Theme ?? "",
             request.Status ?? "",
             request.Memo ?? "");
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             INSERT INTO appointments (appointment_id, customer_name, scheduled_at, scheduled_utc, fee, theme, status, memo, created_at)
@@ -86,14 +86,14 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
         command.Parameters.AddWithValue("$status", appointment.Status);
         command.Parameters.AddWithValue("$memo", appointment.Memo);
         command.Parameters.AddWithValue("$createdAt", DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         return appointment;
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<AppointmentDto>> ListAppointmentsAsync(int limit, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<AppointmentDto>> ListAppointmentsAsync(int limit)
     {
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT appointment_id, customer_name, scheduled_at, fee, theme, status, memo
@@ -104,8 +104,8 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
         command.Parameters.AddWithValue("$limit", Math.Max(limit, 0));
 
         var appointments = new List<AppointmentDto>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+        while (await reader.ReadAsync().ConfigureAwait(false))
         {
             appointments.Add(new AppointmentDto(
                 reader.GetString(0),
@@ -120,10 +120,10 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
     }
 
     /// <inheritdoc />
-    public async Task<RevenueSummaryDto> GetRevenueSummaryAsync(DateTimeOffset now, CancellationToken cancellationToken = default)
+    public async Task<RevenueSummaryDto> GetRevenueSummaryAsync(DateTimeOffset now)
     {
         var monthStart = LocalMonthStart(now.LocalDateTime.Year, now.LocalDateTime.Month);
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT
@@ -138,8 +138,8 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
         command.Parameters.AddWithValue("$to", NextMonthStart(monthStart).UtcTicks);
         command.Parameters.AddWithValue("$now", now.UtcTicks);
 
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
+        await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+        await reader.ReadAsync().ConfigureAwait(false);
         return new RevenueSummaryDto(
             reader.GetInt32(0),
             reader.GetInt64(1),
@@ -149,7 +149,7 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<MonthlyRevenueDto>> GetMonthlyRevenueAsync(DateTimeOffset now, int months, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<MonthlyRevenueDto>> GetMonthlyRevenueAsync(DateTimeOffset now, int months)
     {
         var result = new List<MonthlyRevenueDto>();
         if (months <= 0)
@@ -158,7 +158,7 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
         }
 
         var currentMonth = new DateTime(now.LocalDateTime.Year, now.LocalDateTime.Month, 1);
-        await using var connection = await _connections.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _connections.OpenConnectionAsync().ConfigureAwait(false);
         for (var back = months - 1; back >= 0; back--)
         {
             var month = currentMonth.AddMonths(-back);
@@ -171,8 +171,8 @@ public sealed class SqlitePracticeRepository : IPracticeRepository
                 """;
             command.Parameters.AddWithValue("$from", start.UtcTicks);
             command.Parameters.AddWithValue("$to", NextMonthStart(start).UtcTicks);
-            await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
+            await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            await reader.ReadAsync().ConfigureAwait(false);
             result.Add(new MonthlyRevenueDto(
                 month.ToString("yyyy/MM", CultureInfo.InvariantCulture),
                 reader.GetInt32(0),

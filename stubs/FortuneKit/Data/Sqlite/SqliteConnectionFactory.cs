@@ -11,7 +11,7 @@ namespace FortuneKit.Data.Sqlite;
 public interface ISqliteConnectionFactory
 {
     /// <summary>外部キーを有効にした接続を開いて返す。呼び出し側が破棄する。</summary>
-    Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken = default);
+    Task<SqliteConnection> OpenConnectionAsync();
 }
 
 /// <summary><see cref="SqliteDataOptions.DatabasePath"/> のファイルへの接続を開く。</summary>
@@ -28,7 +28,7 @@ public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
     }
 
     /// <inheritdoc />
-    public async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken = default)
+    public async Task<SqliteConnection> OpenConnectionAsync()
     {
         var folder = Path.GetDirectoryName(_databasePath);
         if (!string.IsNullOrEmpty(folder))
@@ -39,10 +39,10 @@ public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
         var connection = new SqliteConnection(_connectionString);
         try
         {
-            await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
+            await connection.OpenAsync().ConfigureAwait(false);
             using var pragma = connection.CreateCommand();
             pragma.CommandText = "PRAGMA foreign_keys = ON;";
-            await pragma.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            await pragma.ExecuteNonQueryAsync().ConfigureAwait(false);
             return connection;
         }
         catch
