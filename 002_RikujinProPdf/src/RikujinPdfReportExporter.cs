@@ -684,7 +684,7 @@ public sealed class RikujinPdfReportExporter
                         columns.ConstantColumn(120);
                         columns.RelativeColumn();
                     });
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "お名前", request.CustomerName + " 様");
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "お名前", FormatHonorificName(request.CustomerName));
                     PdfReportComponents.AddKeyValueRow(table, ctx, "鑑定テーマ",
                         string.IsNullOrWhiteSpace(request.Theme) ? "（未設定）" : request.Theme);
                     PdfReportComponents.AddKeyValueRow(table, ctx, "使用流派", request.RuleSetName);

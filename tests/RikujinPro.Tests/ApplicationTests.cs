@@ -99,8 +99,8 @@ public sealed class ApplicationTests : IDisposable
     [Theory]
     // 元首 (katai id): 朱雀−1 螣蛇−1 貴人+1, −1 → −2.
     [InlineData("2026-09-03 12:00", null, "genshu", -2.0, -2.2, 2.0)]
-    // 渉害: 天后+1 天空−1 螣蛇−1, −1, one void −0.5 → −2.5.
-    [InlineData("2026-08-15 02:12", null, "shougai", -2.5, 1.2, 0.0)]
+    // 渉害 (己酉, four 賊, 陰 巳・未 tie): 天后+1 勾陳−1 玄武−1, −1 → −2; 婚姻 妻財 子 勾陳 −1; 出行 2−1−1 → 0.
+    [InlineData("2026-08-03 02:12", null, "shougai", -2.0, -1.0, 0.0)]
     // 占時 亥 under 月将 巳 is 返吟: 白虎 螣蛇 白虎 −3, −0.5, void −0.5 → −4; 婚姻 −1 −1 → −2; 出行 2−1−1 −2 → −2.
     [InlineData("2026-09-01 02:12", Branch.I, "hangin", -4.0, -2.0, -2.0)]
     // 占時 巳 is 伏吟, which takes no 宗門 deduction: 勾陳 白虎 螣蛇 −3, void −0.5 → −3.5; 出行 2−1−1 → 0.
@@ -204,11 +204,13 @@ public sealed class ApplicationTests : IDisposable
         Assert.Empty(same.Changes);
         Assert.Equal(["課体", "宗門（三伝の導き方）", "四課の不備", "初伝", "中伝", "末伝", "総合の用神"], same.UnchangedLabels);
         Assert.Empty(same.Readings);
-        Assert.Equal(["課体", "宗門（三伝の導き方）", "初伝", "中伝", "末伝"], diff.Changes.Select(c => c.Label));
-        Assert.Equal(("渉害課", "重審課"), (diff.PastKatai, diff.NowKatai));
-        Assert.Equal(["四課の不備", "婚姻の用神"], diff.UnchangedLabels);
+        // 08-15 (比用課 未・子・巳) holds 官鬼 at 巳, the woman's 用神; 09-01 (重審課 酉・丑・巳) holds none.
+        Assert.Equal(["課体", "宗門（三伝の導き方）", "初伝", "中伝", "末伝", "婚姻の用神"], diff.Changes.Select(c => c.Label));
+        Assert.Equal(("比用課", "重審課"), (diff.PastKatai, diff.NowKatai));
+        Assert.Equal(["四課の不備"], diff.UnchangedLabels);
         Assert.Equal("課体が重審課に切り替わりました", diff.Readings[0].Title);
-        Assert.Equal(4, diff.Readings.Count);
+        Assert.Equal(("末伝の巳（玄武）", "三伝に現れていません"), (diff.Changes[^1].Past, diff.Changes[^1].Now));
+        Assert.Equal(5, diff.Readings.Count);
     }
 
     [Fact]

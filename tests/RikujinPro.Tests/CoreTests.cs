@@ -187,4 +187,15 @@ public sealed class CoreTests
         Assert.Equal((0, Somon.Fukugin, "fukugin"), (chart.Offset, chart.Somon, chart.Katai.Value));
         Assert.Equal([Branch.Mi, Branch.Saru, Branch.Tora], chart.SanDen.Select(r => r.Branch));
     }
+
+    [Fact]
+    public void TwoZokuRows_LeaveTheKokuRowsOutOfHiyou()
+    {
+        // 2026-08-15 is 辛酉; 月将 勝光 午 over 丑 turns the plate by 5. 辛 lodges at 戌. Lessons: 卯/戌 and
+        // 申/卯 (剋), 寅/酉 and 未/寅 (賊). Only the two 賊 compete; of those only 未 matches 辛's 陰 → 比用課.
+        var chart = _calculator.Calculate(new DateTime(2026, 8, 15, 2, 12, 0), RikujinProfilePresets.Standard);
+
+        Assert.Equal((Somon.Hiyo, "hiyou"), (chart.Somon, chart.Katai.Value));
+        Assert.Equal([Branch.Hitsuji, Branch.Ne, Branch.Mi], chart.SanDen.Select(r => r.Branch));
+    }
 }

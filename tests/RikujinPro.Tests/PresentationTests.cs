@@ -218,7 +218,7 @@ public sealed class PresentationTests
     }
 
     [Fact]
-    public async Task Practice_BooksWithTheDefaultTheme_CountsRevenue_ExportsIcs_AndRunsTheBatch()
+    public async Task Practice_BooksWithNoThemeChosen_CountsRevenue_ExportsIcs_AndRunsTheBatch()
     {
         using var env = new ShellEnv();
         var shell = env.Shell;
@@ -229,7 +229,7 @@ public sealed class PresentationTests
         shell.AddAppointmentCommand.Execute(null);
 
         var booked = Assert.Single(shell.Appointments);
-        Assert.Equal(("予約 花子", "総合"), (booked.CustomerName, booked.Theme));
+        Assert.Equal(("予約 花子", ""), (booked.CustomerName, booked.Theme));
         Assert.Contains($"通算 1 件 / {8000:N0} 円", shell.RevenueSummaryText);
 
         shell.IcsFromDateText = DateTime.Today.ToString("yyyy/MM/dd");
@@ -287,15 +287,17 @@ public sealed class PresentationTests
         Assert.Equal(pack.DraftText.Length, pack.CharCount);
         Assert.Equal("試験 太郎", pack.Addressee);
 
-        pack.GreetingTemplate = "{customerName}様、ご依頼ありがとうございます。";
+        pack.GreetingTemplate = "{customerName}様、{category}のご依頼ありがとうございます。";
         pack.SaveTemplatesCommand.Execute(null);
         Assert.Equal(pack.GreetingTemplate, new JsonMailTemplateStore(Path.Combine(env.Root, "mail-templates.json")).Load().Greeting);
 
+        // A category picked after the draft was built does not relabel that draft.
+        pack.SelectedCategoryId = pack.Categories[1].Id;
         pack.ExportPdfCommand.Execute(null);
         var pdf = pack.Status.Split('\n')[^1];
         Assert.Equal(Path.Combine(env.Exports, "メール鑑定パック"), Path.GetDirectoryName(pdf));
         using var read = PdfDocument.Open(pdf);
-        Assert.Contains("試験 太郎様、ご依頼ありがとうございます。", string.Concat(read.GetPages().Select(p => p.Text)));
+        Assert.Contains($"試験 太郎様、{pack.Categories[0].Label}のご依頼ありがとうございます。", string.Concat(read.GetPages().Select(p => p.Text)));
     }
 
     [Fact]

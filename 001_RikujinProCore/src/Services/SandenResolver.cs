@@ -62,9 +62,9 @@ internal static class SandenResolver
         if (kokuCount == 0)
             return ResolveNoKoku(shika, dayStem, dayBranch, offset);
 
-        // Lower-kill indices come first, so when a later tie-break takes candidates[0], the
-        // earliest zoku row is chosen.
-        var candidates = lowerKills.Concat(upperKills).ToList();
+        // Zoku outranks koku here too: two or more lower-kill rows compete alone, and the
+        // upper-kill rows compete only when there is no zoku row.
+        var candidates = lowerKills.Count > 0 ? lowerKills : upperKills;
 
         // 1) 日干陰陽法: 相剋候補のうち口上神の陰陽が日干の陰陽と一致するものが1つなら採用。
         var yinYangFiltered = candidates

@@ -38,6 +38,8 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
     /// incoming subject to decide whether the draft is stale.
     /// </summary>
     private string _draftSubjectName = "";
+    /// <summary>The category the current DraftText was built for; ExportPdf labels the PDF with it.</summary>
+    private string _draftCategoryId = "";
 
     public MailReadingPackViewModel(Func<string, string> readingTextProvider, IMailTemplateStore templateStore, IMailReadingPdfExporter pdfExporter, IPractitionerProfileStore profileStore)
     {
@@ -146,6 +148,7 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
             // Set only after a successful build, so a failed or empty attempt keeps the previous
             // subject link.
             _draftSubjectName = _currentSubjectName;
+            _draftCategoryId = category.Id;
             var inRange = result.CharCount >= result.LowerBound && result.CharCount <= result.UpperBound;
             Status = $"「{category.Label}」のドラフトを生成しました（本文 {result.CharCount}字・目標 {TargetChars}字の{(inRange ? "範囲内" : "範囲外")}・節 {result.UsedHeadings.Count}件）。";
         }
@@ -187,7 +190,7 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
             Status = "先に「ドラフトを生成」してください。";
             return;
         }
-        var category = MailDraftBuilder.ResolveCategory(SelectedCategoryId);
+        var category = MailDraftBuilder.ResolveCategory(_draftCategoryId);
         // A blank addressee falls back to a generic honorific; otherwise surrounding whitespace is
         // trimmed before substitution.
         var name = string.IsNullOrWhiteSpace(Addressee) ? "お客様" : Addressee.Trim();

@@ -2059,7 +2059,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private string? _newAppointmentFee;
 
     [ObservableProperty]
-    private string? _newAppointmentTheme = PurposeCatalog.Labels[0];
+    private string? _newAppointmentTheme;
 
     [ObservableProperty]
     private string? _revenueSummaryText;
@@ -2082,7 +2082,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             // `DateTimeOffset` takes its offset from the parsed `DateTime`; any failure in the
             // call is reported through the catch below.
-            var dto = _createAppointment.ExecuteAsync(new CreateAppointmentRequest(displayName, new DateTimeOffset(moment), fee, NewAppointmentTheme.Trim(), "予約", "")).GetAwaiter().GetResult();
+            var dto = _createAppointment.ExecuteAsync(new CreateAppointmentRequest(displayName, new DateTimeOffset(moment), fee, NewAppointmentTheme?.Trim() ?? "", "予約", "")).GetAwaiter().GetResult();
             // The new appointment goes to the top and revenue is recomputed, so the totals include
             // it immediately.
             Appointments.Insert(0, dto);

@@ -391,8 +391,8 @@ public sealed class RikujinProToolsBuilder
     private static string YojinText(
         RikujinReadingDocument doc, string sentekiId, Gender gender)
     {
-        // An empty result gives a fixed message, but if branches exist and none sit in the three
-        // transmissions, the join below yields an empty string.
+        // An empty result gives a fixed message, and so does a list none of whose branches sit in
+        // the three transmissions.
         var yojin = RikujinDeepReadingSelector.YojinBranches(doc.Chart, sentekiId, gender);
         if (yojin.Count == 0)
         {
@@ -410,6 +410,6 @@ public sealed class RikujinProToolsBuilder
             }
         }
 
-        return string.Join("・", parts);
+        return parts.Count == 0 ? "三伝に現れていません" : string.Join("・", parts);
     }
 }
