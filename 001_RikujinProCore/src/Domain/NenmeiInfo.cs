@@ -5,12 +5,12 @@ namespace RikujinPro.Core.Domain;
 /// <para xml:lang="en">Fortune coordinates for the current year.</para>
 /// </summary>
 /// <param name="NenmeiBranch">
-/// <para xml:lang="ja">行年の地支。</para>
-/// <para xml:lang="en">行年's earthly branch.</para>
+/// <para xml:lang="ja">年命の地支。</para>
+/// <para xml:lang="en">年命's earthly branch.</para>
 /// </param>
 /// <param name="KounenBranch">
-/// <para xml:lang="ja">後年の地支。</para>
-/// <para xml:lang="en">後年's earthly branch.</para>
+/// <para xml:lang="ja">行年の地支。</para>
+/// <para xml:lang="en">行年's earthly branch.</para>
 /// </param>
 /// <param name="Age">
 /// <para xml:lang="ja">年齢。</para>

@@ -32,7 +32,7 @@ public sealed record RikujinAnalysis
     public required IReadOnlyList<string> KakukyokuIds { get; init; }
 
     /// <summary>
-    /// Age plus the 行年 and 後年 branches for the current year.
+    /// Age plus the 年命 and 行年 branches for the current year.
     /// </summary>
     public required NenmeiInfo? Nenmei { get; init; }
 }

@@ -48,21 +48,19 @@ public sealed record RikujinChart
     /// <summary>貴神順逆。</summary>
     public required bool IsKijinJunpu { get; init; }
 
-    /// <summary>
-    /// Required like every other property, with no summary of its own.
-    /// </summary>
+    /// <summary>日干の寄宮支。</summary>
     public required Branch KiguBranch { get; init; }
 
-    /// <summary>具体的支干卦。</summary>
+    /// <summary>四課。</summary>
     public required IReadOnlyList<KaRow> ShiKa { get; init; }
 
-    /// <summary>伏吟。</summary>
+    /// <summary>不備。</summary>
     public required bool IsFubi { get; init; }
 
     /// <summary>三伝（初伝・中伝・末伝）。</summary>
     public required IReadOnlyList<DenRow> SanDen { get; init; }
 
-    /// <summary>総合判定。</summary>
+    /// <summary>宗門。</summary>
     public required Somon Somon { get; init; }
 
     /// <summary>判定の根拠となったルール名。</summary>

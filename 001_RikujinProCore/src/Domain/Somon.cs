@@ -1,4 +1,4 @@
 namespace RikujinPro.Core.Domain;
 
-/// <summary>９つの総合判定。</summary>
+/// <summary>九宗門。</summary>
 public enum Somon { Zokkoku, Hiyo, Shogai, Yokoku, Bosei, Besseki, Hassen, Fukugin, Hengin }

@@ -1,7 +1,7 @@
 /*
  * Builds a RikujinAnalysis from a finished chart. It copies the chart's katai id and adds pattern
  * ids read from the chart's tenshou-by-earth map. Only when a birth date is given does it ask the
- * calendar for the birth and current effective years and place the 年命 branch from their
+ * calendar for the birth and current effective years and place the 行年 branch from their
  * difference.
  */
 namespace RikujinPro.Core.Services;
@@ -57,7 +57,7 @@ public sealed class RikujinAnalyzer : IRikujinAnalyzer
     /// <summary>
     /// Computes 年命 from the birth date and the reference moment. The birth-year branch comes from the
     /// year pillar at the birth date's noon; the 1-based year index counts effective years from birth to
-    /// the moment. The 年命 branch moves forward from 寅 for male and backward from 申 for female.
+    /// the moment. The 行年 branch moves forward from 寅 for male and backward from 申 for female.
     /// </summary>
     private NenmeiInfo ComputeNenmei(DateTime momentJst, DateOnly birthDate, bool isMale, DayBoundaryMode dayBoundary)
     {
@@ -65,17 +65,17 @@ public sealed class RikujinAnalyzer : IRikujinAnalyzer
         // of the 23:00 day-boundary switch, and a birth on the 立春 date counts in the new year only
         // if that onset falls by noon.
         var standardMoment = birthDate.ToDateTime(new TimeOnly(12, 0), DateTimeKind.Unspecified);
-        var zhi = _calendar.GetFourPillars(standardMoment, dayBoundary).Year.Branch;
+        var nenmeiBranch = _calendar.GetFourPillars(standardMoment, dayBoundary).Year.Branch;
         var birthYr = _calendar.GetEffectiveYear(standardMoment);
         var momentYr = _calendar.GetEffectiveYear(momentJst);
         // Example: effective birth year 1990 and moment year 2024 give index 35 and offset 34. A
         // moment in an effective year before the birth year gives an index of zero or less and a
         // negative offset.
-        var nineteenIndex = momentYr - birthYr + 1;   // 1-based: the birth year is index 1
-        var offset = nineteenIndex - 1;
-        var menmei = isMale
+        var age = momentYr - birthYr + 1;   // 1-based: the birth year is index 1
+        var offset = age - 1;
+        var kounenBranch = isMale
             ? BranchRelations.BranchAt(BranchRelations.Idx(Branch.Tora) + offset)   // forward from 寅 for 男
             : BranchRelations.BranchAt(BranchRelations.Idx(Branch.Saru) - offset);  // backward from 申 for 女
-        return new NenmeiInfo(zhi, menmei, nineteenIndex);
+        return new NenmeiInfo(nenmeiBranch, kounenBranch, age);
     }
 }

@@ -146,9 +146,9 @@ public sealed class RikujinCalendar : IRikujinCalendar
             var setsu = FindPreviousSetsuOrThrow(momentJst);
             var startBranch = SetsuToMonth[setsu.TermNameJa].Branch;
             var branch = BranchRelations.LiuHe(startBranch);
-            var math = _getsusho.ByBranch(branch);
+            var getsushoRow = _getsusho.ByBranch(branch);
 
-            return (math.Getsusho, math.Branch);
+            return (getsushoRow.Getsusho, getsushoRow.Branch);
         }
 
         var previousChuki = FindPreviousOrEqual(_chukiTerms, momentJst)

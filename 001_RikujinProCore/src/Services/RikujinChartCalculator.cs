@@ -55,21 +55,19 @@ public sealed class RikujinChartCalculator : IRikujinChartCalculator {
         var dayBranch = pillars.Day.Branch;
         var kigu = BranchRelations.Kigu(stem);
         // The lodging branch is both the chart's KiguBranch and the lower of the first lesson.
-        var tojoKigu = kigu;
         // Each lesson's upper is the heaven branch over its lower. The second lesson takes the
         // first upper as its lower, and lessons three and four repeat the same chain starting from
         // the day branch.
-        var tojoYubi = Tp(tojoKigu, offset);
-        var kokdaiOkinari = Tp(tojoYubi, offset);
-        var kuchinBenrei = dayBranch;
-        var tojoGenkai = Tp(kuchinBenrei, offset);
-        var kuchinDoho = Tp(tojoGenkai, offset);
+        var upper1 = Tp(kigu, offset);
+        var upper2 = Tp(upper1, offset);
+        var upper3 = Tp(dayBranch, offset);
+        var upper4 = Tp(upper3, offset);
         var ka = new List<KaPair>
         {
-            new(tojoYubi, tojoKigu),
-            new(kokdaiOkinari, tojoYubi),
-            new(tojoGenkai, kuchinBenrei),
-            new(kuchinDoho, tojoGenkai),
+            new(upper1, kigu),
+            new(upper2, upper1),
+            new(upper3, dayBranch),
+            new(upper4, upper3),
         };
 
         // Any repeated upper makes this true, even when the lowers all differ.
@@ -86,9 +84,9 @@ public sealed class RikujinChartCalculator : IRikujinChartCalculator {
         // The earth position is found by rotating back by the offset. With offset 7 and the noble
         // at index 9, it lands on earth index 2.
         var kijinEarthPos = TpInverse(kijinBranch, offset);
-        // The earth position alone decides placement direction: forward when IsYangSangBranch
+        // The earth position alone decides placement direction: forward when IsJunpuPosition
         // holds, reverse otherwise.
-        var isJunpu = IsYangSangBranch(kijinEarthPos);
+        var isJunpu = IsJunpuPosition(kijinEarthPos);
         var tenshouByEarth = BuildTenshouByEarth(kijinEarthPos, isJunpu);
 
         // 5b. 旬空・神殺
@@ -118,14 +116,14 @@ public sealed class RikujinChartCalculator : IRikujinChartCalculator {
         }
 
         // 7. 三伝(宗門判定)
-        var sanden = SandenResolver.Resolve(ka, stem, dayBranch, offset, profile.Shogai);
+        var sandenResult = SandenResolver.Resolve(ka, stem, dayBranch, offset, profile.Shogai);
 
         // 8. 三伝行(旬空表示・六親・遁干)
         var sanDen = new List<DenRow>
         {
-            BuildDenRow(1, sanden.Sho, offset, tenshouByEarth, stem, pillars.Day, kuBo),
-            BuildDenRow(2, sanden.Chu, offset, tenshouByEarth, stem, pillars.Day, kuBo),
-            BuildDenRow(3, sanden.Matsu, offset, tenshouByEarth, stem, pillars.Day, kuBo),
+            BuildDenRow(1, sandenResult.Sho, offset, tenshouByEarth, stem, pillars.Day, kuBo),
+            BuildDenRow(2, sandenResult.Chu, offset, tenshouByEarth, stem, pillars.Day, kuBo),
+            BuildDenRow(3, sandenResult.Matsu, offset, tenshouByEarth, stem, pillars.Day, kuBo),
         };
 
         // 9. チャート結果を組み立て
@@ -147,9 +145,9 @@ public sealed class RikujinChartCalculator : IRikujinChartCalculator {
             ShiKa = shika,
             IsFubi = isFubi,
             SanDen = sanDen,
-            Somon = sanden.Somon,
-            SomonReason = sanden.Reason,
-            Katai = new KataiId(sanden.KataiId),
+            Somon = sandenResult.Somon,
+            SomonReason = sandenResult.Reason,
+            Katai = new KataiId(sandenResult.KataiId),
             KuBo = kuBo,
             Shinsatsu = shinsatsu,
         };
@@ -172,7 +170,7 @@ public sealed class RikujinChartCalculator : IRikujinChartCalculator {
     /// <summary>
     /// This is true for enum values up to Tatsu plus I, which gives forward placement.
     /// </summary>
-    private static bool IsYangSangBranch(Branch branch) =>
+    private static bool IsJunpuPosition(Branch branch) =>
         branch is <= Branch.Tatsu or Branch.I;
 
     /// <summary>貴人の地盤位置から十二天将を順布/逆布で地盤位置ごとに埋める。</summary>
@@ -283,15 +281,15 @@ public sealed class RikujinChartCalculator : IRikujinChartCalculator {
         // gives stem 0 and index 5 gives 9.
         var sexStart = day.SexagenaryIndex() - (day.SexagenaryIndex() % 10);
         var branchGroup = sexStart % 12;
-        var stemEarth = Mod(BranchRelations.Idx(branch) - branchGroup, 12);
+        var stemIndex = Mod(BranchRelations.Idx(branch) - branchGroup, 12);
         // Distances 10 and 11 are exactly the branches ComputeKuBo returns, so void branches never
         // get a stem.
-        if (stemEarth >= 10)
+        if (stemIndex >= 10)
         {
             return null; // 無
         }
 
-        return (Stem)stemEarth;
+        return (Stem)stemIndex;
     }
 
     /// <summary>神殺: 日支を基準に駅馬・桃花・華蓋・劫殺 + 旬空</summary>

@@ -83,9 +83,9 @@ internal static class SandenResolver
         int winner = ResolveShogaiWinner(yinYangFiltered.Count > 0 ? yinYangFiltered : candidates, shika, dayStem, offset, shogaiMethod);
         // The winner comes from the yin-yang-matched subset when it has two or more members, or
         // from every candidate when none match. Only its upper is used for the chain.
-        var upper2 = shika[winner].Upper;
-        return Chain(upper2, offset, Somon.Shogai, "shougai",
-            $"複数の剋の候補が日干との陰陽で1つに絞れないため、渉害法で{KanjiText.ToKanji(upper2)}を発用します。");
+        var winnerUpper = shika[winner].Upper;
+        return Chain(winnerUpper, offset, Somon.Shogai, "shougai",
+            $"複数の剋の候補が日干との陰陽で1つに絞れないため、渉害法で{KanjiText.ToKanji(winnerUpper)}を発用します。");
     }
 
     private static SandenResult ResolveNoKoku(IReadOnlyList<KaPair> shika, Stem dayStem, Branch dayBranch, int offset)
@@ -172,22 +172,22 @@ internal static class SandenResolver
 
         if (isYang)
         {
-            var base_ = BranchRelations.BranchAt(BranchRelations.Idx(Branch.Tori) + offset);
-            return new SandenResult(base_, ka2, ka0, Somon.Bosei, "bousei",
+            var yangSho = BranchRelations.BranchAt(BranchRelations.Idx(Branch.Tori) + offset);
+            return new SandenResult(yangSho, ka2, ka0, Somon.Bosei, "bousei",
                 $"四課の上下にも日干との間にも相剋が無く、四課がすべて相異なるため昴星法（虎視転蓬課・陽日）で" +
-                $"地盤酉の上神{KanjiText.ToKanji(base_)}を初伝とします。中伝は支上神{KanjiText.ToKanji(ka2)}、末伝は干上神{KanjiText.ToKanji(ka0)}です。");
+                $"地盤酉の上神{KanjiText.ToKanji(yangSho)}を初伝とします。中伝は支上神{KanjiText.ToKanji(ka2)}、末伝は干上神{KanjiText.ToKanji(ka0)}です。");
         }
 
-        var base2 = BranchRelations.BranchAt(BranchRelations.Idx(Branch.Tori) - offset);
-        return new SandenResult(base2, ka0, ka2, Somon.Bosei, "bousei",
+        var yinSho = BranchRelations.BranchAt(BranchRelations.Idx(Branch.Tori) - offset);
+        return new SandenResult(yinSho, ka0, ka2, Somon.Bosei, "bousei",
             $"四課の上下にも日干との間にも相剋が無く、四課がすべて相異なるため昴星法（冬蛇掩目課・陰日）で" +
-            $"天盤酉の下神{KanjiText.ToKanji(base2)}を初伝とします。中伝は干上神{KanjiText.ToKanji(ka0)}、末伝は支上神{KanjiText.ToKanji(ka2)}です。");
+            $"天盤酉の下神{KanjiText.ToKanji(yinSho)}を初伝とします。中伝は干上神{KanjiText.ToKanji(ka0)}、末伝は支上神{KanjiText.ToKanji(ka2)}です。");
     }
 
     private static SandenResult ResolveBesseki(IReadOnlyList<KaPair> shika, Stem dayStem, Branch dayBranch, int offset)
     {
         var ka0 = shika[0].Upper;
-        Branch renso;
+        Branch sho;
         string reason;
 
         if (BranchRelations.IsYangStem(dayStem))
@@ -195,20 +195,20 @@ internal static class SandenResolver
             // On a yang day, the Kigu of the GouStem partner of the day stem is shifted by the
             // plate offset to give sho.
             var kigu = BranchRelations.Kigu(BranchRelations.GouStem(dayStem));
-            renso = BranchRelations.BranchAt(BranchRelations.Idx(kigu) + offset);
+            sho = BranchRelations.BranchAt(BranchRelations.Idx(kigu) + offset);
             reason = $"四課が実質三課（不備）で相剋・遥剋も無いため別責法（陽日）で、日干の干合先の寄宮支{KanjiText.ToKanji(kigu)}の" +
-                     $"天盤支{KanjiText.ToKanji(renso)}を初伝とします。";
+                     $"天盤支{KanjiText.ToKanji(sho)}を初伝とします。";
         }
         else
         {
             // On a yin day, sho is the day branch advanced by 4 positions, whatever the offset is.
-            renso = BranchRelations.BranchAt(BranchRelations.Idx(dayBranch) + 4);
+            sho = BranchRelations.BranchAt(BranchRelations.Idx(dayBranch) + 4);
             reason = $"四課が実質三課（不備）で相剋・遥剋も無いため別責法（陰日）で、日支の三合方向に4つ進めた" +
-                     $"{KanjiText.ToKanji(renso)}を初伝とします。";
+                     $"{KanjiText.ToKanji(sho)}を初伝とします。";
         }
 
         // Besseki uses the lesson-0 upper for both chu and matsu.
-        return new SandenResult(renso, ka0, ka0, Somon.Besseki, "bessaku", reason);
+        return new SandenResult(sho, ka0, ka0, Somon.Besseki, "bessaku", reason);
     }
 
     private static SandenResult ResolveHassen(IReadOnlyList<KaPair> shika, Stem dayStem, int offset)
@@ -299,20 +299,20 @@ internal static class SandenResolver
             var normal = ResolveNormal(shika, dayStem, dayBranch, offset, shogaiMethod);
             // Only the Sho of the normal result is kept; chu and matsu are rebuilt by applying
             // Chong twice.
-            var shou = BranchRelations.Chong(normal.Sho);
-            var sa = BranchRelations.Chong(shou);
-            return new SandenResult(normal.Sho, shou, sa, Somon.Hengin, "hangin",
+            var chu = BranchRelations.Chong(normal.Sho);
+            var matsu = BranchRelations.Chong(chu);
+            return new SandenResult(normal.Sho, chu, matsu, Somon.Hengin, "hangin",
                 $"占時と月将が対冲（返吟）で四課に剋があるため、賊剋法と同じ優先順位で{KanjiText.ToKanji(normal.Sho)}を初伝（無依課）とし、" +
-                $"中伝は初伝の対冲{KanjiText.ToKanji(shou)}、末伝は中伝の対冲{KanjiText.ToKanji(sa)}とします。");
+                $"中伝は初伝の対冲{KanjiText.ToKanji(chu)}、末伝は中伝の対冲{KanjiText.ToKanji(matsu)}とします。");
         }
 
         // 剋が無い場合は駅馬を初伝・支上神を中伝・干上神を末伝とする（井欄の特殊処理は搭載しない）。
         var eki = BranchRelations.Ekiba(dayBranch);
         var ka2 = shika[2].Upper;
-        var ka4 = shika[0].Upper;
-        return new SandenResult(eki, ka2, ka4, Somon.Hengin, "hangin",
+        var ka0 = shika[0].Upper;
+        return new SandenResult(eki, ka2, ka0, Somon.Hengin, "hangin",
             $"占時と月将が対冲（返吟）で四課に剋が無いため、日支の駅馬{KanjiText.ToKanji(eki)}を初伝とし、" +
-            $"中伝は支上神{KanjiText.ToKanji(ka2)}、末伝は干上神{KanjiText.ToKanji(ka4)}とします（井欄の特殊処理は搭載せず通常の返吟処理に含める）。");
+            $"中伝は支上神{KanjiText.ToKanji(ka2)}、末伝は干上神{KanjiText.ToKanji(ka0)}とします（井欄の特殊処理は搭載せず通常の返吟処理に含める）。");
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
 namespace RikujinPro.Rulesets;
 
-/// <summary>障害式用神の選択。</summary>
+/// <summary>渉害法の選択。</summary>
 public enum ShogaiMethod { Shinsen, Kojo, Mokou, Kizai }
