@@ -70,7 +70,7 @@ namespace RikujinPro.Text.Library
         private static List<PremiumReadingEntry> BuildEntries() => new()
         {
             // ==========================================================
-            // 九宗門 × 発端
+            // 九宗門 × 発端・経過・結末
             // ==========================================================
             new PremiumReadingEntry("九宗門×読み筋", "so-zokkoku-shoden",
                 "賊剋法の発端の読み",

@@ -1,8 +1,8 @@
 namespace RikujinPro.Text.Models;
 
-/// <summary>形態エントリ。</summary>
-/// <param name="Id">形態ID。</param>
-/// <param name="Name">形態名。</param>
-/// <param name="Method">方式。</param>
-/// <param name="Meaning">形態の意味。</param>
+/// <summary>課体エントリ。</summary>
+/// <param name="Id">課体ID。</param>
+/// <param name="Name">課体名。</param>
+/// <param name="Method">課体を導く方式。</param>
+/// <param name="Meaning">課体の意味。</param>
 public sealed record KataiEntry(string Id, string Name, string Method, string Meaning);

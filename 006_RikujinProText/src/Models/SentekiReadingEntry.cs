@@ -1,4 +1,4 @@
 namespace RikujinPro.Text.Models;
 
-/// <summary>先天的判断リードエントリ。</summary>
+/// <summary>占的別の結論文エントリ。</summary>
 public sealed record SentekiReadingEntry(string Theme, string Level, string Text);
