@@ -102,7 +102,7 @@ internal static class OfficeCli
         {
             // A missing or non-numeric --family-count defaults to 6 before
             // FamilyMatrixLimits.Clamp bounds it.
-            var count = FamilyMatrixLimits.Clamp(int.TryParse(arg("--family-count"), out var c) ? c : 6);
+            var count = FamilyMatrixLimits.Clamp(int.TryParse(arg("--family-count"), out var c) ? c : FamilyMatrixLimits.DefaultMembers);
             // LoadCustomers reads one page of at most 500 customers, so only those can be
             // selected.
             var customers = LoadCustomers(provider);
@@ -317,14 +317,14 @@ internal static class OfficeCli
             var practitioner = Practitioner(provider);
 
             var letters = new List<FollowUpLetterInput>();
-            var customersWithoutDate = new List<string>();
+            var customersWithoutName = new List<string>();
             foreach (var c in customers)
             {
-                // A customer with a blank display name is recorded by ID in customersWithoutDate
+                // A customer with a blank display name is recorded by ID in customersWithoutName
                 // and gets no letter.
                 if (string.IsNullOrWhiteSpace(c.DisplayName))
                 {
-                    customersWithoutDate.Add(c.CustomerId);
+                    customersWithoutName.Add(c.CustomerId);
                     continue;
                 }
 
@@ -337,29 +337,29 @@ internal static class OfficeCli
                     continue;
                 }
 
-                string gs;
+                string currentStatusLine;
                 // A failure for one customer replaces that customer's summary with a fixed message
                 // instead of aborting the whole export.
                 try
                 {
                     // The current chart is cast at 12:00 on the target date, for the general
                     // purpose, with the customer's birth date and gender.
-                    var genzai = composer.Compose(new RikujinReadingRequest(c.DisplayName, c.CustomerId, target.ToDateTime(new TimeOnly(12, 0)), profile, "general", null, birth, c.Gender));
-                    var snap = cockpitBuilder.Build(genzai, profile);
+                    var doc = composer.Compose(new RikujinReadingRequest(c.DisplayName, c.CustomerId, target.ToDateTime(new TimeOnly(12, 0)), profile, "general", null, birth, c.Gender));
+                    var snap = cockpitBuilder.Build(doc, profile);
                     // Three snapshot lines joined with \n make up the current-chart summary in the
                     // letter.
-                    gs = $"{snap.GetsushoLine}\n{snap.KataiLine}\n{snap.NenmeiLine}";
+                    currentStatusLine = $"{snap.GetsushoLine}\n{snap.KataiLine}\n{snap.NenmeiLine}";
                 }
                 catch
                 {
-                    gs = "現在の課式を算出できませんでした。";
+                    currentStatusLine = "現在の課式を算出できませんでした。";
                 }
 
                 // For follow-up letters the category placeholder is always これからの転機.
                 string Fill(string t) => t
                     .Replace("{customerName}", c.DisplayName, StringComparison.Ordinal)
                     .Replace("{category}", "これからの転機", StringComparison.Ordinal);
-                letters.Add(new FollowUpLetterInput(c.CustomerId, c.DisplayName, gs, events, Fill(template.Greeting), Fill(template.Closing)));
+                letters.Add(new FollowUpLetterInput(c.CustomerId, c.DisplayName, currentStatusLine, events, Fill(template.Greeting), Fill(template.Closing)));
             }
 
             var directory = Path.GetFullPath(outputDirectory);
@@ -369,7 +369,7 @@ internal static class OfficeCli
                 months,
                 customers.Count,
                 letters,
-                customersWithoutDate,
+                customersWithoutName,
                 template.Disclaimer,
                 directory,
                 practitioner,

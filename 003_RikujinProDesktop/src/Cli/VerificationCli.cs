@@ -79,7 +79,7 @@ internal static class VerificationCli
                 Kakukyoku = doc.KataiSection.Kakukyoku.Select(k => k.Name).ToList(),
                 Nenmei = doc.Nenmei is { } n
                     ? $"{n.NenmeiBranchKanji}/{n.KounenBranchKanji}/虚歳{n.Age}"
-                    : (string?)null,
+                    : null,
                 RisshikiStepCount = doc.RisshikiNav.Steps.Count,
                 SentekiCount = doc.Senteki.Count,
                 AiSummaryLength = doc.AiSummary.Length,
@@ -90,7 +90,7 @@ internal static class VerificationCli
         // Lock state and nav count are captured before any intake field is set, so StartupIsLocked
         // and StartupNavCount show the shell as resolved, not after the reading.
         var locked = shell.IsLocked;
-        var visible = shell.NavItems.Count;
+        var startupNavCount = shell.NavItems.Count;
         shell.IntakeDisplayName = "サンプル 太郎";
         shell.IntakeMomentDateText = "2026/09/01";
         shell.IntakeMomentTimeText = "02:12";
@@ -110,7 +110,7 @@ internal static class VerificationCli
             LicenseState = shell.LicenseState,
             IsTrialAtStartup = shell.IsTrial,
             StartupIsLocked = locked,
-            StartupNavCount = visible,
+            StartupNavCount = startupNavCount,
             NavCount = shell.NavItems.Count,
             NavScreens = string.Join("/", shell.NavItems.Select(n => n.Screen)),
             IsPremiumEdition = shell.IsPremiumEdition,

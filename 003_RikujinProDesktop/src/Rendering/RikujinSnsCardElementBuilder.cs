@@ -170,9 +170,9 @@ public static class RikujinSnsCardElementBuilder
             }
             var header = new[] { "日付", "日柱", "月将", "昼貴人", "夜貴人" };
             // The headers occupy row 0, so day i goes in row i + 1.
-            for (var c0 = 0; c0 < header.Length; c0++)
+            for (var col = 0; col < header.Length; col++)
             {
-                AddCell(grid, 0, c0, header[c0], w * 0.03, muted, TextAlignment.Center);
+                AddCell(grid, 0, col, header[col], w * 0.03, muted, TextAlignment.Center);
             }
             for (var i = 0; i < c.Week.Count; i++)
             {
