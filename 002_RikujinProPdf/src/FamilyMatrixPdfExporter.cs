@@ -42,7 +42,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
 
         // The member count is checked before the output directory, so a bad count is reported even
         // when the directory is also missing.
-        if (request.Members.Count < 2 || request.Members.Count > 6)
+        if (request.Members.Count < FamilyMatrixLimits.MinMembers || request.Members.Count > FamilyMatrixLimits.MaxMembers)
         {
             throw new ArgumentException("家族の人数は2〜6名です。", nameof(request));
         }
@@ -98,8 +98,8 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
         }
         var lo = Math.Min(a, b);
         var hi = Math.Max(a, b);
-        var p = request.Pairs.FirstOrDefault(p => p.IndexA == lo && p.IndexB == hi);
-        return p?.Relation ?? "";
+        var pair = request.Pairs.FirstOrDefault(p => p.IndexA == lo && p.IndexB == hi);
+        return pair?.Relation ?? "";
     }
 
     /// <summary>

@@ -114,10 +114,10 @@ public sealed class FollowUpCenterPdfExporter : IFollowUpCenterPdfExporter
                     // differ in date or title stay as separate rows.
                     var all = request.Letters.SelectMany(l => l.Events).ToList();
                     // 月将切替の日は全員共通でまとめ、誕生日は顧客ごとに1行ずつ出す
-                    var groups = all.Where(e => e.Kind == "月将切替")
+                    var groups = all.Where(e => e.Kind == RikujinFollowUpKinds.GetsushoSwitch)
                         .GroupBy(e => (e.Date, e.Kind, e.Title))
                         .Select(g => (Date: g.Key.Date, Name: $"全員共通（{g.Count()}名）", Kind: g.Key.Kind, Title: g.Key.Title));
-                    var singles = all.Where(e => e.Kind != "月将切替").Select(e => (e.Date, Name: e.CustomerName, e.Kind, e.Title));
+                    var singles = all.Where(e => e.Kind != RikujinFollowUpKinds.GetsushoSwitch).Select(e => (e.Date, Name: e.CustomerName, e.Kind, e.Title));
                     // Rows sort by date first, then by name compared ordinally. On a shared date,
                     // a common row and a birthday row are ordered by the code points of their name
                     // strings.

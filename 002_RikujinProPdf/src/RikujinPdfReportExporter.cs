@@ -106,7 +106,7 @@ public sealed class RikujinPdfReportExporter
     private static bool IsCompleteRequest(ReportExportRequest request) =>
         request.Kind == ReportExportKind.RisshikiGuide &&
         request.SummaryLines is { Count: > 0 } lines &&
-        lines.Any(l => l.Group == "完全鑑定書");
+        lines.Any(l => l.Group == RikujinPro.Application.Readings.RikujinCompleteReportBuilder.KindMarkerGroup);
 
     /// <summary>
     /// Does all work synchronously and returns an already completed task; the token is checked

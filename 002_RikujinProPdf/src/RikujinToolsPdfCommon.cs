@@ -87,7 +87,7 @@ internal static class RikujinToolsPdfCommon
     {
         // Keeps the text descriptor so the optional weight and colour below apply to this same
         // text span.
-        var text_block = table.Cell()
+        var textBlock = table.Cell()
             .Background(bg)
             .BorderBottom(0.7f)
             .BorderColor(p.Line)
@@ -96,12 +96,12 @@ internal static class RikujinToolsPdfCommon
             .FontSize(size);
         if (bold)
         {
-            text_block.SemiBold();
+            textBlock.SemiBold();
         }
 
         if (color is not null)
         {
-            text_block.FontColor(color);
+            textBlock.FontColor(color);
         }
     }
 
