@@ -36,9 +36,9 @@ public sealed class RikujinFamilyMatrixBuilder(IRikujinCompatibilityComposer com
     {
         // The count check runs before the list is cut to six, so seven people pass and the seventh
         // is dropped.
-        if (people.Count < 2)
-            throw new ArgumentException($"家族相性には{2}名以上が必要です。", nameof(people));
-        people = people.Take(6).ToList();
+        if (people.Count < FamilyMatrixLimits.MinMembers)
+            throw new ArgumentException($"家族相性には{FamilyMatrixLimits.MinMembers}名以上が必要です。", nameof(people));
+        people = people.Take(FamilyMatrixLimits.MaxMembers).ToList();
 
         var members = new FamilyMatrixMember[people.Count];
         var pairs = new List<FamilyMatrixPair>();

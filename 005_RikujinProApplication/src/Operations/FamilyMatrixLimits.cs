@@ -4,7 +4,7 @@
  */
 namespace RikujinPro.Application.Operations;
 
-/// <summary>6人相談モード（家族・チーム判断マトリクス、§8.19）の人数の定数（§8.19.10）。人数は最大6人・6.2。</summary>
+/// <summary>6人相談モード（家族・チーム判断マトリクス）の人数の定数。人数は最大6人。</summary>
 public static class FamilyMatrixLimits
 {
     public const int MinMembers = 2;

@@ -51,7 +51,7 @@ public static class IcsCalendarBuilder
 
         Write("BEGIN:VCALENDAR");
         Write("VERSION:2.0");
-        Write("PRODID:-//DaltaRio//RikujinPro//JA");
+        Write($"PRODID:{ProductId}");
         Write("CALSCALE:GREGORIAN");
 
         foreach (var appt in within)

@@ -1,10 +1,9 @@
 namespace RikujinPro.Application.Operations;
 
-/// <summary>月命（月盤）の専門家向けディープ解説（課題1042）。
-/// 生年月から月建を導出し「この月に必要な作用の線」を分析する。</summary>
+/// <summary>月ごとの三伝の1行（位置・支・天将・六親・旬空と読み）。</summary>
 public sealed record MonthlyDeepDen(
     string Position, string Branch, string Tenshou, string Rokushin, bool IsKuBo,
     string BranchReading, string RokushinReading);
 
-/// <summary>月盤と原命盤の関係（開運/停止/試練/調整。三位一体 Rule 9）。</summary>
+/// <summary>月ごとの占的別の吉凶（占的名と段階）。</summary>
 public sealed record MonthlyDeepSenteki(string Label, string Level);

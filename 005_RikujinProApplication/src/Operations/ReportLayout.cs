@@ -7,14 +7,14 @@ using System.Text.Json;
 
 namespace RikujinPro.Application.Operations;
 
-/// <summary>試作①: 鑑定 PDF の章立て設定。章の表示順＝この設定の順。標準版・プロ版それぞれ独立に編集できる。</summary>
+/// <summary>鑑定 PDF の章立て設定。章の表示順＝この設定の順。標準版・プロ版それぞれ独立に編集できる。</summary>
 public sealed record ReportLayoutSettings(
     IReadOnlyList<ReportChapterSetting> StandardChapters,
     IReadOnlyList<ReportChapterSetting> CompleteChapters,
     string CustomChapterTitle,
     string CustomChapterBody);
 
-/// <summary>試作①: 鑑定設定を PC に保存する場所。</summary>
+/// <summary>鑑定設定を PC に保存する場所。</summary>
 public sealed class JsonReportLayoutStore : IReportLayoutStore
 {
     /// <summary>

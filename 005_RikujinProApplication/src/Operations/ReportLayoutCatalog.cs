@@ -9,7 +9,7 @@
  */
 namespace RikujinPro.Application.Operations;
 
-/// <summary>試作①: 鑑定 PDF の章一覧（画面の項目リストと PDF レンダラーの唯一の対応表）。</summary>
+/// <summary>鑑定 PDF の章一覧（画面の項目リストと PDF レンダラーの唯一の対応表）。</summary>
 public sealed record ReportChapterInfo(string Key, string DisplayName, string Description);
 
 /// <summary>
@@ -29,7 +29,7 @@ public static class ReportLayoutCatalog
         "",
         "");
 
-    /// <summary>標準鑑定（§7.5 標準版相当）の章一覧。順序＝既定の表示順。章キーはレンダラーの switch と一致させる。</summary>
+    /// <summary>標準鑑定（標準版相当）の章一覧。順序＝既定の表示順。章キーはレンダラーの switch と一致させる。</summary>
     public static IReadOnlyList<ReportChapterInfo> StandardChapters { get; } =
     [
         new ReportChapterInfo("basic-info", "基本情報と計算条件", "お名前・鑑定テーマ・使用流派・作成日と、六壬の概説"),
@@ -50,7 +50,7 @@ public static class ReportLayoutCatalog
         new ReportChapterInfo("glossary", "用語解説", "本書で使う六壬用語の意味"),
     ];
 
-    /// <summary>完全版（プロ版・§7.5 フル版相当）の章一覧。標準鑑定より深い展開の章を含む。</summary>
+    /// <summary>完全版（プロ版・フル版相当）の章一覧。標準鑑定より深い展開の章を含む。</summary>
     public static IReadOnlyList<ReportChapterInfo> CompleteChapters { get; } =
     [
         new ReportChapterInfo("overview", "課式の概要", "四柱・月将・占時・寄宮・貴人・宗門・課体・旬空・採用流派"),

@@ -9,7 +9,7 @@ using RikujinPro.Rulesets;
 
 namespace RikujinPro.Application.Operations;
 
-/// <summary>7/8/46 図盤コックピット（§8.5.6）用の主要結果スナップショット。
+/// <summary>図盤コックピット用の主要結果スナップショット。
 /// <see cref="RikujinCockpitSnapshotBuilder"/> が <see cref="RikujinReadingDocument"/> から片側ごとに構築する。</summary>
 public sealed record RikujinCockpitSnapshot(
     string SummaryLine,
@@ -21,7 +21,7 @@ public sealed record RikujinCockpitSnapshot(
     string NenmeiLine,
     string NextSwitchLine);
 
-/// <summary>1 片（点灯側・対向側）ぶんのコックピットスナップショットを組み立てる（§8.5.6）。</summary>
+/// <summary>1 片（点灯側・対向側）ぶんのコックピットスナップショットを組み立てる。</summary>
 public sealed class RikujinCockpitSnapshotBuilder
 {
     private readonly RikujinProToolsBuilder _tools;

@@ -7,7 +7,6 @@
  */
 using RikujinPro.Application.Readings;
 using RikujinPro.Text;
-using RikujinPro.Text.Models;
 
 namespace RikujinPro.Application.Operations;
 
@@ -93,17 +92,17 @@ public static class RikujinLecturerKitContentBuilder
         // 600,000,000 ticks make one minute, so the seed is the moment's whole minutes modulo
         // 1,000,003, which always fits an int; each quiz then adds its own number so the questions
         // shuffle differently.
-        int offset = (int)(doc.Chart.Moment.Ticks / 600_000_000L % 1_000_003L);
+        int seed = (int)(doc.Chart.Moment.Ticks / 600_000_000L % 1_000_003L);
 
         var quizzes = new List<LecturerKitQuizDto>
         {
-            new("1", "この課式の月将は？", MakeChoices(getsu, GetsushoBranchTable, offset + 1), getsu, $"直近の{doc.Chart.SolarTerm.TermName}を基準に決まる月将は{getsu}です。"),
-            new("2", "日干（" + RikujinTextKeys.ToKanji(doc.Chart.Pillars.Day.Stem) + "）の寄宮支は？", MakeChoices(ov.KiguBranchKanji, Branches, offset + 2), ov.KiguBranchKanji, $"十干寄宮の表で日干{RikujinTextKeys.ToKanji(doc.Chart.Pillars.Day.Stem)}の寄宮は{ov.KiguBranchKanji}です。四課の第一課の起点になります。"),
-            new("3", "三伝の初伝（発端）の支は？", MakeChoices(first.BranchKanji, Branches, offset + 3), first.BranchKanji, $"{ov.SomonMethodName}で導かれた初伝は{first.BranchKanji}（{first.TenshouName}）です。"),
-            new("4", "この課式の課体は？", MakeChoices(ov.Katai.Name, kataiNames, offset + 4), ov.Katai.Name, $"課体は{ov.Katai.Name}（{ov.Katai.Method}）です。"),
-            new("5", "初伝に乗る十二天将は？", MakeChoices(first.TenshouName, tenshouNames, offset + 5), first.TenshouName, $"貴人を{ov.KijinBranchKanji}に置き{ov.JunpuGyakuFuLabel}で配ると、初伝{first.BranchKanji}には{first.TenshouName}が乗ります。"),
-            new("6", ov.DayNightLabel + "（占時" + ov.SenJiKanji + "）が乗る支は？", MakeChoices(ov.KijinBranchKanji, Branches, offset + 6), ov.KijinBranchKanji, $"占時{ov.SenJiKanji}では{ov.DayNightLabel}を用い、貴人の乗る支は{ov.KijinBranchKanji}です。"),
-            new("7", "末伝の六親（日干から見た関係）は？", MakeChoices(last.RokushinLabel, Rokushin, offset + 7), last.RokushinLabel, $"末伝{last.BranchKanji}は日干から見て{last.RokushinLabel}にあたります。"),
+            new("1", "この課式の月将は？", MakeChoices(getsu, GetsushoBranchTable, seed + 1), getsu, $"直近の{doc.Chart.SolarTerm.TermName}を基準に決まる月将は{getsu}です。"),
+            new("2", "日干（" + RikujinTextKeys.ToKanji(doc.Chart.Pillars.Day.Stem) + "）の寄宮支は？", MakeChoices(ov.KiguBranchKanji, Branches, seed + 2), ov.KiguBranchKanji, $"十干寄宮の表で日干{RikujinTextKeys.ToKanji(doc.Chart.Pillars.Day.Stem)}の寄宮は{ov.KiguBranchKanji}です。四課の第一課の起点になります。"),
+            new("3", "三伝の初伝（発端）の支は？", MakeChoices(first.BranchKanji, Branches, seed + 3), first.BranchKanji, $"{ov.SomonMethodName}で導かれた初伝は{first.BranchKanji}（{first.TenshouName}）です。"),
+            new("4", "この課式の課体は？", MakeChoices(ov.Katai.Name, kataiNames, seed + 4), ov.Katai.Name, $"課体は{ov.Katai.Name}（{ov.Katai.Method}）です。"),
+            new("5", "初伝に乗る十二天将は？", MakeChoices(first.TenshouName, tenshouNames, seed + 5), first.TenshouName, $"貴人を{ov.KijinBranchKanji}に置き{ov.JunpuGyakuFuLabel}で配ると、初伝{first.BranchKanji}には{first.TenshouName}が乗ります。"),
+            new("6", ov.DayNightLabel + "（占時" + ov.SenJiKanji + "）が乗る支は？", MakeChoices(ov.KijinBranchKanji, Branches, seed + 6), ov.KijinBranchKanji, $"占時{ov.SenJiKanji}では{ov.DayNightLabel}を用い、貴人の乗る支は{ov.KijinBranchKanji}です。"),
+            new("7", "末伝の六親（日干から見た関係）は？", MakeChoices(last.RokushinLabel, Rokushin, seed + 7), last.RokushinLabel, $"末伝{last.BranchKanji}は日干から見て{last.RokushinLabel}にあたります。"),
         };
 
         // Beginners get only the first four quizzes: month general, lodging branch, first

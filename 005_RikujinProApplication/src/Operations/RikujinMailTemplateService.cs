@@ -33,8 +33,7 @@ public sealed class JsonMailTemplateStore : IMailTemplateStore
         try
         {
             if (!File.Exists(_path)) return MailTemplateSet.Default;
-            var t = JsonSerializer.Deserialize<MailTemplateSet>(File.ReadAllText(_path), Options);
-            return t ?? MailTemplateSet.Default;
+            return JsonSerializer.Deserialize<MailTemplateSet>(File.ReadAllText(_path), Options) ?? MailTemplateSet.Default;
         }
         catch { return MailTemplateSet.Default; }
     }

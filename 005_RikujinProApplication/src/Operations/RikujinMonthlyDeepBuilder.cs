@@ -31,7 +31,7 @@ public sealed class RikujinMonthlyDeepBuilder
         RikujinProfile profile,
         int year,
         string displayName,
-        string sentekiId = "general",
+        string sentekiId = RikujinSentekiIds.General,
         DateOnly? birthDate = null,
         Gender gender = default)
     {

@@ -8,6 +8,7 @@
  * the caller gets both lists in one Summary.
  */
 using FortuneKit.Application.Operations;
+using RikujinPro.Application.Readings;
 using RikujinPro.Rulesets;
 
 namespace RikujinPro.Application.Operations;
@@ -96,7 +97,7 @@ public sealed class RikujinPremiumBatchRunner
                         }
                         case PremiumBatchKind.Diff:
                         {
-                            var data = tools.BuildDiff(profile, t.DisplayName, diffPast, now, "general", t.BirthDate, t.Gender);
+                            var data = tools.BuildDiff(profile, t.DisplayName, diffPast, now, RikujinSentekiIds.General, t.BirthDate, t.Gender);
                             var r = diff.Export(new RikujinDiffReportPdfRequest(
                                 t.DisplayName, "総合", profile.DisplayName, data, folder, practitioner, false, designThemeId));
                             Record(generated, t, "diff", r.OutputPath, r.PageCount, r.Message);
@@ -104,7 +105,7 @@ public sealed class RikujinPremiumBatchRunner
                         }
                         case PremiumBatchKind.Monthly:
                         {
-                            var months = monthlyBuilder.Build(profile, year, t.DisplayName, "general", t.BirthDate, t.Gender);
+                            var months = monthlyBuilder.Build(profile, year, t.DisplayName, RikujinSentekiIds.General, t.BirthDate, t.Gender);
                             // Only the Chuki boundary picks the first label; every other value
                             // gets the second.
                             var basis = profile.Yuejiang == YuejiangBoundary.Chuki ? "中気基準" : "節基準（月建と六合）";

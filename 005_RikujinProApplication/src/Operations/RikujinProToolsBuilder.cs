@@ -77,18 +77,18 @@ public sealed class RikujinProToolsBuilder
         var chart = _chartCalculator.Calculate(noon, profile, Branch.Uma);
         // The two charts differ only in the branch argument, and the second one supplies nothing
         // but its KijinBranch column.
-        var chartTianHou = _chartCalculator.Calculate(noon, profile, Branch.Ne);
+        var nightChart = _chartCalculator.Calculate(noon, profile, Branch.Ne);
 
-        var terms2 = new List<string>();
+        var notes = new List<string>();
         // Term onsets are listed before switch notes, and all are joined with an ideographic space
         // at the end. The result is an empty string when the day has neither.
         foreach (var t in terms.Where(t => t.Moment.Date == date.Date))
         {
-            terms2.Add($"{t.TermName} {t.Moment:HH:mm}交節");
+            notes.Add($"{t.TermName} {t.Moment:HH:mm}交節");
         }
         foreach (var s in switches.Where(s => s.Moment.Date == date.Date))
         {
-            terms2.Add($"{s.Moment:HH:mm}に月将が{s.FromName}（{s.FromBranch}）から{s.ToName}（{s.ToBranch}）へ");
+            notes.Add($"{s.Moment:HH:mm}に月将が{s.FromName}（{s.FromBranch}）から{s.ToName}（{s.ToBranch}）へ");
         }
 
         return new RikujinCalendarDayRow(
@@ -98,14 +98,14 @@ public sealed class RikujinProToolsBuilder
             chart.Getsusho.ToKanjiName(),
             chart.GetsushoBranch.ToKanji(),
             chart.KijinBranch.ToKanji(),
-            chartTianHou.KijinBranch.ToKanji(),
+            nightChart.KijinBranch.ToKanji(),
             string.Concat(chart.KuBo.Select(b => b.ToKanji())),
-            string.Join("　", terms2));
+            string.Join("　", notes));
     }
 
     /// <summary>指定起点から日数分の課式ダイジェスト。</summary>
     public IReadOnlyList<RikujinDigestRow> BuildDigest(
-        RikujinProfile profile, DateOnly from, int days, string sentekiId = "general")
+        RikujinProfile profile, DateOnly from, int days, string sentekiId = RikujinSentekiIds.General)
     {
         var result = new List<RikujinDigestRow>();
         // A days value of zero or less yields an empty list, and each day is composed at noon.
@@ -136,38 +136,38 @@ public sealed class RikujinProToolsBuilder
         // The displayed switches follow the profile's boundary, while the Chuki and Setsu lists
         // are always computed for the comparison table.
         var switchesDisplay = FindGetsushoSwitches(from, to, profile.Yuejiang);
-        var switchesZhongqi = FindGetsushoSwitches(from, to, YuejiangBoundary.Chuki);
-        var switchesJieqi = FindGetsushoSwitches(from, to, YuejiangBoundary.Setsu);
+        var switchesChuki = FindGetsushoSwitches(from, to, YuejiangBoundary.Chuki);
+        var switchesSetsu = FindGetsushoSwitches(from, to, YuejiangBoundary.Setsu);
 
         var compare = new List<RikujinGetsushoCompareRow>();
         // Takes the union of destination branches under both rules, without duplicates, in 子-first
         // order. A branch reached under only one rule gets a null moment and an empty term name on
         // the other side, and FirstOrDefault keeps only the first time a branch is reached in the
         // year.
-        foreach (var branch in switchesZhongqi.Concat(switchesJieqi).Select(s => s.ToBranch)
+        foreach (var branch in switchesChuki.Concat(switchesSetsu).Select(s => s.ToBranch)
                      .Distinct().OrderBy(b => BranchOrder(b)))
         {
-            var z = switchesZhongqi.FirstOrDefault(s => s.ToBranch == branch);
-            var j = switchesJieqi.FirstOrDefault(s => s.ToBranch == branch);
+            var z = switchesChuki.FirstOrDefault(s => s.ToBranch == branch);
+            var j = switchesSetsu.FirstOrDefault(s => s.ToBranch == branch);
             // Cannot be null, because every branch here came from at least one of the two lists.
             var name = (z ?? j)!.ToName;
             compare.Add(new RikujinGetsushoCompareRow(name, branch, z?.Moment, z?.TermName ?? "", j?.Moment, j?.TermName ?? ""));
         }
 
-        var kijinByXun = new List<(Stem DayStem, RikujinKijinRef Ref)>();
+        var kijinByStem = new List<(Stem DayStem, RikujinKijinRef Ref)>();
         // Ten consecutive days from 1 January give ten consecutive day pillars, so each day stem
         // appears exactly once. The list is later sorted by stem.
         for (var i = 0; i < 10; i++)
         {
             var moment = from.AddDays(i).AddHours(12);
             var chart = _chartCalculator.Calculate(moment, profile, Branch.Uma);
-            var chartTianHou = _chartCalculator.Calculate(moment, profile, Branch.Ne);
+            var nightChart = _chartCalculator.Calculate(moment, profile, Branch.Ne);
             var dayStem = chart.Pillars.Day.Stem;
-            kijinByXun.Add((dayStem, new RikujinKijinRef(dayStem.ToKanji(), chart.KijinBranch.ToKanji(), chartTianHou.KijinBranch.ToKanji())));
+            kijinByStem.Add((dayStem, new RikujinKijinRef(dayStem.ToKanji(), chart.KijinBranch.ToKanji(), nightChart.KijinBranch.ToKanji())));
         }
 
         // Any boundary other than Chuki gets the second label.
-        var techoDisplayName = profile.Yuejiang == YuejiangBoundary.Chuki ? "中気基準" : "節基準（月建と六合）";
+        var boundaryLabel = profile.Yuejiang == YuejiangBoundary.Chuki ? "中気基準" : "節基準（月建と六合）";
 
         var months = new List<RikujinTechoMonth>();
         for (var month = 1; month <= 12; month++)
@@ -186,7 +186,7 @@ public sealed class RikujinProToolsBuilder
                 BuildXunSegments(profile, first, next)));
         }
 
-        return new RikujinTechoData(year, profile.DisplayName, techoDisplayName, switchesDisplay, compare, kijinByXun.OrderBy(k => k.DayStem).Select(k => k.Ref).ToList(), months);
+        return new RikujinTechoData(year, profile.DisplayName, boundaryLabel, switchesDisplay, compare, kijinByStem.OrderBy(k => k.DayStem).Select(k => k.Ref).ToList(), months);
     }
 
     /// <summary>指定月の旬分割（六十干支十首の始まりの日で区切る）を返す。</summary>
@@ -197,7 +197,7 @@ public sealed class RikujinProToolsBuilder
         // closing one.
         int? currentXun = null;
         DateOnly xunStart = default, lastDay = default;
-        string startJunKanji = "", heads = "";
+        string startJunKanji = "", kuBo = "";
 
         for (var date = first; date < end; date = date.AddDays(1))
         {
@@ -212,14 +212,14 @@ public sealed class RikujinProToolsBuilder
             {
                 if (currentXun is not null)
                 {
-                    result.Add(new RikujinXunSegment(xunStart, lastDay, startJunKanji, heads));
+                    result.Add(new RikujinXunSegment(xunStart, lastDay, startJunKanji, kuBo));
                 }
 
                 currentXun = dayXun;
                 xunStart = DateOnly.FromDateTime(date);
                 startJunKanji = GanZhiExtensions.GanZhiFromSexagenaryIndex(dayXun * 10).ToKanji() + "旬";
                 // The void branches are taken from the chart of the segment's first day only.
-                heads = string.Concat(chart.KuBo.Select(b => b.ToKanji()));
+                kuBo = string.Concat(chart.KuBo.Select(b => b.ToKanji()));
             }
 
             lastDay = DateOnly.FromDateTime(date);
@@ -228,7 +228,7 @@ public sealed class RikujinProToolsBuilder
         // Closes the final open segment, while an empty date range returns no segments.
         if (currentXun is not null)
         {
-            result.Add(new RikujinXunSegment(xunStart, lastDay, startJunKanji, heads));
+            result.Add(new RikujinXunSegment(xunStart, lastDay, startJunKanji, kuBo));
         }
 
         return result;
@@ -237,7 +237,7 @@ public sealed class RikujinProToolsBuilder
     /// <summary>過去の時点と現在の時点の課式を比較し、切り替わった箇所の読みを添える。</summary>
     public RikujinDiffData BuildDiff(
         RikujinProfile profile, string displayName, DateTime pastMoment, DateTime nowMoment,
-        string sentekiId = "general", DateOnly? birthDate = null, Gender gender = Gender.Unknown)
+        string sentekiId = RikujinSentekiIds.General, DateOnly? birthDate = null, Gender gender = Gender.Unknown)
     {
         // Both documents use the same profile, id, birth date and gender, so only the moment
         // differs between them.

@@ -1,4 +1,3 @@
-using RikujinPro.Rulesets;
 
 namespace RikujinPro.Application.Operations;
 

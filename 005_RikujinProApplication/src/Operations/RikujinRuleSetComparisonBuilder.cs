@@ -7,12 +7,11 @@
  */
 using FortuneKit.Domain;
 using RikujinPro.Application.Readings;
-using RikujinPro.Core.Domain;
 using RikujinPro.Rulesets;
 
 namespace RikujinPro.Application.Operations;
 
-/// <summary>再編方針書 §18.5 の 4 列比較表と §13.3 が求める推論ベースの差分を組み立てる。
+/// <summary>流派の比較表と推論ベースの差分を組み立てる。
 /// 判断エンジンは再計算しない。標準設定と1軸ずつだけを変えた派生プロファイルを
 /// <see cref="RikujinReadingComposer"/> へ渡すだけで作る。
 /// </summary>
@@ -76,7 +75,7 @@ public sealed class RikujinRuleSetComparisonBuilder
 
     public IReadOnlyList<RuleSetComparisonPdfEntry> Build(
         string displayName, DateTime moment,
-        string sentekiId = "general", RikujinProfile? userDefined = null)
+        string sentekiId = RikujinSentekiIds.General, RikujinProfile? userDefined = null)
     {
         // ToList composes every profile up front; Profiles always returns at least the standard,
         // so rows[0] exists.
@@ -145,7 +144,7 @@ public sealed class RikujinRuleSetComparisonBuilder
     private static string DenText(RikujinDenRow r)
         => $"{r.BranchKanji}（{r.TenshouName}・{r.RokushinLabel}{(r.IsKuBo ? "・旬空" : "")}）";
 
-    /// <summary>同日比較で異なる軸を明示するための注記（再編方針書 §13.3）。</summary>
+    /// <summary>同日比較で異なる軸を明示するための注記。</summary>
     public static readonly IReadOnlyList<string> AxisNotes = new[]
     {
         "月将の切替基準：中気基準（標準）は雨水・春分・穀雨…の中気の入りで月将が切り替わります。節基準（古法）は立春・啓蟄・清明…の節の入り（月建と六合の関係）で切り替わり、同じ日時でも月将が違う期間が生じます。",
@@ -160,7 +159,7 @@ public sealed class RikujinRuleSetComparisonBuilder
     private static readonly string[] FieldNames = { "月将", "貴人", "宗門", "課体", "初伝", "中伝", "末伝", "吉凶" };
 }
 
-/// <summary>SNS用カード（再編方針書 §18.6）。範囲内の日ごとに、課体とその意味を出す
+/// <summary>SNS用カード。範囲内の日ごとに、課体とその意味を出す
 /// 短いカード。吉凶・六親・本体部は載せない。</summary>
 public sealed record SnsKataiCard(
     DateOnly Date,
@@ -172,7 +171,7 @@ public sealed record SnsKataiCard(
     string Meaning,
     bool IsFubi);
 
-/// <summary>SNS用三伝カード（再編方針書 §18.6）。</summary>
+/// <summary>SNS用三伝カード。</summary>
 public sealed record SnsSandenRow(
     string Position,
     string Branch,

@@ -1,6 +1,3 @@
-using FortuneKit.Application.Operations;
-using RikujinPro.Core.Services;
-using RikujinPro.Text;
 
 namespace RikujinPro.Application.Operations;
 

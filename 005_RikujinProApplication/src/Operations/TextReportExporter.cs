@@ -228,8 +228,7 @@ public static class RtfReportBuilder
                     {
                         // 非 ASCII（日本語等）は符号付き数値参照 \uN? に変換する
                         // RTF の \u は 16bit 符号付き整数
-                        var code = ch;
-                        var signed = code > 0x7FFF ? code - 0x10000 : code;
+                        var signed = ch > 0x7FFF ? ch - 0x10000 : ch;
                         sb.Append(@"\u").Append(signed.ToString(CultureInfo.InvariantCulture)).Append('?');
                     }
                     break;

@@ -8,13 +8,10 @@
  * the report already uses.
  */
 using System.Text;
-using System.Runtime.CompilerServices;
 using FortuneKit.Application.Operations;
 using RikujinPro.Core.Domain;
-using RikujinPro.Core.Services;
 using RikujinPro.Text;
 using RikujinPro.Text.Library;
-using RikujinPro.Text.Models;
 
 namespace RikujinPro.Application.Readings;
 
@@ -46,7 +43,7 @@ public sealed class RikujinCompleteReportBuilder
     {
         // This is the same guide text that premium readings append inline, but this method returns
         // it whether or not the premium library is enabled.
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         _v2Guides.AppendTo(sb, doc);
         return sb.ToString();
     }
@@ -237,8 +234,7 @@ public sealed class RikujinCompleteReportBuilder
         }
 
         sb.AppendLine();
-        // B.15: deep-reading expansions and V2 guides appended to premium
-        // complete readings.
+        // Deep-reading expansions and V2 guides appended to premium complete readings.
         if (PremiumReadingLibrary.Enabled)
         {
             // The deep reading always uses the premium tier and takes 年命 from doc.Analysis, not
@@ -250,7 +246,7 @@ public sealed class RikujinCompleteReportBuilder
             _v2Guides.AppendTo(sb, doc);
         }
 
-        sb.AppendLine("【総合所見】");
+        sb.AppendLine($"【{SummaryHeading}】");
         // Finds the 総合 guide by exact label match, taking the first. If there is none, a sentence
         // built from the method name and 課体 is written instead.
         var sum = doc.Senteki.FirstOrDefault(s => s.SentekiLabel == "総合");
@@ -283,14 +279,14 @@ public sealed class RikujinCompleteReportBuilder
     private string TenshouName(Tenshou tenshou) => _text.FindTenshou(RikujinTextKeys.ToTextId(tenshou))?.Name ?? tenshou.ToString();
 }
 
-/// <summary>B.15: one exposed deep-reading body.</summary>
+/// <summary>One exposed deep-reading body.</summary>
 public sealed record RikujinDeepReadingItem(string Title, string Body);
 
-/// <summary>B.15: one deep-reading heading group (e.g. 天将と六親の深読み).</summary>
+/// <summary>One deep-reading heading group (e.g. 天将と六親の深読み).</summary>
 public sealed record RikujinDeepReadingGroup(string Heading, IReadOnlyList<RikujinDeepReadingItem> Items);
 
 /// <summary>
-/// B.15: headings added by the deep-reading layer.
+/// Headings added by the deep-reading layer.
 /// </summary>
 public static class RikujinDeepReadingHeadings
 {

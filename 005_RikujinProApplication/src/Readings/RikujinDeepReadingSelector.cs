@@ -75,13 +75,13 @@ public static class RikujinDeepReadingSelector
     /// <summary>占的IDを占的ライブラリのキーに変換する。未対応は<c>null</c>。</summary>
     public static string? SentekiKey(string sentekiId) => sentekiId switch
     {
-        "general" => "general",
-        "wealth" => "wealth",
-        "illness" => "illness",
-        "lost" => "lost",
-        "waiting" => "waiting",
-        "marriage" => "marriage",
-        "travel" => "travel",
+        RikujinSentekiIds.General => "general",
+        RikujinSentekiIds.Wealth => "wealth",
+        RikujinSentekiIds.Illness => "illness",
+        RikujinSentekiIds.Lost => "lost",
+        RikujinSentekiIds.Waiting => "waiting",
+        RikujinSentekiIds.Marriage => "marriage",
+        RikujinSentekiIds.Travel => "travel",
         _ => null,
     };
 
@@ -211,19 +211,19 @@ public static class RikujinDeepReadingSelector
         // single sentekiId, and the Tenshou domain group receives allSenteki as its allDomains
         // flag.
         var sentekiScope = allSenteki ? SupportedSentekiIds : new[] { sentekiId };
-        AddGroup(groups, "天将と六親の深読み", TenshouRokushinEntries(chart));
-        AddGroup(groups, "課体と占的の深読み", KataiSentekiEntries(kataiId, sentekiScope));
-        AddGroup(groups, "初伝・中伝・末伝の支の深読み", BranchPositionEntries(chart));
-        AddGroup(groups, "六親と占的の深読み", RokushinSentekiEntries(chart, new[] { sentekiId }));
-        AddGroup(groups, "天将と人生領域の深読み", TenshouDomainEntries(chart, sentekiId, allSenteki));
-        AddGroup(groups, "星の働きの深読み", ShinsatsuContextEntries(chart, new[] { sentekiId }, gender));
-        AddGroup(groups, "生まれ年と巡り年の深読み", NenmeiEntries(nenmei));
-        AddGroup(groups, "九宗門の読み筋の深読み", SomonEntries(chart));
+        AddGroup(groups, RikujinDeepReadingHeadings.TenshouRokushin, TenshouRokushinEntries(chart));
+        AddGroup(groups, RikujinDeepReadingHeadings.KataiSenteki, KataiSentekiEntries(kataiId, sentekiScope));
+        AddGroup(groups, RikujinDeepReadingHeadings.BranchPosition, BranchPositionEntries(chart));
+        AddGroup(groups, RikujinDeepReadingHeadings.RokushinSenteki, RokushinSentekiEntries(chart, new[] { sentekiId }));
+        AddGroup(groups, RikujinDeepReadingHeadings.TenshouDomain, TenshouDomainEntries(chart, sentekiId, allSenteki));
+        AddGroup(groups, RikujinDeepReadingHeadings.ShinsatsuContext, ShinsatsuContextEntries(chart, new[] { sentekiId }, gender));
+        AddGroup(groups, RikujinDeepReadingHeadings.NenmeiKounen, NenmeiEntries(nenmei));
+        AddGroup(groups, RikujinDeepReadingHeadings.SomonReading, SomonEntries(chart));
 
         // The reading guide group is added only in the all-senteki form.
         if (allSenteki)
         {
-            AddGroup(groups, "課式の読み方手引き", GuideEntries(chart));
+            AddGroup(groups, RikujinDeepReadingHeadings.ReadingGuide, GuideEntries(chart));
         }
 
         return groups;
@@ -238,12 +238,12 @@ public static class RikujinDeepReadingSelector
         var groups = new List<RikujinDeepReadingGroup>();
         // The two lists are concatenated without removing duplicates between them.
         var shared = TenshouRokushinEntries(sharedChart).Concat(BranchPositionEntries(sharedChart)).ToList();
-        AddGroup(groups, "共通課式の深読み", shared);
+        AddGroup(groups, RikujinDeepReadingHeadings.CompatibilityCommon, shared);
         // The relation group needs both birth-year infos; if either is null only the shared chart
         // group is returned.
         if (nenmeiA is not null && nenmeiB is not null)
         {
-            AddGroup(groups, "二人の天将関係の深読み", CompatibilityTenshouEntries(sharedChart, nenmeiA, nenmeiB));
+            AddGroup(groups, RikujinDeepReadingHeadings.CompatibilityTenshou, CompatibilityTenshouEntries(sharedChart, nenmeiA, nenmeiB));
         }
 
         return groups;
@@ -280,13 +280,13 @@ public static class RikujinDeepReadingSelector
         var domains = new List<string> { "general" };
         switch (sentekiId)
         {
-            case "wealth":
+            case RikujinSentekiIds.Wealth:
                 domains.Add("money");
                 break;
-            case "illness":
+            case RikujinSentekiIds.Illness:
                 domains.Add("health");
                 break;
-            case "marriage":
+            case RikujinSentekiIds.Marriage:
                 domains.Add("love");
                 break;
         }
@@ -301,16 +301,16 @@ public static class RikujinDeepReadingSelector
         var domains = DomainsFor(sentekiId, allDomains);
         // Distinct runs on the Tenshou values before key mapping, so a Tenshou carried by two dens
         // is read once; unmapped ones become null and are skipped inside the loop.
-        foreach (var den in chart.SanDen.OrderBy(r => r.Order).Select(r => r.Tenshou).Distinct().Select(TenshouKey))
+        foreach (var tenshouKey in chart.SanDen.OrderBy(r => r.Order).Select(r => r.Tenshou).Distinct().Select(TenshouKey))
         {
-            if (den is null)
+            if (tenshouKey is null)
             {
                 continue;
             }
 
             foreach (var domain in domains)
             {
-                var entry = TenshouDomainLibrary.Find(den, domain);
+                var entry = TenshouDomainLibrary.Find(tenshouKey, domain);
                 if (entry is not null)
                 {
                     list.Add(entry);
@@ -328,15 +328,15 @@ public static class RikujinDeepReadingSelector
         // gender (including Unknown) those with Saizai; "travel" takes Order 2 and every
         // unlisted id takes Order 1. If no den matches, the list is empty and no yojin passage can
         // follow.
-        var den = sentekiId switch
+        var dens = sentekiId switch
         {
-            "wealth" or "lost" => chart.SanDen.Where(r => r.Rokushin == Rokushin.Saizai),
-            "illness" => chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki),
-            "marriage" => chart.SanDen.Where(r => r.Rokushin == (gender == Gender.Female ? Rokushin.Kanki : Rokushin.Saizai)),
-            "travel" => chart.SanDen.Where(r => r.Order == 2),
+            RikujinSentekiIds.Wealth or RikujinSentekiIds.Lost => chart.SanDen.Where(r => r.Rokushin == Rokushin.Saizai),
+            RikujinSentekiIds.Illness => chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki),
+            RikujinSentekiIds.Marriage => chart.SanDen.Where(r => r.Rokushin == (gender == Gender.Female ? Rokushin.Kanki : Rokushin.Saizai)),
+            RikujinSentekiIds.Travel => chart.SanDen.Where(r => r.Order == 2),
             _ => chart.SanDen.Where(r => r.Order == 1),
         };
-        return den.Select(r => r.Branch).Distinct().ToList();
+        return dens.Select(r => r.Branch).Distinct().ToList();
     }
 
     /// <summary>神殺が四課・三伝・要の支にかかるときの深読み。</summary>
@@ -524,7 +524,7 @@ public static class RikujinDeepReadingSelector
             .Concat(KataiSentekiEntries(kataiId, SupportedSentekiIds))
             .Concat(BranchPositionEntries(chart))
             .Concat(RokushinSentekiEntries(chart, SupportedSentekiIds))
-            .Concat(TenshouDomainEntries(chart, "general", allDomains: true))
+            .Concat(TenshouDomainEntries(chart, RikujinSentekiIds.General, allDomains: true))
             .Concat(ShinsatsuContextEntries(chart, SupportedSentekiIds, Gender.Male))
             .Concat(ShinsatsuContextEntries(chart, SupportedSentekiIds, Gender.Female))
             .Concat(NenmeiEntries(nenmei))

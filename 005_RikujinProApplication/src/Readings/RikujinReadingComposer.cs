@@ -66,7 +66,7 @@ public sealed class RikujinReadingComposer
 
         // Every section reads the same chart and analysis instances, so branches, Tenshou and KuBo
         // flags are consistent across sections and the AI summary.
-        var document = new RikujinReadingDocument
+        return new RikujinReadingDocument
         {
             Subject = subject,
             Chart = chart,
@@ -92,7 +92,6 @@ public sealed class RikujinReadingComposer
                 request.Gender)
             : Array.Empty<RikujinDeepReadingGroup>(),
         };
-        return document;
     }
 
     private RikujinOverviewSection BuildOverview(RikujinChart chart, RikujinProfile profile)
@@ -253,12 +252,12 @@ public sealed class RikujinReadingComposer
     /// </summary>
     private double SentekiScore(string sentekiId, RikujinChart chart, Gender gender) => sentekiId switch
     {
-        "wealth" => RokushinPresenceScore(chart, Rokushin.Saizai),
-        "illness" => IllnessScore(chart),
-        "lost" => LostScore(chart),
-        "waiting" => WaitingScore(chart),
-        "marriage" => MarriageScore(chart, gender),
-        "travel" => TravelScore(chart),
+        RikujinSentekiIds.Wealth => RokushinPresenceScore(chart, Rokushin.Saizai),
+        RikujinSentekiIds.Illness => IllnessScore(chart),
+        RikujinSentekiIds.Lost => LostScore(chart),
+        RikujinSentekiIds.Waiting => WaitingScore(chart),
+        RikujinSentekiIds.Marriage => MarriageScore(chart, gender),
+        RikujinSentekiIds.Travel => TravelScore(chart),
         _ => GeneralScore(chart),
     };
 
@@ -269,12 +268,12 @@ public sealed class RikujinReadingComposer
         // Each 官鬼 row subtracts its weight; 白虎 raises the penalty to 1.5 and KuBo cuts the weight
         // to 40%. Example: one 官鬼 at order 1 under 白虎, not KuBo, gives -1.5 × 1.2 = -1.8, level 凶;
         // the same row on KuBo gives -0.72, level 平.
-        var guiKi = chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki).ToList();
-        if (guiKi.Count == 0)
+        var kankiRows = chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki).ToList();
+        if (kankiRows.Count == 0)
         {
             return 2; // 官鬼が三伝に無い＝病みの根が薄い
         }
-        return guiKi.Sum(r =>
+        return kankiRows.Sum(r =>
         {
             var tenshouPenalty = r.Tenshou == Tenshou.Byakko ? 1.5 : 1.0;
             var positionWeight = PositionWeight(r.Order) * (r.IsKuBo ? 0.4 : 1.0);
@@ -420,16 +419,16 @@ public sealed class RikujinReadingComposer
     /// </summary>
     private string BuildSentekiLead(string sentekiId, RikujinChart chart, Gender gender) => sentekiId switch
     {
-        "wealth" => DescribeRokushinRows(chart, Rokushin.Saizai, "求財の用神である妻財"),
-        "illness" => BuildIllnessLead(chart),
-        "lost" => DescribeRokushinRows(chart, Rokushin.Saizai, "失物の用神である妻財")
+        RikujinSentekiIds.Wealth => DescribeRokushinRows(chart, Rokushin.Saizai, "求財の用神である妻財"),
+        RikujinSentekiIds.Illness => BuildIllnessLead(chart),
+        RikujinSentekiIds.Lost => DescribeRokushinRows(chart, Rokushin.Saizai, "失物の用神である妻財")
                                   + (chart.SanDen.Any(r => r.Tenshou == Tenshou.Genbu) ? "三伝に玄武が乗る支があり、隠れて見つかりにくい暗示があります。" : string.Empty),
-        "waiting" => BuildWaitingLead(chart),
-        "marriage" => DescribeRokushinRows(
+        RikujinSentekiIds.Waiting => BuildWaitingLead(chart),
+        RikujinSentekiIds.Marriage => DescribeRokushinRows(
             chart,
             gender == Gender.Female ? Rokushin.Kanki : Rokushin.Saizai,
             gender == Gender.Female ? "婚姻の用神である官鬼（夫の位置）" : "婚姻の用神である妻財（妻の位置）"),
-        "travel" => HasShinsatsu(chart, "ekiba")
+        RikujinSentekiIds.Travel => HasShinsatsu(chart, "ekiba")
             ? "三伝まわりに駅馬が見られ、動きが生じやすい巡りです。" : "駅馬は見当たらず、動きよりも現状維持が読み取りやすい巡りです。",
         _ => $"課式全体は{RikujinTextKeys.ToMethodName(chart.Somon)}により三伝が導かれ、課体は{RationaleLabels.ResolveKatai(chart.Katai.Value, _text).Name}です。",
     };
@@ -450,12 +449,12 @@ public sealed class RikujinReadingComposer
     {
         // Uses the same 官鬼 filter as IllnessScore, so the lead and the score agree on whether 官鬼
         // is present.
-        var guiKi = chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki).ToList();
-        if (guiKi.Count == 0)
+        var kankiRows = chart.SanDen.Where(r => r.Rokushin == Rokushin.Kanki).ToList();
+        if (kankiRows.Count == 0)
         {
             return "疾病の用神である官鬼は三伝に現れていません。病症の根が薄いことを示します。";
         }
-        return string.Concat(guiKi.Select(r => $"官鬼は{RikujinTextKeys.PositionLabel(r.Order)}の{RikujinTextKeys.ToKanji(r.Branch)}にあり、{TenshouDisplayName(r.Tenshou)}が乗っています。{(r.IsKuBo ? "旬空のため勢いは弱まっています。" : string.Empty)}"));
+        return string.Concat(kankiRows.Select(r => $"官鬼は{RikujinTextKeys.PositionLabel(r.Order)}の{RikujinTextKeys.ToKanji(r.Branch)}にあり、{TenshouDisplayName(r.Tenshou)}が乗っています。{(r.IsKuBo ? "旬空のため勢いは弱まっています。" : string.Empty)}"));
     }
 
     private string BuildWaitingLead(RikujinChart chart)
@@ -527,8 +526,8 @@ public sealed class RikujinReadingComposer
         foreach (var row in chart.ShiKa.OrderBy(r => r.Index))
         {
             sb.AppendLine($"- 第{row.Index}課: 上={RikujinTextKeys.ToKanji(row.Upper)}（{TenshouDisplayName(row.Tenshou)}）／"
-                        + $"下={RikujinTextKeys.ToKanji(row.Lower)}／旬遁干: 上={(row.TonkanUpper is { } tu1 ? RikujinTextKeys.ToKanji(tu1) : "無(空亡)")}・"
-                        + $"下={(row.TonkanLower is { } tl1 ? RikujinTextKeys.ToKanji(tl1) : "無(空亡)")}／剋={RikujinTextKeys.ToLabel(row.Koku)}");
+                        + $"下={RikujinTextKeys.ToKanji(row.Lower)}／旬遁干: 上={(row.TonkanUpper is { } tu ? RikujinTextKeys.ToKanji(tu) : "無(空亡)")}・"
+                        + $"下={(row.TonkanLower is { } tl ? RikujinTextKeys.ToKanji(tl) : "無(空亡)")}／剋={RikujinTextKeys.ToLabel(row.Koku)}");
         }
         sb.AppendLine($"宗門={RikujinTextKeys.ToMethodName(chart.Somon)}／判定根拠={chart.SomonReason}");
         // The chart's single Katai is always written, while the list of judged Katai ids follows

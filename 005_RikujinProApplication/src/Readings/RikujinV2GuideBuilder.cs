@@ -8,7 +8,6 @@
  */
 using System.Text;
 using System.Linq;
-using System.Text.Json;
 using RikujinPro.Core.Domain;
 using RikujinPro.Text;
 using RikujinPro.Text.Library;
@@ -48,7 +47,7 @@ public sealed class RikujinV2GuideBuilder
             sb.Append(positions is { Count: > 0 }
                 ? "今回の課では、" + string.Join("・", positions) + "に現れています。"
                 : "今回の課には現れていません。");
-            sections.Add(("十二天将ガイド（" + e.Name + "）", sb.ToString().TrimEnd()));
+            sections.Add((RikujinV2Headings.TenshouGuide + "（" + e.Name + "）", sb.ToString().TrimEnd()));
         }
 
         var katai = doc.Overview.Katai;
@@ -57,7 +56,7 @@ public sealed class RikujinV2GuideBuilder
             // An ordinal match against the document's lesson form id, so at most one entry per
             // distinct id is marked as the form in this chart.
             var here = string.Equals(e.Id, katai.Id, StringComparison.Ordinal) ? "今回の課式は、この課体にあたります。" : "今回の課式では成立していません。";
-            sections.Add(("課体ガイド（" + e.Name + "）",
+            sections.Add((RikujinV2Headings.KataiGuide + "（" + e.Name + "）",
                 $"{e.Name}は{e.Method}で導かれる課体です。{e.Meaning}{here}"));
         }
 
@@ -72,13 +71,13 @@ public sealed class RikujinV2GuideBuilder
             sb.AppendLine($"{h.Name}が{positions}に立っています。");
             sb.AppendLine(h.Meaning);
             sb.Append(LocateOnChart(chart, group.Select(x => x.Branch).ToList()));
-            sections.Add(("星のガイド（" + h.Name + "）", sb.ToString().TrimEnd()));
+            sections.Add((RikujinV2Headings.StarGuide + "（" + h.Name + "）", sb.ToString().TrimEnd()));
         }
 
         // Counts groups, so this placeholder section appears only when the chart has no star hits
         // at all.
         if (hits.Count == 0)
-            sections.Add(("星のガイド（該当なし）", "この課式で成立した星はありません。"));
+            sections.Add((RikujinV2Headings.StarGuide + "（該当なし）", "この課式で成立した星はありません。"));
 
         return sections;
     }
@@ -116,7 +115,7 @@ public sealed class RikujinV2GuideBuilder
             // An empty builder means no general could be resolved, so a placeholder line is
             // written instead of an empty section.
             if (sb.Length == 0) sb.AppendLine("この課式に現れた十二天将の情報がありません。");
-            sections.Add(("領域リーディング（" + domain + "）", sb.ToString().TrimEnd()));
+            sections.Add((RikujinV2Headings.DomainReading + "（" + domain + "）", sb.ToString().TrimEnd()));
         }
 
         return sections;
