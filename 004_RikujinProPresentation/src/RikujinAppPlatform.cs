@@ -50,13 +50,7 @@ public static class RikujinAppPlatform
     public static string AppStatePath => Path.Combine(UserDataRoot, "app-state.json");
 
     /// <summary>ブランド情報が未登録のときの既定値。</summary>
-    public static PractitionerProfile DefaultProfile { get; } = new(
-        Brand: "六壬神課プロ鑑定",
-        LogoText: "",
-        LogoImagePath: "",
-        BrandColor: "#1F2A30",
-        StampText: "壬",
-        Disclaimer: "本鑑定は伝統技法に基づく参考情報であり、医療・法律・投資等の専門判断の代替ではありません。");
+    public static PractitionerProfile DefaultProfile => ViewModels.ShellViewModel.DefaultBranding;
 
     /// <summary>顧客・予約のデータベース（SQLite）の設定。</summary>
     public static SqliteDataOptions CreateDataOptions()

@@ -24,7 +24,7 @@ public sealed record MasterRow(
     string Note);
 
 /// <summary>
-/// <see cref="RikujinPro.Presentation.ViewModels.CalendarViewModel.SexagenaryTable"/> の 1 行
+/// <see cref="RikujinPro.Presentation.ViewModels.ShellViewModel.SexagenaryTable"/> の 1 行
 /// （旬＝甲から始まる 10 日間の表の 1 行）。
 /// </summary>
 /// <param name="XunLabel">旬の名称（「甲子旬」…）。</param>

@@ -80,13 +80,13 @@ namespace RikujinPro.Presentation.ViewModels
             return Enum.GetValues<Branch>().Select(earth =>
             {
                 var sky = chart.TenPan[earth];
-                var u = chart.TenshouByEarth[earth];
+                var tenshou = chart.TenshouByEarth[earth];
                 // A branch with no hit leaves names null, and the row then gets an empty list.
                 shinsatsuByBranch.TryGetValue(earth, out var names);
                 return new TenchibanRow(
                     earth, ChartLabels.ToKanji(earth), kuBoSet.Contains(earth),
                     sky, ChartLabels.ToKanji(sky), kuBoSet.Contains(sky),
-                    u, ChartLabels.ToKanji(u), u == Tenshou.Kijin, names ?? []);
+                    tenshou, ChartLabels.ToKanji(tenshou), tenshou == Tenshou.Kijin, names ?? []);
             }).ToList();
         }
     }

@@ -57,7 +57,7 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
 
     public IReadOnlyList<MailDraftBuilder.CategoryOption> Categories => MailDraftBuilder.Categories;
 
-    /// <summary>目標字数の選択肢（企画v2の600〜2400字を余裕を持ってカバー）。</summary>
+    /// <summary>目標字数の選択肢（600〜2400字を余裕を持ってカバー）。</summary>
     public IReadOnlyList<int> TargetCharOptions { get; } = new[] { 800, 1200, 1600, 2000, 2500, 3000 };
 
     /// <summary>

@@ -428,24 +428,24 @@ public static class RikujinChartSvgBuilder
         }
 
         sb.Append(@"<text x='16' y='").Append(F(258)).Append(@"' font-size='13' font-weight='bold' fill='").Append(Ink).Append(@"'>天地盤と三伝の位置</text>");
-        var cx2 = 360.0;
-        var cy2 = 462.0;
+        var boardCx = 360.0;
+        var boardCy = 462.0;
         // The ring has radius 140, and the cells are centred on radius 168, so they sit outside
         // the ring. The top cell's upper edge is at 462 − 168 − 22 = 272, just below the heading
         // at 258.
         var outerR = 140.0;
-        sb.Append(@"<circle cx='").Append(F(cx2)).Append(@"' cy='").Append(F(cy2)).Append(@"' r='").Append(F(outerR)).Append(@"' fill='none' stroke='").Append(Line).Append(@"' stroke-width='1'/>");
+        sb.Append(@"<circle cx='").Append(F(boardCx)).Append(@"' cy='").Append(F(boardCy)).Append(@"' r='").Append(F(outerR)).Append(@"' fill='none' stroke='").Append(Line).Append(@"' stroke-width='1'/>");
 
         // This maps a transmission's position in Sanden to the centre of the cell where it was
         // found, and the arrow pass below uses it. If several rows share a heaven branch, the
         // later row overwrites the earlier one.
-        var kuboPositions = new Dictionary<int, (double cx, double cy)>();
+        var sandenPositions = new Dictionary<int, (double cx, double cy)>();
         for (var i = 0; i < p.TenchibanRows.Count; i++)
         {
             var row = p.TenchibanRows[i];
             var angle = i * 30.0 * Math.PI / 180.0;
-            var cx3 = cx2 + 168 * Math.Sin(angle);
-            var cy3 = cy2 - 168 * Math.Cos(angle);
+            var cellCx = boardCx + 168 * Math.Sin(angle);
+            var cellCy = boardCy - 168 * Math.Cos(angle);
 
             // Collects the Sanden positions whose board branch, looked up through
             // TenchibanHeavenOf, equals this row's heaven branch. A single cell can therefore
@@ -456,27 +456,27 @@ public static class RikujinChartSvgBuilder
                 .Select(t => t.idx)
                 .ToList();
 
-            var isBoardFrame = posTags.Count > 0;
+            var holdsSanden = posTags.Count > 0;
             foreach (var idx in posTags)
             {
-                kuboPositions[idx] = (cx3, cy3);
+                sandenPositions[idx] = (cellCx, cellCy);
             }
 
             var cellW = 80.0;
             var cellH = 44.0;
-            var cellX = cx3 - cellW / 2;
-            var cellY = cy3 - cellH / 2;
+            var cellX = cellCx - cellW / 2;
+            var cellY = cellCy - cellH / 2;
 
             // The fill follows the same KuBo rule as the main board. The border is emphasised only
             // when the cell holds a transmission.
             var fill = row.IsEarthKuBo || row.IsHeavenKuBo ? Shade : White;
-            var stroke = isBoardFrame ? Accent : Line;
-            var strokeW = isBoardFrame ? 2.6 : 1.0;
+            var stroke = holdsSanden ? Accent : Line;
+            var strokeW = holdsSanden ? 2.6 : 1.0;
             sb.Append(@"<rect x='").Append(F(cellX)).Append(@"' y='").Append(F(cellY)).Append(@"' width='").Append(F(cellW)).Append(@"' height='").Append(F(cellH)).Append(@"' fill='").Append(fill).Append(@"' stroke='").Append(stroke).Append(@"' stroke-width='").Append(F(strokeW)).Append(@"'/>");
-            sb.Append(@"<text x='").Append(F(cx3)).Append(@"' y='").Append(F(cellY + 18)).Append(@"' text-anchor='middle' font-size='12' font-weight='bold' fill='").Append(Ink).Append(@"'>").Append(Esc(row.EarthKanji)).Append('-').Append(Esc(row.HeavenKanji)).Append("</text>");
-            sb.Append(@"<text x='").Append(F(cx3)).Append(@"' y='").Append(F(cellY + 34)).Append(@"' text-anchor='middle' font-size='10.5' fill='").Append(Sub).Append(@"'>").Append(Esc(row.TenshouKanji)).Append("</text>");
+            sb.Append(@"<text x='").Append(F(cellCx)).Append(@"' y='").Append(F(cellY + 18)).Append(@"' text-anchor='middle' font-size='12' font-weight='bold' fill='").Append(Ink).Append(@"'>").Append(Esc(row.EarthKanji)).Append('-').Append(Esc(row.HeavenKanji)).Append("</text>");
+            sb.Append(@"<text x='").Append(F(cellCx)).Append(@"' y='").Append(F(cellY + 34)).Append(@"' text-anchor='middle' font-size='10.5' fill='").Append(Sub).Append(@"'>").Append(Esc(row.TenshouKanji)).Append("</text>");
 
-            var labels2 = new[] { "初", "中", "末" };
+            var badgeLabels = new[] { "初", "中", "末" };
             for (var j = 0; j < posTags.Count; j++)
             {
                 // The badges sit across the cell's top edge. The first one is 8 in from the right
@@ -484,7 +484,7 @@ public static class RikujinChartSvgBuilder
                 var rx = cellX + cellW - 8 - j * 18;
                 var ry = cellY - 2;
                 sb.Append(@"<circle cx='").Append(F(rx)).Append(@"' cy='").Append(F(ry)).Append(@"' r='8.5' fill='").Append(Accent).Append(@"'/>");
-                sb.Append(@"<text x='").Append(F(rx)).Append(@"' y='").Append(F(ry + 4)).Append(@"' text-anchor='middle' font-size='11' font-weight='bold' fill='").Append(White).Append(@"'>").Append(labels2[posTags[j]]).Append("</text>");
+                sb.Append(@"<text x='").Append(F(rx)).Append(@"' y='").Append(F(ry + 4)).Append(@"' text-anchor='middle' font-size='11' font-weight='bold' fill='").Append(White).Append(@"'>").Append(badgeLabels[posTags[j]]).Append("</text>");
             }
         }
 
@@ -492,7 +492,7 @@ public static class RikujinChartSvgBuilder
         // placed on the board.
         for (var i = 0; i < 2; i++)
         {
-            if (!kuboPositions.TryGetValue(i, out var start) || !kuboPositions.TryGetValue(i + 1, out var end))
+            if (!sandenPositions.TryGetValue(i, out var start) || !sandenPositions.TryGetValue(i + 1, out var end))
             {
                 continue;
             }

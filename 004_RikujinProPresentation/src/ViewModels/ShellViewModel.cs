@@ -34,7 +34,7 @@ using RikujinPro.Rulesets;
 
 namespace RikujinPro.Presentation.ViewModels;
 
-/// <summary>ShellViewModel（spec §14.3）。六壬神課プロが参照（FortuneKit共有UIパック版）。</summary>
+/// <summary>ShellViewModel。六壬神課プロが参照（FortuneKit共有UIパック版）。</summary>
 public partial class ShellViewModel : FortuneShellViewModelBase
 {
     /// <summary>
@@ -47,7 +47,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Fallback practitioner branding handed to the base class through `DefaultProfile`; logo text
     /// and logo image start blank.
     /// </summary>
-    private static readonly PractitionerProfile DefaultBranding = new(
+    internal static readonly PractitionerProfile DefaultBranding = new(
         Brand: "六壬神課プロ鑑定",
         LogoText: "",
         LogoImagePath: "",
@@ -463,7 +463,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty]
     private string _userRuleSetStatus;
 
-    /// <summary>月将基準-貴人-渉害法の3軸で作るユーザー定義プロファイルを保存。</summary>
+    /// <summary>月将基準・貴人・渉害法の3軸で作るユーザー定義プロファイルを保存。</summary>
     [RelayCommand]
     private void SaveUserRuleSet()
     {
@@ -570,7 +570,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// <summary>現在の画面に応じてナビ項目の選択状態を再計算（下部ボタン等からの逆方向にも追従）。</summary>
     private void SyncNavSelection()
     {
-        // 開始-確認（初回/認証）画面中はナビ選択を動かさない（開始を選択状態のままにする）。
+        // 開始・確認（初回/認証）画面中はナビ選択を動かさない（開始を選択状態のままにする）。
         var startFallback = IsTrial ? AppScreen.Intake : AppScreen.Dashboard;
         // First run and activation have no menu entry, so the start screen stays highlighted.
         var target = SelectedScreen is AppScreen.FirstRun or AppScreen.Activation
@@ -788,7 +788,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty]
     private string _previewText;
 
-    /// <summary>鑑定文エディタで編集した最終テキスト（PDF-書き出しに使用）。</summary>
+    /// <summary>鑑定文エディタで編集した最終テキスト（PDF・書き出しに使用）。</summary>
     [ObservableProperty]
     private string _readingEditorText;
 
@@ -1013,7 +1013,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     partial void OnFortuneMonthChanged(int value) => RefreshDailyFortunes();
 
-    /// <summary>運勢カレンダー用-現在のプロフィールで年別の総合運程を算出して並べる。</summary>
+    /// <summary>運勢カレンダー用・現在のプロフィールで年別の総合運程を算出して並べる。</summary>
     public ObservableCollection<FortuneCycleRow> YearlyFortunes { get; } = new();
 
     public ObservableCollection<FortuneCycleRow> MonthlyFortunes { get; } = new();
@@ -1063,7 +1063,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 // Each year is sampled at noon on its first day with the "general" purpose and no
                 // birth data or override, so rows reflect the moment and school only.
                 var moment = new DateTime(year, 1, 1, 12, 0, 0);
-                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, moment, profile, "general", null, null, Gender.Unknown));
+                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, moment, profile, PurposeCatalog.General, null, null, Gender.Unknown));
                 var general = GeneralOf(doc);
                 YearlyFortunes.Add(new FortuneCycleRow(
                     $"{year}年",
@@ -1094,7 +1094,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             {
                 // Sampled at noon on the first of each month of `FortuneYear`.
                 var moment = new DateTime(FortuneYear, month, 1, 12, 0, 0);
-                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, moment, profile, "general", null, null, Gender.Unknown));
+                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, moment, profile, PurposeCatalog.General, null, null, Gender.Unknown));
                 var general = GeneralOf(doc);
                 MonthlyFortunes.Add(new FortuneCycleRow(
                     $"{month}月",
@@ -1126,7 +1126,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             {
                 // Sampled at noon of each day; failed days are skipped like years and months.
                 var moment = new DateTime(FortuneYear, FortuneMonth, day, 12, 0, 0);
-                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, moment, profile, "general", null, null, Gender.Unknown));
+                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, moment, profile, PurposeCatalog.General, null, null, Gender.Unknown));
                 var general = GeneralOf(doc);
                 DailyFortunes.Add(new FortuneCycleRow(
                     $"{day}日",
@@ -1170,7 +1170,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             try
             {
-                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, momentValue, profile, "general", null, null, Gender.Unknown));
+                var doc = _readingComposer.Compose(new RikujinReadingRequest(subjectName, null, momentValue, profile, PurposeCatalog.General, null, null, Gender.Unknown));
                 // Each column shows month general, noble and method/lesson type, so differences
                 // between schools line up row by row.
                 RuleSetComparisonRows.Add(new Models.RuleSetComparisonRow(
@@ -1364,7 +1364,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
     }
 
-    /// <summary>選択中の顧客を削除する（§5-5-5-C。鑑定履歴セッションはDB-ON-DELETE-CASCADEで同時削除）。</summary>
+    /// <summary>選択中の顧客を削除する（鑑定履歴セッションはDBの ON DELETE CASCADE で同時削除）。</summary>
     [RelayCommand(CanExecute = nameof(CanDeleteSelectedCustomer))]
     private void DeleteSelectedCustomer()
     {
@@ -1405,7 +1405,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         StatusMessage = $"顧客「{target.DisplayName}」を削除しました。";
     }
 
-    /// <summary>ライブ鑑定コックピット-メール鑑定パック-プレゼンモードへ現在の鑑定と鑑定文を渡す。</summary>
+    /// <summary>ライブ鑑定コックピット・メール鑑定パック・プレゼンモードへ現在の鑑定と鑑定文を渡す。</summary>
     private void RefreshLiveCockpit()
     {
         // Called from property hooks that can fire before the child view models are assigned, so
@@ -1557,7 +1557,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             LastCompatibility = _compatibilityComposer.Compose(request);
             // Stored outside any observable property; only `BuildPreviewRequest` reads it, for the
             // compatibility report board.
-            _compatibilityPresenter = new ChartPresenter(_readingComposer.Compose(new RikujinReadingRequest(a.DisplayName, a.CustomerId, request.MomentJst, profile, "general", null, a.BirthDate, ParseGenderLabel(a.GenderLabel))));
+            _compatibilityPresenter = new ChartPresenter(_readingComposer.Compose(new RikujinReadingRequest(a.DisplayName, a.CustomerId, request.MomentJst, profile, PurposeCatalog.General, null, a.BirthDate, ParseGenderLabel(a.GenderLabel))));
             StatusMessage = $"{a.DisplayName} 様と{b.DisplayName} 様の相性を計算しました。";
             SelectedScreen = AppScreen.Compatibility;
         }
@@ -2041,7 +2041,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         StatusMessage = result.Mode;
     }
 
-    // ---- 実務-予約-売上 ----
+    // ---- 実務・予約・売上 ----
 
     public ObservableCollection<FortuneKit.Application.Practice.AppointmentDto> Appointments { get; } = new();
 
@@ -2375,7 +2375,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Exports a snapshot copy of `Appointments`, which holds only what was loaded (up to
             // 50) plus appointments added this session.
             var result = _office.IcsExporter.Export(new IcsExportRequest(
-                System.Linq.Enumerable.ToList(Appointments),
+                Appointments.ToList(),
                 fromDate,
                 rangeDays,
                 downloadDir));
@@ -2444,7 +2444,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Passing null for the selected IDs targets all customers returned (up to 500); the
             // planner reports skipped names separately.
             var selection = RikujinPro.Application.Operations.PremiumBatchPlanner.SelectTargets(
-                System.Linq.Enumerable.Select(allCustomers, c => (c.CustomerId, c.DisplayName, c.BirthDate, c.Gender)),
+                allCustomers.Select(c => (c.CustomerId, c.DisplayName, c.BirthDate, c.Gender)),
                 selectedCustomerIds: null);
             // The batch covers the 30 days before this moment, with the same `now` used for both
             // window ends.

@@ -1,8 +1,3 @@
-using RikujinPro.Application.Operations;
-using RikujinPro.Application.Readings;
-using FortuneKit.Licensing;
-using FortuneKit.Presentation.ViewModels;
-
 namespace RikujinPro.Presentation.ViewModels;
 
 /// <summary>講演台本の1章。既生成の鑑定文章から切り出したセクション群を持つ。</summary>
